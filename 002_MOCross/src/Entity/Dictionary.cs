@@ -113,6 +113,13 @@ public class DictVersions
   public string? OKVED { get; set; }
 }
 
+public enum DictFilterType
+{
+  Equals,
+  StartsWith,
+  Contains
+}
+
 /// <summary>
 /// Type defaults to Contains, so an item built without a type matches by containment. Field and
 /// Value have no initializer and start null.

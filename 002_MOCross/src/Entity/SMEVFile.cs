@@ -19,3 +19,9 @@ public class SMEVFile
     public DateTime? DateFrom { get; set; }
     public DateTime? DateTo { get; set; }
 }
+
+public enum SMEVType
+{
+    ENP,
+    ALL
+}

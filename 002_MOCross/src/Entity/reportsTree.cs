@@ -52,4 +52,16 @@ namespace MO_Cross.Entity
         public string? KBKEnum { get; set; }
         public string? isKBKGroup { get; set; }
     }
+    public enum ReportForm
+    {
+        OKTMO,
+        KBK,
+        OKVED,
+        KBK_OKTMO,
+        OKTMO_KBK,
+        KBK_OKVED,
+        OKVED_KBK,
+        OKVED_OKTMO,
+        OKTMO_OKVED
+    }
 }

@@ -2,7 +2,6 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using MO_Cross.DB;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 using Npgsql;
@@ -20,7 +19,6 @@ namespace MO_Cross.Views;
 
 public partial class ConnectionsWindow : Window
 {
-    public Connection _connection = new Connection();
     public int _editNum = -1;
 
     public ConnectionsWindow()
@@ -51,13 +49,13 @@ public partial class ConnectionsWindow : Window
         try
         {
             connection.Open();
-            MessageBoxManager.GetMessageBoxStandard("", "Подключение успешно установлено", ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+            MessageBoxManager.GetMessageBoxStandard("", "Подключение успешно установлено", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
             return true;
         }
         catch (Exception ex)
         {
-            Logger.Error(ex);
-            MessageBoxManager.GetMessageBoxStandard("Ошибка подключения", ex.Message, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+            Services.Logger.Error(ex);
+            MessageBoxManager.GetMessageBoxStandard("Ошибка подключения", ex.Message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
             return false;
         }
     }
@@ -74,7 +72,7 @@ public partial class ConnectionsWindow : Window
             $"Database=postgres;Timeout=1;"))
         {
             MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Ошибка подключения! \r\n Проверьте настройки!",
-                ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+                ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
             return;
         }
 

@@ -128,7 +128,7 @@ namespace MO_Cross.Views
                 catch (Exception ex)
                 {
                     // Any failure here is only logged. dtDict keeps the rows as loaded.
-                    Logger.Error(ex);
+                    Services.Logger.Error(ex);
                 }
             }
 

@@ -40,7 +40,7 @@ public partial class DictEditWindow : Window
         }
         catch (Exception ex)
         {
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
         }
         List<string> colNames = new List<string>();
         foreach (DataColumn item in dt.Columns)
@@ -79,7 +79,7 @@ public partial class DictEditWindow : Window
             {
                 dgvDict.Columns.Clear();
 
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }
         if (dict == "kbk")

@@ -21,88 +21,6 @@ namespace MO_Cross.Views
 {
     public partial class DictEditWindow : Window
     {
-        /// <summary>
-        /// Compares the dates stored in the database with the dates published online for three
-        /// dictionaries, in a fixed order, and offers an update for each one that is older.
-        /// </summary>
-        public async void CheckDictVersions(string dict)
-        {
-            DictVersions? dictVers = PgSQLWorker.GetDictVersions(0);
-
-            // The database keeps versions as yyyy-MM-dd. ParseExact throws on any other form.
-            DateTime serverTime = DateTime.ParseExact(dictVers.OKVED_list.ToString(), "yyyy-MM-dd", null);
-
-            var linkParser = new NetWorker();
-
-            var okvedVal = linkParser.getLastDictDateFromSite("https://rosstat.gov.ru/opendata/7708234640-okvedva");
-            // A missing page date ends the whole check, so the checks after this one are skipped
-            // too.
-            if (okvedVal == null)
-            {
-                return;
-            }
-            // The page shows the date as dd.MM.yyyy. A date later than now falls back to the eight
-            // digits after "data-" in the file link, read as yyyyMMdd. For example,
-            // "data-20240115" gives 15.01.2024.
-            DateTime siteTime = DateTime.ParseExact(okvedVal.ToString(), "dd.MM.yyyy", null);
-            if (siteTime > DateTime.Now)
-            {
-                string link = linkParser.getLastDictLink("https://rosstat.gov.ru/opendata/7708234640-okvedva");
-                int index = link.IndexOf("data-") + "data-".Length;
-                siteTime = DateTime.ParseExact(link.Substring(index, 8), "yyyyMMdd", null);
-            }
-
-            // Prompts only when the database copy is strictly older. Equal dates count as current.
-            if (serverTime < siteTime)
-            {
-                var answerChoise = MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", $"Существует новая версия справочника ОКВЭД.\n" +
-                    "Версия на сервере: " + siteTime.ToString("dd.MM.yyyy") + "\n" +
-                    "Версия в базе ПК МО: " + serverTime.ToString("dd.MM.yyyy") + "\n" +
-                    "Обновить справочник?",
-                    ButtonEnum.YesNo, Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterOwner).ShowAsync();
-            }
-
-            serverTime = DateTime.ParseExact(dictVers.OKVED.ToString(), "yyyy-MM-dd", null);
-
-            okvedVal = linkParser.getLastDictDateFromSite("https://rosstat.gov.ru/opendata/7708234640-okvedva");
-            if (okvedVal == null)
-            {
-                return;
-            }
-            siteTime = DateTime.ParseExact(okvedVal.ToString(), "dd.MM.yyyy", null);
-            if (siteTime > DateTime.Now)
-            {
-                string link = linkParser.getLastDictLink("https://rosstat.gov.ru/opendata/7708234640/7708234640_okved2.csv");
-                int index = link.IndexOf("data-") + "data-".Length;
-                siteTime = DateTime.ParseExact(link.Substring(index, 8), "yyyyMMdd", null);
-            }
-
-            if (serverTime < siteTime)
-            {
-                var answerChoise = MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", $"Существует новая версия справочника ОКВЭД.\n" +
-                    "Версия на сервере: " + siteTime.ToString("dd.MM.yyyy") + "\n" +
-                    "Версия в базе ПК МО: " + serverTime.ToString("dd.MM.yyyy") + "\n" +
-                    "Обновить справочник?",
-                    ButtonEnum.YesNo, Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterOwner).ShowAsync();
-            }
-
-
-            serverTime = DateTime.ParseExact(dictVers.OKTMO.ToString(), "yyyy-MM-dd", null);
-
-            // OKTMO takes its date from the link only. The page date is not consulted.
-            string version = linkParser.getLastDictLink("https://rosstat.gov.ru/opendata/7708234640-oktmo");
-            int versionIndex = version.IndexOf("data-") + "data-".Length;
-            siteTime = DateTime.ParseExact(version.Substring(versionIndex, 8), "yyyyMMdd", null);
-
-            if (serverTime < siteTime)
-            {
-                var answerChoise = MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", $"Существует новая версия справочника ОКТМО.\n" +
-                    "Версия на сервере: " + siteTime.ToString("dd.MM.yyyy") + "\n" +
-                    "Версия в базе ПК МО: " + serverTime.ToString("dd.MM.yyyy") + "\n" +
-                    "Обновить справочник?",
-                    ButtonEnum.YesNo, Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterOwner).ShowAsync();
-            }
-        }
 
         /// <summary>
         /// Parses the file, checks its shape, bulk-inserts it into the table for the current dict,
@@ -172,10 +90,10 @@ namespace MO_Cross.Views
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 // The message box is not awaited, so the method returns while it is still open.
                 MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("", $"Ошибка загрузки справочника: {ex.Message}",
-                      ButtonEnum.Ok, Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                      ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 return;
             }
         }
@@ -230,9 +148,9 @@ namespace MO_Cross.Views
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("", $"Ошибка загрузки справочника: {ex.Message}",
-                      ButtonEnum.Ok, Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                      ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 return;
             }
         }
@@ -298,79 +216,7 @@ namespace MO_Cross.Views
                 $"Разделитель: {dictDelim}\n";
 
             return await MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("", info,
-            ButtonEnum.Ok, Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
-        }
-        private async void btnExport_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                string dictTemplatePath = "";
-                string nameSheet = "Данные";
-                // Overwrites the dict field from the tag, for example "kbkFill" becomes "kbk".
-                // This changes what later delete and load actions operate on.
-                dict = MainView.mvm.DictEditWindowTag.Replace("Fill", "");
-                if (dict == "kbk")
-                {
-                    dictTemplatePath = Path.Combine(AppContext.BaseDirectory, "Assets", "Dict_kbk_form.xlsx");
-                    nameSheet = "КБК";
-                }
-                if (dict == "oktmo")
-                {
-                    dictTemplatePath = Path.Combine(AppContext.BaseDirectory, "Assets", "Dict_oktmo_form.xlsx");
-                    nameSheet = "ОКТМО";
-                }
-                if (dict == "okved")
-                {
-                    dictTemplatePath = Path.Combine(AppContext.BaseDirectory, "Assets", "Dict_okved_form.xlsx");
-                    nameSheet = "ОКВЭД";
-                }
-                if (dict == "okved_list")
-                {
-                    dictTemplatePath = Path.Combine(AppContext.BaseDirectory, "Assets", "Dict_okved_list_form.xlsx");
-                    nameSheet = "ОКВЭД для отчетов";
-                }
-                if (dict == "fed_budget")
-                {
-                    dictTemplatePath = Path.Combine(AppContext.BaseDirectory, "Assets", "Dict_fed_budget_form.xlsx");
-                    nameSheet = "НОРМЫ ОТЧИСЛЕНИЙ НАЛОГОВ, РС";
-                }
-                if (dict == "reg_budget")
-                {
-                    dictTemplatePath = Path.Combine(AppContext.BaseDirectory, "Assets", "Dict_reg_budget_form.xlsx");
-                    nameSheet = "НОРМАТИВЫ";
-                }
-
-                NpgsqlConnection myConnection = PgSQLWorker.GetDBConnection();
-                // The query year comes from cmbYearNow, not directly from the combo box.
-                string query = PgSQLWorker.GetUndefinedDictFillQry(dict, Convert.ToInt32(cmbYearNow));
-                using (NpgsqlDataAdapter oda = new NpgsqlDataAdapter(query, myConnection))
-                {
-                    DataTable dt = new DataTable();
-                    oda.Fill(dt);
-                    // nameSheet is used only here, so the sheet name reaches the export through
-                    // the table name.
-                    dt.TableName = nameSheet;
-
-                    SaveFileDialog dlg = new SaveFileDialog();
-                    dlg.InitialFileName = "Справочник_";
-                    dlg.Filters.Add(new FileDialogFilter() { Name = "Excel(*.xlsx)", Extensions = { "xlsx" } });
-
-                    string? path = await dlg.ShowAsync(this);
-
-                    // Cancelling the dialog writes nothing, although the query has already run.
-                    if (path == null)
-                    {
-                        return;
-                    }
-
-                    ExcelWorker.ExportToXLS(dt, dictTemplatePath, path);
-                }
-            }
-            catch (Exception ex)
-            {
-                Logger.Error(ex);
-                MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("", $"{ex.Message}", ButtonEnum.Ok, Icon.Warning, Avalonia.Controls.WindowStartupLocation.CenterOwner).ShowAsync();
-            }
+            ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
         }
 
         private void btnDelete_Click(object sender, RoutedEventArgs e)
@@ -577,7 +423,7 @@ namespace MO_Cross.Views
                     dlProgressBar.IsVisible = false;
                     MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", 
                         $"У Вас послеедняя версия справочника от: {siteTime.ToString("dd.MM.yyyy")}",
-                    ButtonEnum.Ok, Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                    ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 }
             }
             if (dict == "okved")
@@ -617,7 +463,7 @@ namespace MO_Cross.Views
                     dlProgressBar.IsVisible = false;
                     MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", 
                         $"У Вас послеедняя версия справочника от: {siteTime.ToString("dd.MM.yyyy")}",
-                    ButtonEnum.Ok, Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                    ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 }
             }
             if (dict == "kbk")
@@ -653,7 +499,7 @@ namespace MO_Cross.Views
                     dlProgressBar.IsVisible = false;
                     MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", 
                         $"У Вас послеедняя версия справочника от: {admTime.ToString("dd.MM.yyyy")}",
-                    ButtonEnum.Ok, Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                    ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 }
             }
             btnAutoLoadData.IsEnabled = true;
@@ -672,29 +518,11 @@ namespace MO_Cross.Views
             }
             catch (Exception exp)
             {
-                Logger.Error(exp);
+                Services.Logger.Error(exp);
                 MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", "Ошибка загрузки справочника: " + exp.Message,
-                        ButtonEnum.Ok, Icon.Error, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                        ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 return;
             }
-        }
-
-        /// <summary>
-        /// Copies the chosen file to a fixed temp name, overwriting any earlier copy, and loads it
-        /// with the year from cmbYearNow.
-        /// </summary>
-        private async void btnLoadFromFile_Click(object sender, RoutedEventArgs e)
-        {
-            var fileDlg = new OpenFileDialog();
-            fileDlg.AllowMultiple = false; 
-            var result = await fileDlg.ShowAsync(this);
-
-            // A cancelled dialog returns null.
-            if (result == null)
-                return;
-
-            webClient.DownloadFile(result[0], Path.Combine(Path.GetTempPath(), "dict.txt"));
-            BindData(Path.Combine(Path.GetTempPath(), "dict.txt"), cmbYearNow);
         }
 
         private async void textBoxFilterValue_KeyDown(object sender, KeyEventArgs e)
@@ -725,7 +553,7 @@ namespace MO_Cross.Views
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }
 
@@ -769,7 +597,7 @@ namespace MO_Cross.Views
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
 
             return SelectedDGIndexes;
@@ -828,7 +656,7 @@ namespace MO_Cross.Views
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(ex);
+                    Services.Logger.Error(ex);
                 }
             }
         }

@@ -6,7 +6,6 @@ namespace MO_Cross.Views;
 
 public partial class DictEditWindow : Window
 {
-    public string cmbYearNow;
 
     private void ReadSelectedYear()
     {

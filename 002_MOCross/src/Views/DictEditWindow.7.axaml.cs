@@ -10,9 +10,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform;
-using MO_Cross.Models;
 using MO_Cross.ViewModels;
-using MTFMPCross.View;
 
 namespace MO_Cross.Views;
 

@@ -205,7 +205,7 @@ namespace MO_Cross.Views;
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
             
             // Cleared first, so keys without a stored version show an empty label.
@@ -370,7 +370,7 @@ namespace MO_Cross.Views;
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 // Not awaited, so the handler returns while the error box is still showing.
                 MessageBoxManager
                     .GetMessageBoxStandard("Внимание", "Ошибка при выгрузке справочника: \n " + ex.Message, ButtonEnum.Ok,

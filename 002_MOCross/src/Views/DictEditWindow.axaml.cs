@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using System;
 using System.Data;
-using MO_Cross.Models;
 using NPOI.XSSF.UserModel;
 using Avalonia.Media;
 using MO_Cross.ViewModels;
@@ -146,96 +145,5 @@ namespace MO_Cross.Views
             }
         }
 
-        private async void cmbDict_SelectionChanged(object? sender, SelectionChangedEventArgs e)
-        {
-            // Buttons are reset before the -1 check, so clearing the selection leaves the default
-            // layout.
-            btnAutoFill.IsVisible = false;
-            btnEdit.IsVisible = true;
-            btnAdd.IsVisible = true;
-            btnDelete.IsVisible = true;
-            btnExport.IsVisible = false;
-            btnAutoLoadData.IsVisible = false;
-            btnLoadFromFile.IsVisible = false;
-
-            if (cmbDict.SelectedIndex == -1)
-            {
-                return;
-            }
-
-            // These indices must match the order of the items in cmbDict. An unknown index gives
-            // an empty name.
-            dict = cmbDict.SelectedIndex switch
-            {
-                0 => "fo_kbk",
-                1 => "fo_oktmo",
-                2 => "settings",
-                3 => "check_logic",
-                4 => "km",
-                5 => "otmo",
-                _ => ""
-            };
-
-            if (cmbDict.SelectedIndex == 0)
-            {
-                comboBox1.Items.Clear();
-                // Years run from 2022 up to the current year. Past years get a tinted background,
-                // so in 2024 the list is 2022 and 2023 tinted, then 2024 plain.
-                for (DateTime year = new DateTime(2022, 1, 1); year.Year <= DateTime.Now.Year; year = year.AddYears(1))
-                {
-                    comboBox1.Items.Add(year.Year == DateTime.Now.Year
-                        ? new ComboBoxItem { Content = year.Year }
-                        : new ComboBoxItem { Content = year.Year, Background = new SolidColorBrush(Avalonia.Media.Color.FromArgb(255, 176, 224, 230)) });
-                }
-                var pr = new DictProcessor();
-                var table = (await pr.GetDict("fillversion", "")).Tables[0];
-                if (table.Rows.Count != 0)
-                {
-                    comboBox1.SelectedItem = table.Rows[0]["fillversion_kbk"].ToString();
-                }
-                dictVersionLabel.Content = "Версия справочника : " + comboBox1.SelectedItem;
-            }
-            else if (cmbDict.SelectedItem is ComboBoxItem { Content: "Муниципальные образования" })
-            {
-                comboBox1.Items.Clear();
-                // The list holds next, current and previous year, newest first.
-                comboBox1.Items.Add(new ComboBoxItem { Content = (DateTime.Now.Year + 1).ToString() });
-                comboBox1.Items.Add(new ComboBoxItem { Content = DateTime.Now.Year.ToString() });
-                comboBox1.Items.Add(new ComboBoxItem { Content = (DateTime.Now.Year - 1).ToString() });
-
-                var pr = new DictProcessor();
-                var table = (await pr.GetDict("fillversion", "")).Tables[0];
-                if (table.Rows.Count != 0)
-                {
-                    comboBox1.SelectedItem = table.Rows[0]["fillversion_oktmo"].ToString();
-                }
-                dictVersionLabel.Content = "Версия справочника : " + comboBox1.SelectedItem;
-            }
-            else
-            {
-                dictVersionLabel.Content = "";
-            }
-
-            if (cmbDict.SelectedIndex == 4)
-            {
-                comboBox1.IsVisible = false;
-                dictVersionLabel.IsVisible = true;
-                btnAutoFill.IsVisible = true;
-            }
-            else
-            {
-                comboBox1.IsVisible = true;
-                dictVersionLabel.IsVisible = false;
-                btnUndefFill.IsVisible = false;
-                btnExport.IsVisible = false;
-            }
-
-            if (cmbDict.SelectedIndex == 5)
-            {
-                // This is set after the else branch, which does not touch btnAutoFill, so tables 4
-                // and 5 both keep auto-fill visible.
-                btnAutoFill.IsVisible = true;
-            }
-        }
     }
 }

@@ -5,7 +5,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Net.Http;
-using MO_Cross.Connections;
 using System.Text.Json;
 using MO_Cross.Entity;
 using MO_Cross.Workers;

@@ -182,7 +182,7 @@ public partial class FindAndViewWindow : Window
         }
         catch (Exception ex)
         {
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
             _ = MessageBoxManager.GetMessageBoxStandard(
                 "Внимание", $"Ошибка при выгрузке результата поиска: \n {ex.Message}",
                 ButtonEnum.Ok,

@@ -5,8 +5,6 @@ using MO_Cross.ViewModels;
 using System;
 using System.Data;
 using MO_Cross.Workers;
-using MO_Cross.Controls;
-using MO_Cross.ViewForms;
 using MsBox.Avalonia.Enums;
 using MO_Cross.Entity;
 using Avalonia.Threading;

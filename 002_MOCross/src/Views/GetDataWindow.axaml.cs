@@ -92,7 +92,7 @@ public partial class GetDataWindow : Window
         }
         catch (Exception ex)
         {
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
             // ShowAsync is not awaited, so the handler returns while the message is still shown.
             MessageBoxManager.GetMessageBoxStandard("", ex.Message).ShowAsync();
         }
@@ -138,7 +138,7 @@ public partial class GetDataWindow : Window
         }
         catch (Exception ex)
         {
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
             MessageBoxManager.GetMessageBoxStandard("", ex.Message).ShowAsync();
         }
     }
@@ -186,7 +186,7 @@ public partial class GetDataWindow : Window
         }
         catch (Exception ex)
         {
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
             MessageBoxManager.GetMessageBoxStandard("", ex.Message).ShowAsync();
         }
     }
@@ -223,7 +223,7 @@ public partial class GetDataWindow : Window
         }
         catch (Exception ex)
         {
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
             MessageBoxManager.GetMessageBoxStandard("", ex.Message).ShowAsync();
         }
     }

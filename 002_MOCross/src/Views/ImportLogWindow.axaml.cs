@@ -64,7 +64,7 @@ namespace MO_Cross.Views
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
             loadData();
         }
@@ -152,7 +152,7 @@ namespace MO_Cross.Views
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }
 
@@ -229,7 +229,7 @@ namespace MO_Cross.Views
             catch (Exception ex)
             {
 
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 MainView.mvm.dgvImport_Data.Clear();
                 MainView.mvm.dgvImport_ENPData.Clear();
                 this.tbSablon.Text = this.tbSablon.Text;
@@ -361,7 +361,7 @@ namespace MO_Cross.Views
                 catch (Exception ex)
                 {
 
-                    Logger.Error(ex);
+                    Services.Logger.Error(ex);
                     MainView.mvm.dgvImport_Data.Clear();
                     MainView.mvm.dgvImport_ENPData.Clear();
                     this.tbSablon.Text = this.tbSablon.Text;
@@ -466,7 +466,7 @@ namespace MO_Cross.Views
 
                 // A null file_path makes Contains, StartsWith or EndsWith throw. This catch then
                 // empties both lists and shows 0.
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 MainView.mvm.dgvImport_Data.Clear();
                 MainView.mvm.dgvImport_ENPData.Clear();
                 this.tbSablon.Text = this.tbSablon.Text;
@@ -615,7 +615,7 @@ namespace MO_Cross.Views
                         catch (Exception ex)
                         {
                             // A failed file is logged, and the loop goes on to the next one.
-                            Logger.Error(ex);
+                            Services.Logger.Error(ex);
 
                         }
 
@@ -709,7 +709,7 @@ namespace MO_Cross.Views
                         }
                         catch (Exception ex)
                         {
-                            Logger.Error(ex);
+                            Services.Logger.Error(ex);
 
                         }
 
@@ -863,7 +863,7 @@ namespace MO_Cross.Views
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 MessageBoxManager
                 .GetMessageBoxStandard("Внимание", $"Ошибка при выгрузке журнала: \n {ex.Message}", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
             }

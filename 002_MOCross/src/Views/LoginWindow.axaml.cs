@@ -43,7 +43,7 @@ public partial class LoginWindow : Window
         }
         catch (Exception ex)
         { 
-           Logger.Error(ex);
+           Services.Logger.Error(ex);
         }
     }
 

@@ -64,7 +64,7 @@ namespace MO_Cross.Views
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
             
         };
@@ -184,7 +184,7 @@ namespace MO_Cross.Views
             catch (Exception e)
             {
                 MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника КБК!", e.Message, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
-                Logger.Error(e);
+                Services.Logger.Error(e);
             }
             try
             {
@@ -196,7 +196,7 @@ namespace MO_Cross.Views
             catch (Exception e)
             {
                 MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника OKTMO!", e.Message, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
-                Logger.Error(e);
+                Services.Logger.Error(e);
             }
             try
             {
@@ -208,7 +208,7 @@ namespace MO_Cross.Views
             catch (Exception e)
             {
                 MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника ОКВЭД!", e.Message, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
-                Logger.Error(e);
+                Services.Logger.Error(e);
             }
             try
             {
@@ -220,7 +220,7 @@ namespace MO_Cross.Views
             catch (Exception e)
             {
                 MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника ОКВЭД!", e.Message, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
-                Logger.Error(e);
+                Services.Logger.Error(e);
             }
         }
 
@@ -642,7 +642,7 @@ namespace MO_Cross.Views
             }
             catch(Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
             
         }

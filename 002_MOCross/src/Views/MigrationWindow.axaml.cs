@@ -14,7 +14,6 @@ namespace MO_Cross.Views;
 
 public partial class MigrationWindow : Window
 {
-    public DB.Connection _connection = new DB.Connection();
     public int _editNum = -1;
     public MigrationWindow()
     {

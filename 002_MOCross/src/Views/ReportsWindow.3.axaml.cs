@@ -19,7 +19,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Media;
 using DynamicData;
 using Avalonia.Controls.Primitives;
-using MO_Cross.Menu_Item;
 using System.Runtime.InteropServices;
 using MO_Cross.Services;
 
@@ -47,7 +46,7 @@ public partial class ReportsWindow : Window
             _ = MsBox.Avalonia.MessageBoxManager
                         .GetMessageBoxStandard("Ошибка получения справочника КБК!", ex.Message, MsBox.Avalonia.Enums.ButtonEnum.Ok, icon: MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
         };
 
         try
@@ -65,7 +64,7 @@ public partial class ReportsWindow : Window
             _ = MsBox.Avalonia.MessageBoxManager
                         .GetMessageBoxStandard("Ошибка получения справочника OKTMO!", ex.Message, MsBox.Avalonia.Enums.ButtonEnum.Ok, icon: MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
         };
             
         try
@@ -83,7 +82,7 @@ public partial class ReportsWindow : Window
             _ = MsBox.Avalonia.MessageBoxManager
                         .GetMessageBoxStandard("Ошибка получения справочника ОКВЭД!", ex.Message, MsBox.Avalonia.Enums.ButtonEnum.Ok, icon: MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
         };
         
         try
@@ -99,7 +98,7 @@ public partial class ReportsWindow : Window
             _ = MsBox.Avalonia.MessageBoxManager
                         .GetMessageBoxStandard("Ошибка получения справочника ОКВЭД!", ex.Message, MsBox.Avalonia.Enums.ButtonEnum.Ok, icon: MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
 
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
         };
     }
 
@@ -207,7 +206,7 @@ public partial class ReportsWindow : Window
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }, TaskCreationOptions.LongRunning);
 
@@ -228,7 +227,7 @@ public partial class ReportsWindow : Window
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
 
             Thread.Sleep(100);
@@ -696,7 +695,7 @@ public partial class ReportsWindow : Window
         }
         catch (Exception ex) 
         {
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
         }
     }
 

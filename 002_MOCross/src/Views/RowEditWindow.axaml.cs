@@ -15,12 +15,6 @@ public partial class RowEditWindow : Window
     private string? _dict;
     private int _selectedRowIndex;
 
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.5.0")]
-    internal CheckBox chbAuto;
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.5.0")]
-    internal DataGrid dgvDictObj;
-
     public RowEditWindow()
     {
         InitializeComponent();
@@ -252,18 +246,4 @@ public partial class RowEditWindow : Window
         return index;
     }
 
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.5.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-
-        INameScope nameScope = this.FindNameScope();
-        btnSave = nameScope?.Find<Button>("btnSave");
-        chbAuto = nameScope?.Find<CheckBox>("chbAuto");
-        dgvDictObj = nameScope?.Find<DataGrid>("dgvDictObj");
-    }
 }

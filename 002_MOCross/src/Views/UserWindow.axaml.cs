@@ -136,7 +136,7 @@ namespace MO_Cross.Views
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 await MessageBoxManager.GetMessageBoxStandard("Ошибка!", ex.Message ?? "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
             }
         }

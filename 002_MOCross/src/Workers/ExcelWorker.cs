@@ -290,7 +290,7 @@ namespace MO_Cross.Workers
                         listENP.Add(enp);
 
                     }
-                    catch (Exception ex) { Logger.Info(ex); }
+                    catch (Exception ex) { Services.Logger.Info(ex); }
 
                 }
                 try
@@ -444,7 +444,7 @@ namespace MO_Cross.Workers
                         listENP.Add(enp);
 
                     }
-                    catch (Exception ex) { Logger.Info(ex); }
+                    catch (Exception ex) { Services.Logger.Info(ex); }
 
                 }
                 try
@@ -578,7 +578,7 @@ namespace MO_Cross.Workers
                         listENP.Add(enp);
 
                     }
-                    catch (Exception ex) { Logger.Info(ex); }
+                    catch (Exception ex) { Services.Logger.Info(ex); }
 
                 }
                 try
@@ -598,14 +598,14 @@ namespace MO_Cross.Workers
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(ex);
+                    Services.Logger.Error(ex);
                     PgSQLWorker.ImportSMEVLog(SMEVFile, 2, ex.Message);
                     return false;
                 }
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 if (SMEVFile.fileID == null || SMEVFile.fileID == 0)
                 {
                     SMEVFile.fileID = PgSQLWorker.ImportSMEVLog(SMEVFile, 0, "");
@@ -716,7 +716,7 @@ namespace MO_Cross.Workers
                         listENP.Add(enp);
 
                     }
-                    catch (Exception ex) { Logger.Info(ex); }
+                    catch (Exception ex) { Services.Logger.Info(ex); }
 
                 }
                 try
@@ -736,14 +736,14 @@ namespace MO_Cross.Workers
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(ex);
+                    Services.Logger.Error(ex);
                     PgSQLWorker.ImportSMEVLog(SMEVFile, 2, ex.Message);
                     return false;
                 }
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 if (SMEVFile.fileID == null || SMEVFile.fileID == 0)
                 {
                     SMEVFile.fileID = PgSQLWorker.ImportSMEVLog(SMEVFile, 0, "");

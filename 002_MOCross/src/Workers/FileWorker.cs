@@ -862,7 +862,7 @@ namespace MO_Cross.Workers
                         // Any exception in a pass, such as a bad number, a bad date, a missing
                         // value or the end of file inside a key chain, logs status 2 with the
                         // current file record, closes the reader and returns.
-                        Logger.Error(er);
+                        Services.Logger.Error(er);
                         PgSQLWorker.ImportLog(tf, 2);
                         sr.Close();
                         return;

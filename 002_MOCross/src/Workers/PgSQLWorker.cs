@@ -46,7 +46,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 return false;
             }
             return true;
@@ -190,7 +190,7 @@ namespace MO_Cross.Workers
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(ex);
+                    Services.Logger.Error(ex);
                 }
                 if (fileID != 0)
                 {
@@ -271,7 +271,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }
 
@@ -305,7 +305,7 @@ namespace MO_Cross.Workers
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(ex);
+                    Services.Logger.Error(ex);
                     return "";
                 }
 
@@ -322,7 +322,7 @@ namespace MO_Cross.Workers
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(ex);
+                    Services.Logger.Error(ex);
                     return "";
                 }
                 return result == null ? "" : result.ToString();
@@ -346,7 +346,7 @@ namespace MO_Cross.Workers
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(ex);
+                    Services.Logger.Error(ex);
                     return 0;
                 }
 
@@ -387,7 +387,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 if ("Unable to connect to any of the specified PostgreSQL hosts. \r\n" + ex.Message == ex.Message)
                 {
                     return false;
@@ -430,7 +430,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 if (CheckConnection(Properties.ConnectionSettings.Default._cs_data))
                 {
                     var box_res = MessageBoxManager
@@ -661,7 +661,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 if (!CheckConnection(Properties.ConnectionSettings.Default._cs_data))
                 {
                     var box_res = MessageBoxManager
@@ -690,7 +690,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 if (!CheckConnection(Properties.ConnectionSettings.Default._cs_data))
                 {
                     var box_res = MessageBoxManager
@@ -718,7 +718,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 if (!CheckConnection(Properties.ConnectionSettings.Default._cs_data))
                 {
                     var box_res = MessageBoxManager
@@ -745,7 +745,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 if (!CheckConnection(Properties.ConnectionSettings.Default._cs_data))
                 {
                     var box_res = MessageBoxManager
@@ -817,7 +817,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 if (!CheckConnection(Properties.ConnectionSettings.Default._cs_data))
                 {
                     var box_res = MessageBoxManager
@@ -898,7 +898,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 if (!CheckConnection(Properties.ConnectionSettings.Default._cs_data))
                 {
                     var box_res = MessageBoxManager
@@ -939,7 +939,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 if (!CheckConnection(Properties.ConnectionSettings.Default._cs_data))
                 {
                     var box_res = MessageBoxManager
@@ -1310,7 +1310,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }
 
@@ -1346,7 +1346,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }
 
@@ -1382,7 +1382,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }
 
@@ -1418,7 +1418,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }
 
@@ -1484,7 +1484,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }
 
@@ -1552,7 +1552,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }
         #endregion
@@ -1590,7 +1590,7 @@ namespace MO_Cross.Workers
                             }
                             catch (Exception ex)
                             {
-                                Logger.Error(ex);
+                                Services.Logger.Error(ex);
                             }
                         }
                         parts = new List<string>();
@@ -1609,7 +1609,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
         }
 
@@ -1625,7 +1625,7 @@ namespace MO_Cross.Workers
                 }
                 catch (Exception ex)
                 {
-                    Logger.Error(ex);
+                    Services.Logger.Error(ex);
                 }
             }
 

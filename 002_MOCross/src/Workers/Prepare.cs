@@ -18,7 +18,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
             return res;
         }   // развертка наименований параметров
@@ -47,7 +47,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
             return res;
         }   // развертка элемента КБК
@@ -72,7 +72,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
             return res;
         }   // развертка статуса НП
@@ -94,7 +94,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
             return res;
         }   // развертка кода ОКВЭД

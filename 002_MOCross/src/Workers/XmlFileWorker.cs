@@ -160,7 +160,7 @@ namespace MO_Cross.Workers
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
                 // Covers failures before a fileID was obtained, so every failed file still gets a
                 // status 0 entry before its status 2 entry.
                 if (file.fileID == null || file.fileID == 0)

@@ -1139,7 +1139,7 @@ internal class BudgetReportWorker
         if (String.IsNullOrEmpty(sqlQuery))
         {
             string sBody = Newtonsoft.Json.JsonConvert.SerializeObject(reportFilter);
-            Logger.Info($"Report prepare failed\n" + sBody);
+            Services.Logger.Info($"Report prepare failed\n" + sBody);
         }
 
         if (reportFilter.reportParam.reportForm == ReportForm.KBK || reportFilter.reportParam.reportForm == ReportForm.KBK_OKTMO || reportFilter.reportParam.reportForm == ReportForm.KBK_OKVED)
@@ -1252,7 +1252,7 @@ internal class BudgetReportWorker
         }
         catch (Exception ex)
         {
-            Logger.Error(ex);
+            Services.Logger.Error(ex);
         }
         
 

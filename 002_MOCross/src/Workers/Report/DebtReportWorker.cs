@@ -1016,7 +1016,7 @@ class DebtReportWorker
 		}
 		catch (Exception ex)
 		{
-			Logger.Error(ex);
+			Services.Logger.Error(ex);
 		}
 
 

@@ -6,7 +6,6 @@ using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using MO_Cross.Entity;
 using MO_Cross.Services;
-using MO_Cross.Entity.dbEntity;
 using System.IO;
 
 namespace MO_Cross.Workers.Report
@@ -1583,7 +1582,7 @@ namespace MO_Cross.Workers.Report
             }
             catch (Exception ex)
             {
-                Logger.Error(ex);
+                Services.Logger.Error(ex);
             }
 
             return dt_result;

@@ -1249,7 +1249,7 @@ namespace MO_Cross.Workers.Report
             catch (Exception any)
             {
                 //Ошибка запроса к базе
-                Logger.Error(any);
+                Services.Logger.Error(any);
             }
 
             return dt_result;
