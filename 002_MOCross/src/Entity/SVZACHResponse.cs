@@ -143,3 +143,36 @@ public class MessageMetadata
     [XmlElement(ElementName = "Status")]
     public string Status { get; set; }
 }
+
+[XmlRoot(ElementName = "Envelope", Namespace = "http://schemas.xmlsoap.org/soap/envelope/")]
+public class Envelope
+{
+    [XmlElement(ElementName = "Body")]
+    public Body Body { get; set; }
+}
+
+public class Body
+{
+    [XmlElement(ElementName = "GetResponseResponse", Namespace = "urn://x-artefacts-smev-gov-ru/services/message-exchange/types/1.2")]
+    public GetResponseResponse GetResponseResponse { get; set; }
+}
+
+[XmlRoot(ElementName = "GetResponseResponse", Namespace = "urn://x-artefacts-smev-gov-ru/services/message-exchange/types/1.2")]
+public class GetResponseResponse
+{
+    [XmlElement(ElementName = "ResponseMessage")]
+    public ResponseMessage ResponseMessage { get; set; }
+}
+
+[XmlRoot(ElementName = "ResponseMessage", Namespace = "urn://x-artefacts-smev-gov-ru/services/message-exchange/types/1.2")]
+public class ResponseMessage
+{
+    [XmlElement(ElementName = "Response")]
+    public Response Response { get; set; }
+}
+
+public class Response
+{
+    [XmlElement(ElementName = "SenderProvidedResponseData")]
+    public SenderProvidedResponseData SenderProvidedResponseData { get; set; }
+}

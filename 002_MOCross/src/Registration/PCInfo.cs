@@ -5,7 +5,7 @@ namespace MO_Cross.Registration
 {
     public static class PCInfo
     {
-        public static string Id ()
+        public static string GetId()
         {
             // The identifier includes the machine name and OS version, so renaming the machine or
             // upgrading the OS changes it.

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
 using MO_Cross.Entity;
 using MO_Cross.Services;
 using MO_Cross.Workers;
@@ -171,18 +172,17 @@ public partial class DataViewWindow : Window
         // In the default name, spaces become underscores and colons are dropped, since Windows
         // file names cannot contain colons. A time of 14:07:09 becomes 140709. The date part
         // follows the current culture's format.
-        SaveFileDialog fbd = new SaveFileDialog()
+        FilePickerSaveOptions fbd = new FilePickerSaveOptions()
         {
-            Directory = documentsPath,
-            InitialFileName = $"enp_{DateTime.Now.ToString().Replace(" ", "_").Replace(":", "")}.xlsx"
+            SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(documentsPath),
+            SuggestedFileName = $"enp_{DateTime.Now.ToString().Replace(" ", "_").Replace(":", "")}.xlsx"
         };
-        fbd.Filters.Add(new FileDialogFilter
+        fbd.FileTypeChoices = [new FilePickerFileType("Excel files (*.xlsx)")
         {
-            Name = "Excel files (*.xlsx)",
-            Extensions = new List<string> { "*.xlsx"}
-        });
+            Patterns = new List<string> { "*.xlsx"}
+        }];
 
-        var result = await fbd.ShowAsync(this);
+        var result = (await StorageProvider.SaveFilePickerAsync(fbd))?.Path.LocalPath;
         if (result != null)
         {
             excelPath = result;

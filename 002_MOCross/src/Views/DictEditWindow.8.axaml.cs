@@ -4,6 +4,7 @@ using Avalonia.Controls.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.Themes.Fluent;
 using Microsoft.Win32;
@@ -237,23 +238,23 @@ namespace MO_Cross.Views;
             // change.
             Dispatcher.UIThread.Invoke(() => this.cmbYearNow = (this.cmbYear.SelectedItem as ComboBoxItem).Content.ToString());
 
-            var fileDialog = new OpenFileDialog();
+            var fileDialog = new FilePickerOpenOptions();
 
             if (dict == "okved")
             {
-                fileDialog.Filters.Add(new FileDialogFilter { Name = "Файл справочника", Extensions = { "csv" } });
+                fileDialog.FileTypeFilter = [new FilePickerFileType("Файл справочника") { Patterns = ["*.csv"] }];
             }
             else if (dict=="oktmo")
             {
-                fileDialog.Filters.Add(new FileDialogFilter { Name = "Файл справочника", Extensions = { "csv" } });
+                fileDialog.FileTypeFilter = [new FilePickerFileType("Файл справочника") { Patterns = ["*.csv"] }];
             }
             else if (dict == "kbk")
             {
-                fileDialog.Filters.Add(new FileDialogFilter { Name = "Файл справочника", Extensions = { "txt" } });
+                fileDialog.FileTypeFilter = [new FilePickerFileType("Файл справочника") { Patterns = ["*.txt"] }];
             }
             else if (dict == "fed_budget" || dict == "reg_budget" || dict == "okved_list")
             {
-                fileDialog.Filters.Add(new FileDialogFilter { Name = "Файл справочника", Extensions = { "xlsx" } });
+                fileDialog.FileTypeFilter = [new FilePickerFileType("Файл справочника") { Patterns = ["*.xlsx"] }];
             }
             else
             {
@@ -261,8 +262,8 @@ namespace MO_Cross.Views;
                 return;
             }
 
-            // ShowAsync returns null when the dialog is cancelled.
-            var excelPath = await fileDialog.ShowAsync(this);
+            // A cancelled picker gives an empty list.
+            var excelPath = (await StorageProvider.OpenFilePickerAsync(fileDialog)).Select(f => f.Path.LocalPath).ToArray();
 
             if (excelPath != null)
             {
@@ -305,15 +306,15 @@ namespace MO_Cross.Views;
                 Directory.CreateDirectory(excelPath);
             }
 
-            var fileDialog = new SaveFileDialog();
-            fileDialog.Directory = excelPath;
+            var fileDialog = new FilePickerSaveOptions();
+            fileDialog.SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(excelPath);
             // The name is built from key, year and today's date, e.g. key "fed_budget", year 2023,
             // date "15.03.2023" gives "fed_budget_2023_15_03_2023.xlsx".
-            fileDialog.InitialFileName = dict+"_"+((this.cmbYear.SelectedItem as ComboBoxItem).Content) +"_"+ DateTime.Now.ToShortDateString().Replace(".", "_").Replace("-", "_") + ".xlsx";
-            fileDialog.Filters.Add(new FileDialogFilter { Name = "Excel files (*.xlsx)", Extensions = { "*.xlsx" } });
+            fileDialog.SuggestedFileName = dict+"_"+((this.cmbYear.SelectedItem as ComboBoxItem).Content) +"_"+ DateTime.Now.ToShortDateString().Replace(".", "_").Replace("-", "_") + ".xlsx";
+            fileDialog.FileTypeChoices = [new FilePickerFileType("Excel files (*.xlsx)") { Patterns = ["*.xlsx"] }];
            
 
-            var excelPathY = await fileDialog.ShowAsync(this);
+            var excelPathY = (await StorageProvider.SaveFilePickerAsync(fileDialog))?.Path.LocalPath;
             if (excelPathY != null)
             {
                 excelPath = excelPathY;

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using Avalonia.Input;
 using MO_Cross.Properties;
 using MO_Cross.Registration;
@@ -163,13 +164,12 @@ public partial class GetDataWindow : Window
 
     private async Task<string> buttonChangeFolderOFD(string path)
     {
-        var dialog = new OpenFolderDialog();
-        // An empty path becomes null so the dialog opens at its own default location.
-        dialog.Directory = path == "" ? null : path;
-
+        var dialog = new FolderPickerOpenOptions();
         var parent = new Window();
+        // An empty path becomes null so the dialog opens at its own default location.
+        dialog.SuggestedStartLocation = path == "" ? null : await parent.StorageProvider.TryGetFolderFromPathAsync(path);
 
-        var result = await dialog.ShowAsync(parent);
+        var result = (await parent.StorageProvider.OpenFolderPickerAsync(dialog)).FirstOrDefault()?.Path.LocalPath;
         // On cancel the old path comes back, so the caller redisplays and saves it again unless it
         // was empty.
         return result ?? path;

@@ -1,10 +1,12 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using MO_Cross.Entity;
 using MO_Cross.Services;
+using DynamicData;
 using MO_Cross.Workers;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
@@ -789,16 +791,16 @@ namespace MO_Cross.Views
                 Directory.CreateDirectory(excelPath);
             }
 
-            var dialog = new Avalonia.Controls.SaveFileDialog();
-            dialog.Directory = excelPath;
+            var dialog = new FilePickerSaveOptions();
+            dialog.SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(excelPath);
             // Dots and dashes from the culture's short date are turned into underscores in the
             // suggested file name.
-            dialog.InitialFileName = $"Выгрузка_журнала_ПК_МО_{DateTime.Now.ToShortDateString().Replace(".", "_").Replace("-", "_")}.xlsx";
+            dialog.SuggestedFileName = $"Выгрузка_журнала_ПК_МО_{DateTime.Now.ToShortDateString().Replace(".", "_").Replace("-", "_")}.xlsx";
 
 
-            dialog.Filters.Add(new Avalonia.Controls.FileDialogFilter() { Name = "Excel files (*.xlsx)", Extensions = new List<string> { "*.xlsx" } });
+            dialog.FileTypeChoices = [new FilePickerFileType("Excel files (*.xlsx)") { Patterns = new List<string> { "*.xlsx" } }];
 
-            var result = await dialog.ShowAsync(this);
+            var result = (await StorageProvider.SaveFilePickerAsync(dialog))?.Path.LocalPath;
 
             if (result != null)
                 excelPath = result;

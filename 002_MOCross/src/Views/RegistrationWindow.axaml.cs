@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using Avalonia.Interactivity;
 using MO_Cross.Registration;
 using System;
@@ -240,15 +241,16 @@ namespace MO_Cross.Views
         private async Task OpenFileDialog(Control textBox, string filter)
         {
             string dirPath = Directory.GetCurrentDirectory();
-            OpenFileDialog ofd = new() { InitialFileName = dirPath };
+            FilePickerOpenOptions ofd = new();
             ofd.AllowMultiple = true;
             // The filter string is read as Name|extension pairs, e.g. "Keys|lic|All|*" gives two
             // filters. An odd number of parts would index past the end.
-            List<string> filterList = new List<string>(filter.Split('|')); for (int i = 0; i < filterList.Count; i += 2) { ofd.Filters.Add(new FileDialogFilter() { Name = filterList[i], Extensions = new List<string>() { filterList[i + 1] } }); }
+            List<string> filterList = new List<string>(filter.Split('|')); for (int i = 0; i < filterList.Count; i += 2) { ofd.FileTypeFilter = [.. ofd.FileTypeFilter ?? [], new FilePickerFileType(filterList[i]) { Patterns = new List<string>() { "*." + filterList[i + 1] } }]; }
             Window w = new Window();
+            ofd.SuggestedStartLocation = await w.StorageProvider.TryGetFolderFromPathAsync(dirPath);
          
-            var result = await ofd.ShowAsync(w); 
-            if (result != null)
+            var result = (await w.StorageProvider.OpenFilePickerAsync(ofd)).Select(f => f.Path.LocalPath).ToArray(); 
+            if (result.Length > 0)
             {
                 ((TextBox)textBox).Text = File.ReadAllText(result.FirstOrDefault());
                 // Raising Click applies the loaded key at once, without a separate press.

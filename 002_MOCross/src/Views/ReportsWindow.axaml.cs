@@ -35,6 +35,7 @@ namespace MO_Cross.Views
         int _year = 2026;
         Dictionary<string, string> _reportFiltersValues = new Dictionary<string, string>();
         private CancellationTokenSource _cancellationTokenSource;
+        private static List<string> KBKFilterList = new List<string>();
 
         /// <summary>
         /// The window binds to the shared MainView.mvm instead of a view model of its own, so
