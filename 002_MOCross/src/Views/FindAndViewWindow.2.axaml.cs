@@ -314,48 +314,11 @@ public partial class FindAndViewWindow : Window
         return searchList;
     }
     
-    /// <summary>
-    /// Cancels any running animation and starts a new one before doing any work. The filters are
-    /// collected before the connection check, so a failed check still reads every control.
-    /// </summary>
-    private async void btnFind_Click(object sender, RoutedEventArgs e)
-    {
-        _cancellationTokenSource?.Cancel();
-        StartProgressBarAnimation();
-
-        var kLSSearchFilters = CollectSearchFiltersAsync();
-        // When no URL is known, one ping is tried. If the URL is still missing, an error is shown
-        // and the search stops.
-        if (Connection.url == null)
-        {
-            MakePing();
-            if (Connection.url == null)
-            {
-                var box = MessageBoxManager
-                    .GetMessageBoxStandard("Ошибка", "Нет связи с сервером.",
-                        ButtonEnum.YesNoCancel);
-                var result = await box.ShowWindowDialogAsync(this);
-                return;
-            }
-        }
-
-        // The KBK details come from the KBK selected in the filter and are passed along with the
-        // filters to the query.
-        Entity.KLS.KBKInfo? kLSBudget = await Selects.selectKBKInfo(kLSSearchFilters.kbk);
-        var resultKLS = await KLS.GetPaymentsByParams(kLSSearchFilters, kLSBudget);
-        
-        string searchList = PrintSearchFilters();
-        
-        // A new results window opens for each search and gets the readable summary for display.
-        var settingsWindow = new KLSResultWindow(resultKLS, searchList);
-        settingsWindow.Show();
-    }
-
     private void cB_ed_SelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         // This guard stops the handler from changing cB_ChDesZn while the window is still
         // initializing.
-        if (IsInitialized)
+        if (IsLoaded)
         {
             // Unit index 4 forces the decimal count to the third option and blocks changes to it.
             // Any other unit enables the box again but keeps whatever value it had.
@@ -369,71 +332,6 @@ public partial class FindAndViewWindow : Window
         }
     }
 
-    /// <summary>
-    /// This follows the same steps as btnFind_Click up to the query. After that it sends an export
-    /// command instead of fetching rows.
-    /// </summary>
-    private async void btnExport_Click(object sender, RoutedEventArgs e)
-    {
-        _cancellationTokenSource?.Cancel();
-        StartProgressBarAnimation();
-        
-        var kLSSearchFilters = CollectSearchFiltersAsync();
-        
-        if (Connection.url == null)
-        {
-            MakePing();
-            if (Connection.url == null)
-            {
-                var box = MessageBoxManager
-                    .GetMessageBoxStandard("Ошибка", "Нет связи с сервером.",
-                        ButtonEnum.YesNoCancel);
-                var result = await box.ShowWindowDialogAsync(this);
-                return;
-            }
-        }
-
-        Entity.KLS.KBKInfo? kLSBudget = await Selects.selectKBKInfo(kLSSearchFilters.kbk);
-        var savedIdOrError = await KLS.CreateExportCommand(kLSSearchFilters, kLSBudget);
-        
-        Console.WriteLine("savedidOrError :" + savedIdOrError);
-        
-        // A '#' anywhere in the reply marks an error. Every '#' is removed before the text is
-        // shown, so "#text#" is shown as "text".
-        if (savedIdOrError.Contains("#"))
-        {
-            savedIdOrError = savedIdOrError.Replace("#", "");
-            var box = MessageBoxManager
-                .GetMessageBoxStandard("Ошибка", savedIdOrError,
-                    ButtonEnum.YesNoCancel);
-            var result = await box.ShowWindowDialogAsync(this);
-            return;
-        }
-        else
-        {
-            var box = MessageBoxManager
-                .GetMessageBoxStandard("Запрос выполнен", 
-                    $"Комманда {savedIdOrError} отправлена на сервер.",
-                    ButtonEnum.YesNoCancel);
-            var result = await box.ShowWindowDialogAsync(this);
-        }
-
-        // This is reached only after a successful send, because the error branch returns. Only
-        // accepted command IDs are stored locally.
-        var searchList = PrintSearchFilters();
-        
-        // Сохраняем данные в базу sqlite
-        CommandInfo commandInfo = new CommandInfo();
-        // The stored record keeps the command ID together with the filters and KBK details that
-        // produced it.
-        commandInfo.CommandID = savedIdOrError;
-        commandInfo.SearchList = searchList;
-        commandInfo.KLSSearchFilters = kLSSearchFilters;
-        commandInfo.KLSBudget = kLSBudget;
-        KLSSQLite kLSSQLite = new KLSSQLite();
-        kLSSQLite.SaveItem(commandInfo);
-    }
-    
     private void cb_SelectAll_IsCheckedChanged(object? sender, RoutedEventArgs e)
     {
         // Every item's checkbox copies the select-all state, including null when that box is in

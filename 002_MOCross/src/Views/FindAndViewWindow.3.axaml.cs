@@ -5,6 +5,7 @@ using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using MO_Cross.Entity;
 using MO_Cross.Services;
@@ -122,19 +123,18 @@ public partial class FindAndViewWindow : Window
         if (!Directory.Exists(excelPath))
             Directory.CreateDirectory(excelPath);
 
-        string? res = await new SaveFileDialog()
+        string? res = (await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions()
         {
-            Directory = excelPath,
-            InitialFileName = "ufns_" + System.DateTime.Now.ToString().Replace(" ", "_").Replace(":", "") + ".xlsx",
-            Filters = new List<FileDialogFilter>()
+            SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(excelPath),
+            SuggestedFileName = "ufns_" + System.DateTime.Now.ToString().Replace(" ", "_").Replace(":", "") + ".xlsx",
+            FileTypeChoices = new List<FilePickerFileType>()
             {
-                new FileDialogFilter
+                new FilePickerFileType("Excel files (*.xlsx)")
                 {
-                    Name = "Excel files (*.xlsx)",
-                    Extensions = new List<string> { "*.xlsx" }
+                    Patterns = new List<string> { "*.xlsx" }
                 }
             }
-        }.ShowAsync(this);
+        }))?.Path.LocalPath;
 
         if (res is not null)
             excelPath = res;

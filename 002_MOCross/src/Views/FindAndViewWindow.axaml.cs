@@ -23,6 +23,13 @@ namespace MO_Cross.Views
 {
     public partial class FindAndViewWindow : Window
     {
+        private CancellationTokenSource _cancellationTokenSource;
+        public FindAndViewWindow()
+        {
+            InitializeComponent();
+            DataContext = MainView.mvm;
+        }
+
         private static List<FindResult> GetDataByFilters(KLSSearchFilters filters )
         {
             string sql = "";
@@ -31,10 +38,10 @@ namespace MO_Cross.Views
             string oktmo = Prepare.prepareParamName(filters.oktmo);
             string okved = Prepare.prepareParamName(filters.okved);
             string npCode= filters.npCode;
-            string npStatus = Prepare.prepareNPStatus(filters.npStatus);
+            string npStatus = filters.npStatus;
             string paymentType= filters.paymentType;
-            string KBKELementCode = Prepare.prepareKBKElementCode(filters.KBKElementCode);
-            string KBKELementCodeLegal = Prepare.prepareKBKElementCode(filters.KBKElementCode);
+            string KBKELementCode = filters.KBKElementCode;
+            string KBKELementCodeLegal = filters.KBKElementCode;
             string privateInn = filters.privateInn?.Replace("'", "''");
             string privateFIO = filters.privateFIO?.Replace("'", "''");
             string privateOKTMO = Prepare.prepareParamName(filters.privateOKTMO);
@@ -437,10 +444,10 @@ namespace MO_Cross.Views
             string oktmo = Prepare.prepareParamName(filters.oktmo);
             string okved = Prepare.prepareParamName(filters.okved);
             string npCode = filters.npCode;
-            string npStatus = Prepare.prepareNPStatus(filters.npStatus);
+            string npStatus = filters.npStatus;
             string paymentType = filters.paymentType;
-            string KBKELementCode = Prepare.prepareKBKElementCode(filters.KBKElementCode);
-            string KBKELementCodeLegal = Prepare.prepareKBKElementCode(filters.KBKElementCode);
+            string KBKELementCode = filters.KBKElementCode;
+            string KBKELementCodeLegal = filters.KBKElementCode;
             string privateInn = filters.privateInn?.Replace("'", "''");
             string privateFIO = filters.privateFIO?.Replace("'", "''");
             string privateOKTMO = Prepare.prepareParamName(filters.privateOKTMO);

@@ -160,7 +160,7 @@ namespace MO_Cross.Views
 
         private void cmbFileType_SelectionChanged(object sender, Avalonia.Controls.SelectionChangedEventArgs e)
         {
-            if (this.IsInitialized)
+            if (this.IsLoaded)
                 loadData();
         }
 
@@ -172,7 +172,7 @@ namespace MO_Cross.Views
         {
             try
             {
-                if (this.IsInitialized)
+                if (this.IsLoaded)
                 {
                     // loadData first refetches the whole period, so this narrowing never stacks
                     // with the path filter. Whichever handler ran last decides the rows, and any
@@ -245,40 +245,40 @@ namespace MO_Cross.Views
         /// </summary>
         private void rbToday_IsCheckedChanged(object sender, RoutedEventArgs e)
         {
-            // IsInitialized keeps XAML defaults such as IsChecked, SelectedIndex and Text from
+            // IsLoaded keeps XAML defaults such as IsChecked, SelectedIndex and Text from
             // starting a database query while the window is still being built.
-            if (this.IsInitialized)
+            if (this.IsLoaded)
                 loadData();
 
         }
 
         private void rbInterval_IsCheckedChanged(object sender, RoutedEventArgs e)
         {
-            if (this.IsInitialized)
+            if (this.IsLoaded)
                 loadData();
         }
 
         private void rbMonth_IsCheckedChanged(object sender, RoutedEventArgs e)
         {
-            if (this.IsInitialized)
+            if (this.IsLoaded)
                 loadData();
         }
 
         private void dateStart_SelectedDateChanged(object sender, DatePickerSelectedValueChangedEventArgs e)
         {
-            if (this.IsInitialized)
+            if (this.IsLoaded)
                 loadData();
         }
 
         private void rbAllTime_IsCheckedChanged(object sender, RoutedEventArgs e)
         {
-            if (this.IsInitialized)
+            if (this.IsLoaded)
                 loadData();
         }
 
         private void dateEnd_SelectedDateChanged(object sender, DatePickerSelectedValueChangedEventArgs e)
         {
-            if (this.IsInitialized)
+            if (this.IsLoaded)
                 loadData();
         }
 
@@ -297,7 +297,7 @@ namespace MO_Cross.Views
 
                 try
                 {
-                    if (this.IsInitialized)
+                    if (this.IsLoaded)
                     {
                         loadData();
                         if (this.rbShowFNS.IsChecked == true)
@@ -389,7 +389,7 @@ namespace MO_Cross.Views
 
             try
             {
-                if (this.IsInitialized)
+                if (this.IsLoaded)
                 {
                     loadData();
                     if (this.rbShowFNS.IsChecked == true)
@@ -733,7 +733,7 @@ namespace MO_Cross.Views
 
         /// <summary>
         /// The two view radios share a parent, so one switch fires both handlers and loads twice.
-        /// Neither handler checks IsInitialized.
+        /// Neither handler checks IsLoaded.
         /// </summary>
         private void rbShowFNS_IsCheckedChanged(object sender, RoutedEventArgs e)
         {

@@ -279,7 +279,7 @@ namespace MO_Cross.Views
             mvm.ReportsQueue.Add(AddReportToQueue(report));
             Task.Run(async () =>
             {
-                await BuildReport(report);
+                await RunReportAsync(report);
             });
         }
 

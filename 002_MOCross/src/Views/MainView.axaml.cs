@@ -16,6 +16,74 @@ namespace MO_Cross.Views;
 
 public partial class MainView : UserControl
 {
+    private string _reportName;
+    private string _reportFullName;
+    private string _reportTag;
+    public Dictionary<int, Entity.Report> _reports; // словарь отчётов элементов tree
+    System.Random rand = new System.Random();
+    Dictionary<string, string> _reportFiltersValues = new Dictionary<string, string>();
+    private CancellationTokenSource _cancellationTokenSource;
+    private Task _progressTask;
+
+    public MainView()
+    {
+        InitializeComponent();
+        btnRunReport.Click += btnRunReport_Click;
+    }
+
+    /// <summary>
+    /// Fills the report group the way ReportsWindow.Window_Loaded does: filters, queue heading,
+    /// dictionaries and the KBK list.
+    /// </summary>
+    private async void UserControl_Loaded(object sender, RoutedEventArgs e)
+    {
+        ReportsFolderPathLabel.Content = "Путь к папке с отчётами: " + Properties.Settings.Default.ReportsFolder;
+        SetFilters();
+
+        mvm.ReportsQueue.Clear();
+        mvm.ReportsQueue.Add(AddReportToQueueLB("Наименование", "Статус"));
+
+        _reports = new Dictionary<int, Entity.Report>();
+
+        await LoadDictAsync();
+        await FillFilterKBKListAsync();
+    }
+
+    private void SetFilters()
+    {
+        mvm.ReportFilters.Clear();
+        mvm.ReportFilters.Add(AddFilterLB("Название параметра", "Значение"));
+        switch (_reportTag)
+        {
+            case "enp": SetFilters_enp(); break;
+            case "debt": SetFilters_debt(); break;
+            case "oktmo": SetFilters_oktmo(); break;
+            case "dynamic": SetFilters_dynamic(); break;
+            case "okved": SetFilters_okved(); break;
+            case "system": SetFilters_system(); break;
+            case "budget": SetFilters_budget(); break;
+        }
+    }
+
+    private void SetFilters_enp()
+    {
+        mvm.ReportFilters.Add(AddFilterCB("Год", [ "2023", "2024", "2025", "2026" ], 3));
+        mvm.ReportFilters.Add(AddFilterCB("КБК", mvm.KBK_dict_string_Data));
+        mvm.ReportFilters.Add(AddFilterCB("Список налогов", [ "" ]));
+        mvm.ReportFilters.Add(AddFilterCB("Код элемента доходов КБК(12-13зн.КБК)", [ "", "01-Фед. бюджет", "02-Регион. бюджет", "03,04,05-Мест. бюджет", "06-ПФР", "07-ФСС", "08-Фед. ФОМС", "09-Тер. ФОМС", "10-Сельские поселения" ]));
+        mvm.ReportFilters.Add(AddFilterCB("ОКТМО", mvm.OKTMO_dict_string_Data));
+        mvm.ReportFilters.Add(AddFilterCB("Код Н/П", [ "", "16-организация находится в процедуре банкротства", "17-организация признана банкротом", "18-организация ликвидирована", "19-умерший плательщик-ФЛ", "0-отсутствует" ]));
+        mvm.ReportFilters.Add(AddFilterCB("Статус Н/П", [ "", "01-ЮЛ", "02-нал. агент", "09-ИП", "01-ЮЛ + 09-ИП + 13-ФЛ", "10-частный нотариус", "11-адвокат", "13-иное ФЛ", "14-налогоплательщик, производящий выплаты ФЛ", "21-ответсвтвенный участник консолидированной группы налогоплательщиков", "0-отсутствует" ]));
+        mvm.ReportFilters.Add(AddFilterCB("Вид платежа", [ "01-Все виды платежа", "02-Налог", "03-Пени и штрафы", "04-Пени", "05-Штрафы", "06-Проценты" ]));
+        mvm.ReportFilters.Add(AddFilterCB("Ед. измерения", [ "Тыс. рублей", "Рублей" ]));
+        mvm.ReportFilters.Add(AddFilterCB("ОКВЭД", mvm.OKVED_dict_string_Data));
+        mvm.ReportFilters.Add(AddFilterCB("Список ОКВЭД", mvm.OKVEDList_dict_string_Data));
+        mvm.ReportFilters.Add(AddFilterCB("Разделитель чисел", [ "Да", "Нет" ]));
+        mvm.ReportFilters.Add(AddFilterCB("Целое число", [ "Да", "Нет" ]));
+        mvm.ReportFilters.Add(AddFilterCB("Нулевые строки", [ "Да", "Нет" ], 1));
+        mvm.ReportFilters.Add(AddFilterTB("ИНН"));
+    }
+
     /// <summary>
     /// Builds the rows for the debt reports. For "mo_zadol_month" the month row is left out and a
     /// budget row is added near the end, so the row set and order depend on the report name. The

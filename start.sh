@@ -1,0 +1,12 @@
+#!/usr/bin/env bash
+# Starts PostgreSQL, builds and starts the program (under Xvfb where there is no display).
+set -euo pipefail
+cd "$(dirname "$0")"
+./services.sh
+dotnet build 002_MOCross/src/MO_Cross.csproj -o build/app
+cd build/app
+if [ -z "${DISPLAY:-}" ]; then
+    command -v xvfb-run >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq xvfb xauth >/dev/null; }
+    exec xvfb-run -a ./MO_Cross
+fi
+exec ./MO_Cross
