@@ -9,9 +9,19 @@ namespace MO_Cross.Tests;
 public class LoginTests
 {
     [AvaloniaFact]
-    public void Probe()
+    public void AdminLoginLeavesOnlyAdministrationWhenLicenceIsRefused()
     {
-        var w = new Window();
-        Assert.False(w.IsInitialized, "window initialized right after ctor");
+        Db.Fresh();
+        var login = TestApp.StartMainWindow();
+        login.edLogin.Text = "admin";
+        login.edPass.Text = "admin";
+        login.btnOk.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        var vm = MainView.mvm;
+        Assert.True(vm.IsLogin);
+        Assert.True(vm.mnItemAdminIsVisible && vm.UsersIsVisible && vm.OrganizationsIsVisible
+            && vm.ConnectionsIsVisible && vm.MigrationIsVisible && vm.RegisterIsVisible);
+        Assert.False(vm.OperationsIsVisible || vm.mnGetDataIsVisible || vm.SearchIsVisible || vm.JournalIsVisible
+            || vm.AnalizIsVisible || vm.mnReportsIsVisible || vm.mnGroupReportsIsVisible || vm.ServiceIsVisible || vm.mnDictEditIsVisible);
     }
 }

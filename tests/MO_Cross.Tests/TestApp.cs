@@ -1,6 +1,9 @@
 using System.Text;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
+using Avalonia.Threading;
+using MO_Cross.Views;
 using MO_Cross.Update;
 using MO_Cross.Workers;
 using Npgsql;
@@ -17,7 +20,23 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp()
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        var builder = AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // The desktop lifetime the program runs under (the headless session sets up none).
+        typeof(AppBuilder).GetField("_lifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
+        return builder;
+    }
+
+    /// <summary>
+    /// Starts the program as App does on the desktop: the main window, whose Loaded opens the
+    /// login dialog, which is returned.
+    /// </summary>
+    public static LoginWindow StartMainWindow()
+    {
+        var lifetime = (ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        lifetime.MainWindow!.Show();
+        Dispatcher.UIThread.RunJobs();
+        return lifetime.Windows.OfType<LoginWindow>().Last();
     }
 }
 

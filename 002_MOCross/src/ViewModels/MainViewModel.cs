@@ -36,10 +36,10 @@ namespace MO_Cross.ViewModels
 
         #region Views
         /// <summary>
-        /// Field initializers create one instance of every window when the view model is
-        /// constructed.
+        /// Each window is created when it is first shown: Avalonia raises Loaded for a window as
+        /// soon as it is constructed, so no window is built with the view model.
         /// </summary>
-        ConnectionsWindow connectionsWindow= new ConnectionsWindow();
+        ConnectionsWindow connectionsWindow;
         public void ShowConnectionsWindow()
         {
             // Each call creates a new window, so repeated calls open several windows; the field
@@ -49,63 +49,63 @@ namespace MO_Cross.ViewModels
             connectionsWindow.Show();
         }
 
-        MigrationWindow migrationWindow= new MigrationWindow();
+        MigrationWindow migrationWindow;
         public void ShowMigrationWindow()
         {
             migrationWindow = new MigrationWindow();
             migrationWindow.Show();
         }
 
-        OrganizationWindow organizationWindow= new OrganizationWindow();
+        OrganizationWindow organizationWindow;
         public void ShowOrganizationWindow()
         {
             organizationWindow = new OrganizationWindow();
             organizationWindow.Show();
         }
 
-        RegistrationWindow registrationWindow= new RegistrationWindow();
+        RegistrationWindow registrationWindow;
         public void ShowRegistrationWindow()
         {
             registrationWindow = new RegistrationWindow();
             registrationWindow.Show();
         }
 
-        AboutWindow aboutWindow= new AboutWindow();
+        AboutWindow aboutWindow;
         public void ShowAboutWindow()
         {
             aboutWindow = new AboutWindow();
             aboutWindow.Show();
         }
 
-        GetDataWindow getDataWindow= new GetDataWindow();
+        GetDataWindow getDataWindow;
         public void ShowGetDataWindow()
         {
             getDataWindow = new GetDataWindow();
             getDataWindow.Show();
         }
 
-        FindAndViewWindow findAndViewWindow= new FindAndViewWindow();
+        FindAndViewWindow findAndViewWindow;
         public void ShowFindAndViewWindow()
         {
             findAndViewWindow = new FindAndViewWindow();
             findAndViewWindow.Show();
         }
 
-        DataViewWindow dataViewWindow= new DataViewWindow();
+        DataViewWindow dataViewWindow;
         public void ShowDataViewWindow()
         {
             dataViewWindow = new DataViewWindow();
             dataViewWindow.Show();
         }
 
-        ImportLogWindow importLogWindow= new ImportLogWindow();
+        ImportLogWindow importLogWindow;
         public void ShowImportLogWindow()
         {
             importLogWindow = new ImportLogWindow();
             importLogWindow.Show();
         }
 
-        ReportsWindow reportsWindow= new ReportsWindow();
+        ReportsWindow reportsWindow;
         public void ShowReportsWindow()
         {
             // Unlike the other Show methods, this one reuses the same window instance, so a second
@@ -123,21 +123,21 @@ namespace MO_Cross.ViewModels
             }
         }
 
-        UsersWindow usersWindow= new UsersWindow();
+        UsersWindow usersWindow;
         public void ShowUsersWindow()
         {
             usersWindow = new UsersWindow();
             usersWindow.Show();
         }
 
-        public DictEditWindow dictEditWindow= new DictEditWindow();
+        public DictEditWindow dictEditWindow;
         public void ShowDictEditWindow()
         {
             dictEditWindow = new DictEditWindow();
             dictEditWindow.Show();
         }
 
-        public MainWindow mainWindow= new MainWindow();
+        public MainWindow mainWindow;
 
         /// <summary>
         /// UseShellExecute is needed to open the .chm through its associated viewer. The relative

@@ -38,6 +38,7 @@ namespace MO_Cross.Views
         /// </summary>
         private void Window_Loaded(object? sender, RoutedEventArgs e)
         {
+            MainView.mvm.mainWindow = this;
 
             SetFolders();
 
