@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Installs (where missing) and starts what the program and its tests need on this machine:
 # PostgreSQL 15 on localhost:5432 with the role root/root that the default connection string names.
+# MariaDB on 127.0.0.1:5733 (root/root) as the old MySQL server of the migration.
 set -euo pipefail
 
 as_postgres() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
@@ -18,4 +19,14 @@ if [ ! -f "$PGDATA/PG_VERSION" ]; then
 fi
 if ! as_postgres "$PGBIN/pg_ctl" -D "$PGDATA" status >/dev/null 2>&1; then
     as_postgres "$PGBIN/pg_ctl" -D "$PGDATA" -l "$PGDATA/server.log" -o "-p 5432 -k /tmp -c listen_addresses=localhost" -w start >/dev/null
+fi
+
+# MariaDB: the old MySQL server the migration reads (the default `_mysql_data`).
+[ -x /usr/sbin/mariadbd ] || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null; }
+MYDATA=/var/tmp/mo_cross/mysql
+[ -d "$MYDATA/mysql" ] || { mkdir -p "$MYDATA"; mariadb-install-db --no-defaults --user=mysql --datadir="$MYDATA" >/dev/null; }
+if ! mariadb --no-defaults -h127.0.0.1 -P5733 -uroot -proot -e "select 1" >/dev/null 2>&1; then
+    /usr/sbin/mariadbd --no-defaults --user=mysql --datadir="$MYDATA" --socket="$MYDATA/mysqld.sock" --bind-address=127.0.0.1 --port=5733 </dev/null >>"$MYDATA/server.log" 2>&1 &
+    for _ in $(seq 30); do mariadb-admin --no-defaults -S "$MYDATA/mysqld.sock" -uroot ping >/dev/null 2>&1 && break; sleep 1; done
+    mariadb --no-defaults -S "$MYDATA/mysqld.sock" -uroot -e "ALTER USER root@localhost IDENTIFIED VIA unix_socket OR mysql_native_password USING PASSWORD('root')"
 fi

@@ -3,6 +3,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 ./services.sh
+# The program is written for a Russian desktop: dates, numbers and file names follow ru-RU.
+export LANG=ru_RU.UTF-8
 dotnet build 002_MOCross/src/MO_Cross.csproj -o build/app
 cd build/app
 if [ -z "${DISPLAY:-}" ]; then

@@ -3,4 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 ./services.sh
+# The program is written for a Russian desktop: dates, numbers and file names follow ru-RU.
+export LANG=ru_RU.UTF-8
 dotnet test MO_Cross.slnx

@@ -22,19 +22,17 @@ public static class TestApp
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var builder = AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
         // The desktop lifetime the program runs under (the headless session sets up none).
+        var lifetime = new ClassicDesktopStyleApplicationLifetime();
         typeof(AppBuilder).GetField("_lifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
-        return builder;
+            .SetValue(builder, lifetime);
+        // As the lifetime does at start: the main window is shown, and its Loaded opens the login dialog.
+        return builder.AfterSetup(_ => Dispatcher.UIThread.Post(() => lifetime.MainWindow?.Show(), DispatcherPriority.Send));
     }
 
-    /// <summary>
-    /// Starts the program as App does on the desktop: the main window, whose Loaded opens the
-    /// login dialog, which is returned.
-    /// </summary>
+    /// <summary>The login dialog that the main window opened at start.</summary>
     public static LoginWindow StartMainWindow()
     {
         var lifetime = (ClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
-        lifetime.MainWindow!.Show();
         Dispatcher.UIThread.RunJobs();
         return lifetime.Windows.OfType<LoginWindow>().Last();
     }

@@ -80,6 +80,7 @@ public partial class ConnectionsWindow : Window
             $"Server={textBoxServer.Text};Port={textBoxPort.Text};Userid={textBoxUser.Text};" +
             $"Password={textBoxPwd.Text};SslMode=Disable;Database={textBoxDB.Text};";
         ConnectionSettings.Default.Save();
+        PgSQLWorker.RefreshConnectoins();
         Close();
     }
 
@@ -132,16 +133,23 @@ public partial class ConnectionsWindow : Window
             $"Server={textBoxServer.Text};Port={textBoxPort.Text};Userid={textBoxUser.Text};" +
             $"Password={textBoxPwd.Text};SslMode=Disable;Database={textBoxDB.Text};";
         ConnectionSettings.Default.Save();
+        PgSQLWorker.RefreshConnectoins();
 
         DBVersionLabel.Foreground = Brushes.Black;
         DBVersionLabel.Content = "База обновляется...";
         Task.Run(() =>
         {
-            new UpdateService(ConnectionSettings.Default._cs_data).Update();
-            Dispatcher.UIThread.Post(() =>
+            try
             {
-                SetDBVersionLabel();
-            });
+                new UpdateService(ConnectionSettings.Default._cs_data).Update();
+            }
+            finally
+            {
+                Dispatcher.UIThread.Post(() =>
+                {
+                    SetDBVersionLabel();
+                });
+            }
         });
     }
 
