@@ -32,7 +32,7 @@ namespace MO_Cross.Views
         {
             // RegButton_Click casts Owner to MainWindow to call CheckValidLicKey, so Owner must be
             // set before any key is applied.
-            mainWindow = new MainWindow();
+            mainWindow = MainView.mvm.mainWindow;
             Owner = mainWindow;
             // The export button is enabled only when the organisation data passes Check, because
             // that data goes into the registration file.
@@ -77,7 +77,7 @@ namespace MO_Cross.Views
             // culture-formatted timestamp gives a usable file name and each export gets its own
             // file.
             string regFileName = "MK_Reg_" + DateTime.Now.ToShortDateString().Replace(".", "_").Replace("-", "_").Replace("/", "_") + "__" + DateTime.Now.ToLongTimeString().Replace("-", "_").Replace(":", "_").Replace(".", "_") + ".dat";
-            string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments) + Path.DirectorySeparatorChar + "ПК Муниципальное образование" + Path.DirectorySeparatorChar + "Keys";
+            string path = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "ПК Муниципальное образование", "Keys");
             
             if (!Directory.Exists(path))
                 Directory.CreateDirectory(path);

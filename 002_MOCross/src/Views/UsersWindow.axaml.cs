@@ -13,8 +13,8 @@ namespace MO_Cross.Views;
 
 public partial class UsersWindow : Window
 {
-    UserWindow userWindow = new();
-    PrivilegeWindow privilegeWindow = new();
+    UserWindow userWindow;
+    PrivilegeWindow privilegeWindow;
     public UsersWindow()
     {
         InitializeComponent();
@@ -162,10 +162,10 @@ public partial class UsersWindow : Window
     private void dataGridView_Users_SelectionChanged(object sender, Avalonia.Controls.SelectionChangedEventArgs e)
     {
         // The index is -1 when nothing is selected, and SelectedUser then keeps its previous
-        // value.
-        if (MainView.mvm.DataGridView_Users_SelectedIndex != -1)
+        // value. The grid's own index is read: the bound one is written back after this event.
+        if (dataGridView_Users.SelectedIndex != -1)
         {
-            MainView.mvm.SelectedUser = MainView.mvm.DataGridView_Users_Data[MainView.mvm.DataGridView_Users_SelectedIndex];
+            MainView.mvm.SelectedUser = MainView.mvm.DataGridView_Users_Data[dataGridView_Users.SelectedIndex];
         }
     }
 }
