@@ -2,6 +2,7 @@
 # Installs (where missing) and starts what the program and its tests need on this machine:
 # PostgreSQL 15 on localhost:5432 with the role root/root that the default connection string names.
 # MariaDB on 127.0.0.1:5733 (root/root) as the old MySQL server of the migration.
+# The stand-in of the dictionary sites (stubs/dictsite) on localhost:5780.
 set -euo pipefail
 
 as_postgres() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
@@ -30,3 +31,7 @@ if ! mariadb --no-defaults -h127.0.0.1 -P5733 -uroot -proot -e "select 1" >/dev/
     for _ in $(seq 30); do mariadb-admin --no-defaults -S "$MYDATA/mysqld.sock" -uroot ping >/dev/null 2>&1 && break; sleep 1; done
     mariadb --no-defaults -S "$MYDATA/mysqld.sock" -uroot -e "ALTER USER root@localhost IDENTIFIED VIA unix_socket OR mysql_native_password USING PASSWORD('root')"
 fi
+
+# The stand-in of the dictionary sites (stubs/dictsite), in the background.
+command -v python3 >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3 >/dev/null; }
+(exec 3<>/dev/tcp/127.0.0.1/5780) 2>/dev/null || nohup python3 "$(dirname "$0")/stubs/dictsite/dictsite.py" </dev/null >/dev/null 2>&1 &

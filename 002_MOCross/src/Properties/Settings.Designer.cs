@@ -145,6 +145,42 @@ namespace MO_Cross.Properties {
                 this["ReportYear"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://rosstat.gov.ru/opendata/7708234640-oktmo")]
+        public string OKTMOUrl {
+            get {
+                return ((string)(this["OKTMOUrl"]));
+            }
+            set {
+                this["OKTMOUrl"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://rosstat.gov.ru/opendata/7708234640-okvedva")]
+        public string OKVEDUrl {
+            get {
+                return ((string)(this["OKVEDUrl"]));
+            }
+            set {
+                this["OKVEDUrl"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://nalogypro.ru/dictionaries/kbk/ADM_FNS_24042023.txt")]
+        public string KBKUrl {
+            get {
+                return ((string)(this["KBKUrl"]));
+            }
+            set {
+                this["KBKUrl"] = value;
+            }
+        }
     }
     
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]

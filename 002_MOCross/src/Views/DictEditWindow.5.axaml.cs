@@ -380,8 +380,8 @@ namespace MO_Cross.Views
 
             if (dict == "oktmo")
             {
-                lastDict = netW.getLastDictLink("https://rosstat.gov.ru/opendata/7708234640-oktmo");
-                dictDate = netW.getLastDictDateFromSite("https://rosstat.gov.ru/opendata/7708234640-oktmo");
+                lastDict = netW.getLastDictLink(Properties.Settings.Default.OKTMOUrl);
+                dictDate = netW.getLastDictDateFromSite(Properties.Settings.Default.OKTMOUrl);
                 if (dictDate == null)
                 {
                     return;
@@ -391,7 +391,7 @@ namespace MO_Cross.Views
                 DateTime siteTime = DateTime.ParseExact(dictDate.ToString(), "dd.MM.yyyy", null);
                 if (siteTime > DateTime.Now)
                 {
-                    string link = netW.getLastDictLink("https://rosstat.gov.ru/opendata/7708234640-oktmo");
+                    string link = netW.getLastDictLink(Properties.Settings.Default.OKTMOUrl);
                     int index = link.IndexOf("data-") + "data-".Length;
                     siteTime = DateTime.ParseExact(link.Substring(index, 8), "yyyyMMdd", null);
                 }
@@ -402,12 +402,12 @@ namespace MO_Cross.Views
                     // Keeps the second path segment after opendata/ and appends ".csv", so
                     // ".../opendata/A/B.csv" gives "B.csv". A link that does not match is kept
                     // whole and still gets ".csv" appended.
-                    string fileName = Regex.Replace(dict_link.ToString(), @"https://rosstat.gov.ru/opendata/(.+?)/(.+?).csv",
+                    string fileName = Regex.Replace(dict_link.ToString(), @".+/opendata/(.+?)/(.+?).csv",
                         "$2",
                         RegexOptions.IgnoreCase | RegexOptions.Singleline);
                     fileName += ".csv";
 
-                    string filePath = localDictPath + "\\" + fileName;
+                    string filePath = Path.Combine(localDictPath, fileName);
                     // The download only starts here and runs in the background, so the version
                     // below is stored before the file has finished arriving.
                     DownloadFile(dict_link, filePath);
@@ -428,8 +428,8 @@ namespace MO_Cross.Views
             }
             if (dict == "okved")
             {
-                lastDict = netW.getLastDictLink("https://rosstat.gov.ru/opendata/7708234640-okvedva");
-                dictDate = netW.getLastDictDateFromSite("https://rosstat.gov.ru/opendata/7708234640-okvedva");
+                lastDict = netW.getLastDictLink(Properties.Settings.Default.OKVEDUrl);
+                dictDate = netW.getLastDictDateFromSite(Properties.Settings.Default.OKVEDUrl);
                 if (dictDate == null)
                 {
                     return;
@@ -439,7 +439,7 @@ namespace MO_Cross.Views
                 DateTime siteTime = DateTime.ParseExact(dictDate.ToString(), "dd.MM.yyyy", null);
                 if (siteTime > DateTime.Now)
                 {
-                    string link = netW.getLastDictLink("https://rosstat.gov.ru/opendata/7708234640-okvedva");
+                    string link = netW.getLastDictLink(Properties.Settings.Default.OKVEDUrl);
                     int index = link.IndexOf("data-") + "data-".Length;
                     siteTime = DateTime.ParseExact(link.Substring(index, 8), "yyyyMMdd", null);
                 }
@@ -447,12 +447,12 @@ namespace MO_Cross.Views
                 if (serverTime < siteTime)
                 {
                     var dict_link = new Uri(lastDict);
-                    string fileName = Regex.Replace(dict_link.ToString(), @"https://rosstat.gov.ru/opendata/(.+?)/(.+?).csv",
+                    string fileName = Regex.Replace(dict_link.ToString(), @".+/opendata/(.+?)/(.+?).csv",
                         "$2",
                         RegexOptions.IgnoreCase | RegexOptions.Singleline);
                     fileName += ".csv";
 
-                    string filePath = localDictPath + "\\" + fileName;
+                    string filePath = Path.Combine(localDictPath, fileName);
                     DownloadFile(dict_link, filePath);
                     fileNameLabel.Content = filePath;
                     fileNameLabel.IsVisible = false;
@@ -470,8 +470,8 @@ namespace MO_Cross.Views
             {
                 // KBK comes from one fixed file. Its date is parsed as ddMMyyyy without dots,
                 // unlike the OKTMO and OKVED dates.
-                admKBK_link = "https://nalogypro.ru/dictionaries/kbk/ADM_FNS_24042023.txt";
-                admKBK_date = netW.getLastDictDateFromSite("https://nalogypro.ru/dictionaries/kbk/ADM_FNS_24042023.txt");
+                admKBK_link = Properties.Settings.Default.KBKUrl;
+                admKBK_date = netW.getLastDictDateFromSite(admKBK_link);
                 if (admKBK_date == null)
                 {
                     return;
@@ -483,12 +483,12 @@ namespace MO_Cross.Views
                 if (serverTime < admTime)
                 {
                     var dict_link = new Uri(admKBK_link);
-                    string fileName = Regex.Replace(dict_link.ToString(), @"https://nalogypro.ru/dictionaries/kbk/(.+?).txt",
+                    string fileName = Regex.Replace(dict_link.ToString(), @".+/dictionaries/kbk/(.+?).txt",
                         "$1",
                     RegexOptions.IgnoreCase | RegexOptions.Singleline);
                     fileName += ".txt";
 
-                    string filePath = localDictPath + "\\" + fileName;
+                    string filePath = Path.Combine(localDictPath, fileName);
                     DownloadFile(dict_link, filePath);
                     fileNameLabel.Content = filePath;
                     fileNameLabel.IsVisible = false;

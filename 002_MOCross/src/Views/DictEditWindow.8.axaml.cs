@@ -38,7 +38,7 @@ namespace MO_Cross.Views;
             if (dict == "okved")
             {
                 var nw = new NetWorker();
-                string lastDate = nw.getLastDictDateFromSite("https://rosstat.gov.ru/opendata/7708234640-okvedva");
+                string lastDate = nw.getLastDictDateFromSite(Properties.Settings.Default.OKVEDUrl);
 
                 // A null date means the site gave no date, so no comparison is made and no prompt
                 // is shown.
@@ -73,7 +73,7 @@ namespace MO_Cross.Views;
             if (dict == "oktmo")
             {
                 var nw = new NetWorker();
-                string lastDate = nw.getLastDictDateFromSite("https://rosstat.gov.ru/opendata/7708234640-oktmo");
+                string lastDate = nw.getLastDictDateFromSite(Properties.Settings.Default.OKTMOUrl);
 
                 if (lastDate != null)
                 {
@@ -98,7 +98,7 @@ namespace MO_Cross.Views;
             if (dict == "kbk")
             {
                 var nw = new NetWorker();
-                string lastDate = nw.getLastDictDateFromSite("https://nalogypro.ru/dictionaries/kbk/ADM_FNS_24042023.txt");
+                string lastDate = nw.getLastDictDateFromSite(Properties.Settings.Default.KBKUrl);
 
                 if (lastDate != null)
                 {

@@ -136,8 +136,9 @@ public partial class FindAndViewWindow : Window
             }
         }))?.Path.LocalPath;
 
-        if (res is not null)
-            excelPath = res;
+        if (res is null)
+            return;
+        excelPath = res;
 
         var filters = CollectSearchFiltersAsync();
         var dt = new DataTable();

@@ -36,7 +36,7 @@ namespace MO_Cross.Views
 
             string kbk = Prepare.prepareParamName(filters.kbk);
             string oktmo = Prepare.prepareParamName(filters.oktmo);
-            string okved = Prepare.prepareParamName(filters.okved);
+            string okved = Prepare.prepareOkvedCode(filters.okved);
             string npCode= filters.npCode;
             string npStatus = filters.npStatus;
             string paymentType= filters.paymentType;
@@ -442,7 +442,7 @@ namespace MO_Cross.Views
 
             string kbk = Prepare.prepareParamName(filters.kbk);
             string oktmo = Prepare.prepareParamName(filters.oktmo);
-            string okved = Prepare.prepareParamName(filters.okved);
+            string okved = Prepare.prepareOkvedCode(filters.okved);
             string npCode = filters.npCode;
             string npStatus = filters.npStatus;
             string paymentType = filters.paymentType;

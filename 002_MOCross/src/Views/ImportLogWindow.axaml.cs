@@ -574,10 +574,9 @@ namespace MO_Cross.Views
                             this.btnFLK_Delete_Label.Content = "Удалить загрузку";
                             MessageBoxManager
                             .GetMessageBoxStandard("Внимание", $"Удалён из базы файл с ID = '{idToDel}'! \n ", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, WindowStartupLocation.CenterScreen).ShowAsync();
+                            loadData();
                         });
                     }
-                    // This reload runs right after the delete starts, not after it ends.
-                    loadData();
                     return;
                 }
 
@@ -674,11 +673,10 @@ namespace MO_Cross.Views
                             this.btnFLK_Delete_Label.Content = "Удалить загрузку";
                             MessageBoxManager
                             .GetMessageBoxStandard("Внимание", $"Удалён из базы файл '{fileToDelEnp}'! \n ", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, WindowStartupLocation.CenterScreen).ShowAsync();
-
+                            loadData();
 
                         });
                     }
-                    loadData();
                     return;
                 }
 

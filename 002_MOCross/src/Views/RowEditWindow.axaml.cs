@@ -51,8 +51,8 @@ public partial class RowEditWindow : Window
                 ? new OKVEDList()
                 : MainView.mvm.OKVEDList_dict_Data[_selectedRowIndex];
                 _dict = "okved_list";
-                MainView.mvm.RowToEdit.Add(new EditData { Column = "Код ОКВЭД", Value = ((OKVEDList)obj).name_str ?? "" });
-                MainView.mvm.RowToEdit.Add(new EditData { Column = "Наименование", Value = ((OKVEDList)obj).OKVED ?? "" });
+                MainView.mvm.RowToEdit.Add(new EditData { Column = "Наименование", Value = ((OKVEDList)obj).name_str ?? "" });
+                MainView.mvm.RowToEdit.Add(new EditData { Column = "Код ОКВЭД", Value = ((OKVEDList)obj).OKVED ?? "" });
                 MainView.mvm.RowToEdit.Add(new EditData { Column = "Начало интервала", Value = ((OKVEDList)obj).nachalo ?? "0" });
                 MainView.mvm.RowToEdit.Add(new EditData { Column = "Конец интервала", Value = ((OKVEDList)obj).konec ?? "0" });
                 break;

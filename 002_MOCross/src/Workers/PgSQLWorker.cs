@@ -875,12 +875,12 @@ namespace MO_Cross.Workers
                             parameters.Add(new NpgsqlParameter(paramName, filter.Value ?? DBNull.Value));
                             break;
                         case DictFilterType.StartsWith:
-                            condition = filter.Field + " ILIKE @" + paramName;
+                            condition = filter.Field + "::text ILIKE @" + paramName;
                             parameters.Add(new NpgsqlParameter(paramName, $"{filter.Value}%"));
                             break;
                         case DictFilterType.Contains:
                         default:
-                            condition = filter.Field + " ILIKE @" + paramName;
+                            condition = filter.Field + "::text ILIKE @" + paramName;
                             parameters.Add(new NpgsqlParameter(paramName, $"%{filter.Value}%"));
                             break;
                     }
