@@ -49,13 +49,13 @@ public partial class ConnectionsWindow : Window
         try
         {
             connection.Open();
-            MessageBoxManager.GetMessageBoxStandard("", "Подключение успешно установлено", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+            MessageBoxManager.GetMessageBoxStandard("", "Подключение успешно установлено", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             return true;
         }
         catch (Exception ex)
         {
             Services.Logger.Error(ex);
-            MessageBoxManager.GetMessageBoxStandard("Ошибка подключения", ex.Message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+            MessageBoxManager.GetMessageBoxStandard("Ошибка подключения", ex.Message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             return false;
         }
     }
@@ -72,7 +72,7 @@ public partial class ConnectionsWindow : Window
             $"Database=postgres;Timeout=1;"))
         {
             MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Ошибка подключения! \r\n Проверьте настройки!",
-                ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+                ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             return;
         }
 

@@ -56,7 +56,7 @@ public partial class DataViewWindow : Window
         string str = PrintENPSearchFilters();
         var messageBoxStandardWindow = MessageBoxManager
         .GetMessageBoxStandard("Внимание", "Запрос будет собираться по параметрам:\n" + str + "\n Продолжить?",
-            ButtonEnum.OkCancel, MsBox.Avalonia.Enums.Icon.Warning, WindowStartupLocation.CenterScreen);
+            ButtonEnum.OkCancel, MsBox.Avalonia.Enums.Icon.Warning, windowStartupLocation: WindowStartupLocation.CenterScreen);
         var result = await messageBoxStandardWindow.ShowAsync();
         if (result == ButtonResult.Ok)
         {
@@ -79,7 +79,7 @@ public partial class DataViewWindow : Window
                     messageBoxStandardWindow = MessageBoxManager
                 .GetMessageBoxStandard(
                     "Внимание", "Нет данных! \n Измените условия запроса",
-                ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, WindowStartupLocation.CenterScreen);
+                ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, windowStartupLocation: WindowStartupLocation.CenterScreen);
                     // Not awaited, so the button is restored while the message is still open.
                     messageBoxStandardWindow.ShowAsync();
                 }
@@ -207,7 +207,7 @@ public partial class DataViewWindow : Window
                     var messageBoxStandardWindow = MessageBoxManager
                     .GetMessageBoxStandard(
                         "Внимание", "Результат поиска успешно выгружен! \n Открыть файл?",
-                    ButtonEnum.OkCancel, MsBox.Avalonia.Enums.Icon.Warning, WindowStartupLocation.CenterScreen);
+                    ButtonEnum.OkCancel, MsBox.Avalonia.Enums.Icon.Warning, windowStartupLocation: WindowStartupLocation.CenterScreen);
                     var resultOk = await messageBoxStandardWindow.ShowAsync();
                     var result = (resultOk == MsBox.Avalonia.Enums.ButtonResult.Ok ? true : false);
                     // On .NET 7 UseShellExecute defaults to false. It must be true for a document
@@ -232,7 +232,7 @@ public partial class DataViewWindow : Window
             Services.Logger.Error(ex);
             var messageBoxStandardWindow = MessageBoxManager
             .GetMessageBoxStandard("Внимание", "Ошибка при выгрузке результата поиска: \n " + ex.Message,
-                ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen);
+                ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen);
             messageBoxStandardWindow.ShowAsync();
         }
     }

@@ -93,7 +93,7 @@ namespace MO_Cross.Views
                 Services.Logger.Error(ex);
                 // The message box is not awaited, so the method returns while it is still open.
                 MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("", $"Ошибка загрузки справочника: {ex.Message}",
-                      ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                      ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 return;
             }
         }
@@ -150,7 +150,7 @@ namespace MO_Cross.Views
             {
                 Services.Logger.Error(ex);
                 MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("", $"Ошибка загрузки справочника: {ex.Message}",
-                      ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                      ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 return;
             }
         }
@@ -216,7 +216,7 @@ namespace MO_Cross.Views
                 $"Разделитель: {dictDelim}\n";
 
             return await MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("", info,
-            ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+            ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
         }
 
         private void btnDelete_Click(object sender, RoutedEventArgs e)
@@ -423,7 +423,7 @@ namespace MO_Cross.Views
                     dlProgressBar.IsVisible = false;
                     MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", 
                         $"У Вас послеедняя версия справочника от: {siteTime.ToString("dd.MM.yyyy")}",
-                    ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                    ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 }
             }
             if (dict == "okved")
@@ -463,7 +463,7 @@ namespace MO_Cross.Views
                     dlProgressBar.IsVisible = false;
                     MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", 
                         $"У Вас послеедняя версия справочника от: {siteTime.ToString("dd.MM.yyyy")}",
-                    ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                    ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 }
             }
             if (dict == "kbk")
@@ -499,7 +499,7 @@ namespace MO_Cross.Views
                     dlProgressBar.IsVisible = false;
                     MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", 
                         $"У Вас послеедняя версия справочника от: {admTime.ToString("dd.MM.yyyy")}",
-                    ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                    ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 }
             }
             btnAutoLoadData.IsEnabled = true;
@@ -520,7 +520,7 @@ namespace MO_Cross.Views
             {
                 Services.Logger.Error(exp);
                 MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", "Ошибка загрузки справочника: " + exp.Message,
-                        ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
+                        ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen).ShowAsync();
                 return;
             }
         }

@@ -54,7 +54,7 @@ namespace MO_Cross.Views;
                     {
                         var res = await MessageBoxManager
                             .GetMessageBoxStandard("Внимание!", "Вышла новая версия справочника ОКВЕД от: " + dtLast.ToString("dd.MM.yyyy") + "\r\n" + "Загрузить?", ButtonEnum.YesNo,
-                            MsBox.Avalonia.Enums.Icon.Question, WindowStartupLocation.CenterScreen)
+                            MsBox.Avalonia.Enums.Icon.Question, windowStartupLocation: WindowStartupLocation.CenterScreen)
                             .ShowAsync();
 
                         if (res == MsBox.Avalonia.Enums.ButtonResult.Yes)
@@ -84,7 +84,7 @@ namespace MO_Cross.Views;
                     {
                         var res = await MessageBoxManager
                             .GetMessageBoxStandard("Внимание!", "Вышла новая версия справочника ОКТМО от: " + dtLast.ToString("dd.MM.yyyy") + "\r\n" + "Загрузить?", ButtonEnum.YesNo,
-                            MsBox.Avalonia.Enums.Icon.Question, WindowStartupLocation.CenterScreen)
+                            MsBox.Avalonia.Enums.Icon.Question, windowStartupLocation: WindowStartupLocation.CenterScreen)
                             .ShowAsync();
 
                         if (res == MsBox.Avalonia.Enums.ButtonResult.Yes)
@@ -111,7 +111,7 @@ namespace MO_Cross.Views;
                     {
                         var res = await MessageBoxManager
                             .GetMessageBoxStandard("Внимание!", "Вышла новая версия справочника КБК от: " + dtLast.ToString("dd.MM.yyyy") + "\r\n" + "Загрузить?", ButtonEnum.YesNo,
-                            MsBox.Avalonia.Enums.Icon.Question, WindowStartupLocation.CenterScreen)
+                            MsBox.Avalonia.Enums.Icon.Question, windowStartupLocation: WindowStartupLocation.CenterScreen)
                             .ShowAsync();
 
                         if (res == MsBox.Avalonia.Enums.ButtonResult.Yes)
@@ -195,6 +195,8 @@ namespace MO_Cross.Views;
                 this.btnEdit.IsVisible = true;
                 this.btnExport.IsVisible = true;
                 this.btnLoadFromFile.IsVisible = true;
+                // Only the two budget-norm lists have auto-fill windows.
+                this.btnAutoFill.IsVisible = dict != "okved_list";
             }
 
             await this.FillDictAsync();
@@ -349,7 +351,7 @@ namespace MO_Cross.Views;
                     {
                         var res = await MessageBoxManager
                             .GetMessageBoxStandard("Внимание", "Справочник успешно выгружен! \n Открыть файл?", ButtonEnum.OkCancel,
-                            MsBox.Avalonia.Enums.Icon.Info, WindowStartupLocation.CenterScreen)
+                            MsBox.Avalonia.Enums.Icon.Info, windowStartupLocation: WindowStartupLocation.CenterScreen)
                             .ShowAsync();
                         result = res == MsBox.Avalonia.Enums.ButtonResult.Ok;
 
@@ -375,7 +377,7 @@ namespace MO_Cross.Views;
                 // Not awaited, so the handler returns while the error box is still showing.
                 MessageBoxManager
                     .GetMessageBoxStandard("Внимание", "Ошибка при выгрузке справочника: \n " + ex.Message, ButtonEnum.Ok,
-                    MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen)
+                    MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen)
                     .ShowAsync();
             }
             

@@ -114,7 +114,7 @@ namespace MO_Cross.Views
                         "Скачивание cправочника " + ((ComboBoxItem)cmbDict.SelectedItem).Content + " завершено!",
                         ButtonEnum.Ok,
                         MsBox.Avalonia.Enums.Icon.Info,
-                        WindowStartupLocation.CenterScreen).ShowAsync();
+                        windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             dlProgressBar.IsVisible = false;
             downloadProgressLabel.Content = string.Format("Справочник " + ((ComboBoxItem)cmbDict.SelectedItem).Content + " обновлён!");
             // The grid is reloaded only when a file name has been shown.

@@ -52,7 +52,7 @@ namespace MO_Cross.Views
             // message box is not awaited, so the handler returns at once.
             if (!PgSQLWorker.CheckConnection(Properties.ConnectionSettings.Default._cs_data))
             {
-                MessageBoxManager.GetMessageBoxStandard("", "SQL сервер не отвечает! Попросите сетевого администратора проверить работу сервера.", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+                MessageBoxManager.GetMessageBoxStandard("", "SQL сервер не отвечает! Попросите сетевого администратора проверить работу сервера.", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                 return;
             }
             this.rbToday.IsChecked = true;
@@ -554,7 +554,7 @@ namespace MO_Cross.Views
                     idToDel = MainView.mvm.dgvImport_Data[this.selRowIndex].file_id.GetValueOrDefault();
 
                     var result = await MessageBoxManager
-                    .GetMessageBoxStandard("Внимание", $"Удалить из базы файл с ID = '{idToDel}'? \n ", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Setting, WindowStartupLocation.CenterScreen).ShowAsync();
+                    .GetMessageBoxStandard("Внимание", $"Удалить из базы файл с ID = '{idToDel}'? \n ", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Setting, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                     if (result == ButtonResult.Yes)
                     {
                         //отключить кнопки
@@ -573,7 +573,7 @@ namespace MO_Cross.Views
                             this.dgvImport.IsEnabled = true;
                             this.btnFLK_Delete_Label.Content = "Удалить загрузку";
                             MessageBoxManager
-                            .GetMessageBoxStandard("Внимание", $"Удалён из базы файл с ID = '{idToDel}'! \n ", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, WindowStartupLocation.CenterScreen).ShowAsync();
+                            .GetMessageBoxStandard("Внимание", $"Удалён из базы файл с ID = '{idToDel}'! \n ", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                             loadData();
                         });
                     }
@@ -581,7 +581,7 @@ namespace MO_Cross.Views
                 }
 
                 var result2 = await MessageBoxManager
-                .GetMessageBoxStandard("Внимание", $"Удалить из базы выбранные файлы? \n ", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Setting, WindowStartupLocation.CenterScreen).ShowAsync();
+                .GetMessageBoxStandard("Внимание", $"Удалить из базы выбранные файлы? \n ", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Setting, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
 
                 if (result2 == ButtonResult.Yes)
                 {
@@ -627,7 +627,7 @@ namespace MO_Cross.Views
                     this.dgvImport.IsEnabled = true;
                     this.btnFLK_Delete_Label.Content = "Удалить загрузку";
                     MessageBoxManager
-                    .GetMessageBoxStandard("Внимание", $"Файлы успешно удалены! \n ", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, WindowStartupLocation.CenterScreen).ShowAsync();
+                    .GetMessageBoxStandard("Внимание", $"Файлы успешно удалены! \n ", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                 }
             }
 
@@ -655,7 +655,7 @@ namespace MO_Cross.Views
                     idToDelEnp = MainView.mvm.dgvImport_ENPData[this.selRowIndex].file_id.GetValueOrDefault();
 
                     var result = await MessageBoxManager
-                    .GetMessageBoxStandard("Внимание", $"Удалить из базы файл '{fileToDelEnp}'? \n ", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Setting, WindowStartupLocation.CenterScreen).ShowAsync();
+                    .GetMessageBoxStandard("Внимание", $"Удалить из базы файл '{fileToDelEnp}'? \n ", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Setting, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                     if (result == ButtonResult.Yes)
                     {
                         //отключить кнопки
@@ -672,7 +672,7 @@ namespace MO_Cross.Views
                             this.dgvImportENP.IsEnabled = true;
                             this.btnFLK_Delete_Label.Content = "Удалить загрузку";
                             MessageBoxManager
-                            .GetMessageBoxStandard("Внимание", $"Удалён из базы файл '{fileToDelEnp}'! \n ", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, WindowStartupLocation.CenterScreen).ShowAsync();
+                            .GetMessageBoxStandard("Внимание", $"Удалён из базы файл '{fileToDelEnp}'! \n ", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                             loadData();
 
                         });
@@ -681,7 +681,7 @@ namespace MO_Cross.Views
                 }
 
                 var result2 = await MessageBoxManager
-                .GetMessageBoxStandard("Внимание", $"Удалить из базы выбранные файлы? \n ", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Setting, WindowStartupLocation.CenterScreen).ShowAsync();
+                .GetMessageBoxStandard("Внимание", $"Удалить из базы выбранные файлы? \n ", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Setting, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
 
                 if (result2 == ButtonResult.Yes)
                 {
@@ -721,7 +721,7 @@ namespace MO_Cross.Views
                     this.dgvImportENP.IsEnabled = true;
                     this.btnFLK_Delete_Label.Content = "Удалить загрузку";
                     MessageBoxManager
-                    .GetMessageBoxStandard("Внимание", $"Файлы успешно удалены! \n ", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, WindowStartupLocation.CenterScreen).ShowAsync();
+                    .GetMessageBoxStandard("Внимание", $"Файлы успешно удалены! \n ", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                 }
             }
             // Reached after a multi-file delete or when neither branch ran, because the
@@ -847,7 +847,7 @@ namespace MO_Cross.Views
                     Dispatcher.UIThread.Invoke(async () =>
                     {
                         var openResult = await MessageBoxManager
-                        .GetMessageBoxStandard("Внимание", "Журнал успешно выгружен! \n Открыть файл?", ButtonEnum.OkCancel, MsBox.Avalonia.Enums.Icon.Plus, WindowStartupLocation.CenterScreen).ShowAsync();
+                        .GetMessageBoxStandard("Внимание", "Журнал успешно выгружен! \n Открыть файл?", ButtonEnum.OkCancel, MsBox.Avalonia.Enums.Icon.Plus, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                         if (openResult == ButtonResult.Ok)
                         {
                             // UseShellExecute opens the file with the program registered for
@@ -865,7 +865,7 @@ namespace MO_Cross.Views
             {
                 Services.Logger.Error(ex);
                 MessageBoxManager
-                .GetMessageBoxStandard("Внимание", $"Ошибка при выгрузке журнала: \n {ex.Message}", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+                .GetMessageBoxStandard("Внимание", $"Ошибка при выгрузке журнала: \n {ex.Message}", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             }
 
 

@@ -183,7 +183,7 @@ namespace MO_Cross.Views
             }
             catch (Exception e)
             {
-                MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника КБК!", e.Message, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+                MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника КБК!", e.Message, ButtonEnum.Ok, Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                 Services.Logger.Error(e);
             }
             try
@@ -195,7 +195,7 @@ namespace MO_Cross.Views
             }
             catch (Exception e)
             {
-                MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника OKTMO!", e.Message, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+                MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника OKTMO!", e.Message, ButtonEnum.Ok, Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                 Services.Logger.Error(e);
             }
             try
@@ -207,7 +207,7 @@ namespace MO_Cross.Views
             }
             catch (Exception e)
             {
-                MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника ОКВЭД!", e.Message, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+                MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника ОКВЭД!", e.Message, ButtonEnum.Ok, Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                 Services.Logger.Error(e);
             }
             try
@@ -219,7 +219,7 @@ namespace MO_Cross.Views
             }
             catch (Exception e)
             {
-                MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника ОКВЭД!", e.Message, ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+                MessageBoxManager.GetMessageBoxStandard("Ошибка получения справочника ОКВЭД!", e.Message, ButtonEnum.Ok, Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                 Services.Logger.Error(e);
             }
         }

@@ -95,7 +95,7 @@ namespace MO_Cross.Views
 
                 // Reached when the key fails the check for a user other than admin; menus stay as
                 // FirstLaunchMenu left them.
-                if (await MessageBoxManager.GetMessageBoxStandard("Внимание", "Программа не зарегистрирована! \n  Пожалуйста приобретите программу и активируйте её! \n Вы готовы ввести ключ активации?", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Info, WindowStartupLocation.CenterScreen).ShowAsync() == ButtonResult.Yes)
+                if (await MessageBoxManager.GetMessageBoxStandard("Внимание", "Программа не зарегистрирована! \n  Пожалуйста приобретите программу и активируйте её! \n Вы готовы ввести ключ активации?", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Info, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync() == ButtonResult.Yes)
                     MainView.mvm.ShowRegistrationWindow();
             }
         }
@@ -143,7 +143,7 @@ namespace MO_Cross.Views
         {
 
             var messageBoxStandardWindow = MessageBoxManager
-                .GetMessageBoxStandard(title, message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, WindowStartupLocation.CenterScreen);
+                .GetMessageBoxStandard(title, message, ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Info, windowStartupLocation: WindowStartupLocation.CenterScreen);
 
            await messageBoxStandardWindow.ShowAsync();
         }

@@ -45,7 +45,7 @@ public partial class MigrationWindow : Window
             // ShowAsync is not awaited, so the handler returns while the box is still open.
             MessageBoxManager.GetMessageBoxStandard("", "Подключение успешно установлено",
                 MsBox.Avalonia.Enums.ButtonEnum.Ok,
-                MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+                MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
         }
         else
         {
@@ -54,7 +54,7 @@ public partial class MigrationWindow : Window
             MainView.mvm.MigrationButton_IsEnabled = false;
             MessageBoxManager.GetMessageBoxStandard("Ошибка подключения", errorText,
                 MsBox.Avalonia.Enums.ButtonEnum.Ok,
-                MsBox.Avalonia.Enums.Icon.None, WindowStartupLocation.CenterScreen).ShowAsync();
+                MsBox.Avalonia.Enums.Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
         }
     }
 

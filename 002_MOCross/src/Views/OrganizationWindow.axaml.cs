@@ -61,7 +61,7 @@ namespace MO_Cross.Views
             // stays open for correction.
             if (NaimenovanieTextBox.Text == null || NaimenovanieTextBox.Text == "" || INNTextBox.Text == null || INNTextBox.Text == "" || NomerDogTextBox.Text == null || NomerDogTextBox.Text == "")
             {
-                var messageBoxSPAWarning = MessageBoxManager.GetMessageBoxStandard("Просьба!", "Пожалуйста, заполните название организации, ИНН и номер договора.\r\n", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, WindowStartupLocation.CenterScreen);
+                var messageBoxSPAWarning = MessageBoxManager.GetMessageBoxStandard("Просьба!", "Пожалуйста, заполните название организации, ИНН и номер договора.\r\n", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, windowStartupLocation: WindowStartupLocation.CenterScreen);
                 messageBoxSPAWarning.ShowAsync();
             }
             else
@@ -77,7 +77,7 @@ namespace MO_Cross.Views
                 }
                 else
                 {
-                    var messageBoxSPAWarning = MessageBoxManager.GetMessageBoxStandard("Просьба!", "Пожалуйста, укажите верое название организации.\r\n", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, WindowStartupLocation.CenterScreen);
+                    var messageBoxSPAWarning = MessageBoxManager.GetMessageBoxStandard("Просьба!", "Пожалуйста, укажите верое название организации.\r\n", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, windowStartupLocation: WindowStartupLocation.CenterScreen);
                     messageBoxSPAWarning.ShowAsync();
                     return;
                 }
@@ -90,7 +90,7 @@ namespace MO_Cross.Views
                 }
                 else
                 {
-                    var messageBoxSPAWarning = MessageBoxManager.GetMessageBoxStandard("Просьба!", "Пожалуйста, укажите верный ИНН.\r\n", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, WindowStartupLocation.CenterScreen);
+                    var messageBoxSPAWarning = MessageBoxManager.GetMessageBoxStandard("Просьба!", "Пожалуйста, укажите верный ИНН.\r\n", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, windowStartupLocation: WindowStartupLocation.CenterScreen);
                     messageBoxSPAWarning.ShowAsync();
                     return;
                 }
@@ -102,7 +102,7 @@ namespace MO_Cross.Views
                 }
                 else
                 {
-                    var messageBoxSPAWarning = MessageBoxManager.GetMessageBoxStandard("Просьба!", "Пожалуйста, укажите верный номер договора.\r\n", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, WindowStartupLocation.CenterScreen);
+                    var messageBoxSPAWarning = MessageBoxManager.GetMessageBoxStandard("Просьба!", "Пожалуйста, укажите верный номер договора.\r\n", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Warning, windowStartupLocation: WindowStartupLocation.CenterScreen);
                     messageBoxSPAWarning.ShowAsync();
                     return;
                 }

@@ -54,32 +54,32 @@ namespace MO_Cross.Views
                 user.userInfo.Email = textBoxEmail.Text;
                 if(string.IsNullOrEmpty(user.Login))
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Введите Логин!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Введите Логин!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                     return;
                 }
                 if (string.IsNullOrEmpty(user.userInfo.Name))
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Введите Имя!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Введите Имя!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                     return;
                 }
                 if (string.IsNullOrEmpty(user.userInfo.Fam))
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Введите Фамилию!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Введите Фамилию!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                     return;
                 }
                 if (string.IsNullOrEmpty(user.userInfo.Doljnost))
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Введите Должность!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Введите Должность!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                     return;
                 }
                 if (string.IsNullOrEmpty(user.Pwd) || string.IsNullOrEmpty(user.PwdRep))
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Введите Пароль и Подтверждение пароля!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Введите Пароль и Подтверждение пароля!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                     return;
                 }
                 if (user.Pwd != user.PwdRep)
                 {
-                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Пароль и Подтверждение пароля не совпадают!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+                    await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Пароль и Подтверждение пароля не совпадают!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                     return;
                 }
                 if (string.IsNullOrEmpty(user.Privilege))
@@ -100,7 +100,7 @@ namespace MO_Cross.Views
                             {
                                 if (checkuser.Login.ToLower() == user.Login.ToLower())
                                 {
-                                    await MessageBoxManager.GetMessageBoxStandard("Предупреждение!", "Пользователь с логином '" + user.Login + "' уже присутствует в системе! \r\n Задайте другой логин для нового пользователя, пожалуйста.", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, WindowStartupLocation.CenterScreen).ShowAsync();
+                                    await MessageBoxManager.GetMessageBoxStandard("Предупреждение!", "Пользователь с логином '" + user.Login + "' уже присутствует в системе! \r\n Задайте другой логин для нового пользователя, пожалуйста.", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Plus, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                                     return;
                                 }
                             }
@@ -114,7 +114,7 @@ namespace MO_Cross.Views
                     }
                     else
                     {
-                        await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Ошибка добавления пользования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+                        await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Ошибка добавления пользования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                         Close();
                     }
                 }
@@ -129,7 +129,7 @@ namespace MO_Cross.Views
                     }
                     else
                     {
-                        await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Ошибка редактирования пользования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+                        await MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Ошибка редактирования пользования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
                         Close();
                     }
                 }
@@ -137,7 +137,7 @@ namespace MO_Cross.Views
             catch (Exception ex)
             {
                 Services.Logger.Error(ex);
-                await MessageBoxManager.GetMessageBoxStandard("Ошибка!", ex.Message ?? "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+                await MessageBoxManager.GetMessageBoxStandard("Ошибка!", ex.Message ?? "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             }
         }
         private void buttonCancel_Click(object sender, RoutedEventArgs e)

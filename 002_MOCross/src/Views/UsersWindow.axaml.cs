@@ -34,7 +34,7 @@ public partial class UsersWindow : Window
         if (dataGridView_Users.SelectedItems.Count != 1)
         {
             // The message box is not awaited, so the handler returns at once.
-            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для редактирования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для редактирования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             return;
         }
 
@@ -42,7 +42,7 @@ public partial class UsersWindow : Window
         User u = MainView.mvm.DataGridView_Users_Data[dataGridView_Users.SelectedIndex];
         if (u == null)
         {
-            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для редактирования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для редактирования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             return;
         }
 
@@ -82,14 +82,14 @@ public partial class UsersWindow : Window
     {
         if (dataGridView_Users.SelectedIndex < 0)
         {
-            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для редактирования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для редактирования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             return;
         }
 
         User u = MainView.mvm.DataGridView_Users_Data[dataGridView_Users.SelectedIndex];
         if (u == null)
         {
-            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для редактирования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для редактирования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             return;
         }
 
@@ -121,19 +121,19 @@ public partial class UsersWindow : Window
     {
         if (dataGridView_Users.SelectedIndex < 0)
         {
-            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для удаления!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для удаления!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             return;
         }
 
         User selectedUser = MainView.mvm.DataGridView_Users_Data[dataGridView_Users.SelectedIndex];
         if (selectedUser == null)
         {
-            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для удаления!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для удаления!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
             return;
         }
 
         ButtonResult result;
-        var box = MessageBoxManager.GetMessageBoxStandard("Внимание!", $"Вы желаете удалить пользователя {selectedUser.Login}?", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Question, WindowStartupLocation.CenterScreen);
+        var box = MessageBoxManager.GetMessageBoxStandard("Внимание!", $"Вы желаете удалить пользователя {selectedUser.Login}?", ButtonEnum.YesNo, MsBox.Avalonia.Enums.Icon.Question, windowStartupLocation: WindowStartupLocation.CenterScreen);
         result = await box.ShowAsync();
 
         // Any answer other than Yes cancels, including closing the box.
@@ -141,7 +141,7 @@ public partial class UsersWindow : Window
             return;
 
         if (!PgSQLWorker.DeleteUser(new User { Login = selectedUser.Login, Pwd = selectedUser.Pwd, PwdRep = selectedUser.PwdRep, userInfo = { Fam = selectedUser.userInfo.Fam, Name = selectedUser.userInfo.Name, Otch = selectedUser.userInfo.Otch, Doljnost = selectedUser.userInfo.Doljnost, Tel = selectedUser.userInfo.Tel, Email = selectedUser.userInfo.Email }, Privilege = selectedUser.Privilege }))
-            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Ошибка удаления пользования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, WindowStartupLocation.CenterScreen).ShowAsync();
+            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Ошибка удаления пользования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
 
         // The list reloads whether or not the deletion succeeded.
         RefreshUsers();

@@ -225,7 +225,7 @@ namespace MO_Cross.Workers
                                     Dispatcher.UIThread.InvokeAsync(new Action(async () => {
                                         var box = MessageBoxManager
                                         .GetMessageBoxStandard("Ошибка файла", "Не распознан период принимаемых данных!\nЗагрузка прервана!",
-                                            ButtonEnum.Ok, Icon.None, WindowStartupLocation.CenterScreen);
+                                            ButtonEnum.Ok, Icon.None, windowStartupLocation: WindowStartupLocation.CenterScreen);
                                         var result = await box.ShowAsync();
                                     }));
                                     // break leaves the read loop, so no document of this file is

@@ -431,7 +431,7 @@ namespace MO_Cross.Workers
             catch (Exception ex)
             {
                 Services.Logger.Error(ex);
-                if (CheckConnection(Properties.ConnectionSettings.Default._cs_data))
+                if (!CheckConnection(Properties.ConnectionSettings.Default._cs_data))
                 {
                     var box_res = MessageBoxManager
                         .GetMessageBoxStandard("", "Сервер не отвечает! Попросите сетевого администратора проверить работу PostgreSQL. \r\n" + ex.Message)
@@ -1824,7 +1824,7 @@ namespace MO_Cross.Workers
             if (dt.Rows.Count > 0)
             {
                 var box_res = await MessageBoxManager
-                    .GetMessageBoxStandard("Выбор действия", "Период, за который грузяться данные, уже ранее был введён в систему\n Вы хотите перезаписать данные, удалив предыдущую загрузку?", ButtonEnum.YesNo, Icon.Question, WindowStartupLocation.CenterScreen)
+                    .GetMessageBoxStandard("Выбор действия", "Период, за который грузяться данные, уже ранее был введён в систему\n Вы хотите перезаписать данные, удалив предыдущую загрузку?", ButtonEnum.YesNo, Icon.Question, windowStartupLocation: WindowStartupLocation.CenterScreen)
                     .ShowAsync();
                 if (box_res == ButtonResult.Yes)
                 {
