@@ -171,37 +171,37 @@ public partial class ReportsWindow : Window
 
                 if (_reportTag == "oktmo")
                 {
-                    ReportWorker.GenerateReportAsync(report);
+                    ReportWorker.GenerateReportAsync(report).Wait();
                 }
 
                 if (_reportTag == "dynamic")
                 {
-                    DynamicReportWorker.GenerateReportAsync(report);
+                    DynamicReportWorker.GenerateReportAsync(report).Wait();
                 }
 
                 if (_reportTag == "okved")
                 {
-                    OKVEDReportWorker.GenerateReportAsync(report);
+                    OKVEDReportWorker.GenerateReportAsync(report).Wait();
                 }
 
                 if (_reportTag == "budget")
                 {
-                    BudgetReportWorker.GenerateReportAsync(report);
+                    BudgetReportWorker.GenerateReportAsync(report).Wait();
                 }
 
                 if (_reportTag == "system")
                 {
-                    SystemReportWorker.GenerateReportAsync(report);
+                    SystemReportWorker.GenerateReportAsync(report).Wait();
                 }
 
                 if (_reportTag == "debt")
                 {
-                    DebtReportWorker.GenerateReportAsync(report);
+                    DebtReportWorker.GenerateReportAsync(report).Wait();
                 }
 
                 if (_reportTag == "enp")
                 {
-                    EnpReportWorker.GenerateReportAsync(report);
+                    EnpReportWorker.GenerateReportAsync(report).Wait();
                 }
             }
             catch (Exception ex)
@@ -572,6 +572,8 @@ public partial class ReportsWindow : Window
         {
             rpt.reportParam.KBKFilterList.Add(item.kod);
         }
+
+        rpt.reportParam.IgnoreKBKFilterList = new List<string>();
 
         // This persists the ReportYear and ReportMonth values set above.
         Properties.Settings.Default.Save();

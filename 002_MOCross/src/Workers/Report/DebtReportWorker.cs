@@ -841,7 +841,7 @@ class DebtReportWorker
 			string mainCodeSF_N;
 			string mainCodeSF_U;
 
-			if (reportFilter.reportParam.budget == "По зачислению на ЕКС УФК (40101)")
+			if (reportFilter.reportParam.budget == "По зачислению на ЕКС УФК (40101)" || reportFilter.reportParam.budget == "00-Все" || String.IsNullOrEmpty(reportFilter.reportParam.budget))
 			{
 				mainCodeSF_N = " (select * from mo_data.bc_kls where \"S20300\" = '') ";
 				mainCodeSF_U = " (select * from mo_data.bc_kls where \"S20300\" = '') ";
@@ -876,7 +876,7 @@ class DebtReportWorker
 					strSum3 = " b22.bud_ffoms+b22.bud_tfoms+b22.bud_fss+b22.bud_pfr ";
 				}
 
-				mainCodeSF_N = $" (SELECT a.file_id,a.\"S60400\" ,a.\"S60500\" ,a.\"S60800\",a.\"S10300\",a.\"S60700\", (b.bd/100*a.\"N70000\") AS \"N70000\"" +
+				mainCodeSF_N = $" (SELECT a.file_id,a.\"S60400\" ,a.\"S60500\" ,a.\"S60800\",a.\"S10300\",a.\"S60700\",a.\"S60900\",a.\"S10200\", (b.bd/100*a.\"N70000\") AS \"N70000\"" +
 								$"							FROM mo_data.bc_kls as a" +
 								$"							join" +
 								$"								(" +

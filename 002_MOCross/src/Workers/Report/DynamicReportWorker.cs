@@ -200,21 +200,21 @@ internal class DynamicReportWorker
                 ffixedFedBudget = " b22.bud_ffoms+b22.bud_tfoms+b22.bud_fss+b22.bud_pfr ";
             }
             forJoin = $$"""
-                 (a."S10100",a."S10200",a."S10300",a."S20200",a."S20300"
+                 (SELECT a.file_id,a."S10100",a."S10200",a."S10300",a."S20200",a."S20300"
                 , (b.bd/100*a."N30100") AS "N30100", (b.bd/100*a."N30110") AS "N30110", (b.bd/100*a."N30120") AS "N30120", (b.bd/100*a."N30130") AS "N30130", (b.bd/100*a."N30140") AS "N30140", (b.bd/100*a."N30200") AS "N30200", (b.bd/100*a."N30210") AS "N30210", (b.bd/100*a."N30220") AS "N30220", (b.bd/100*a."N30230") AS "N30230", (b.bd/100*a."N30240") AS "N30240", (b.bd/100*a."N30300") AS "N30300", (b.bd/100*a."N30310") AS "N30310", (b.bd/100*a."N30320") AS "N30320", (b.bd/100*a."N30330") AS "N30330", (b.bd/100*a."N30340") AS "N30340"
                 , (b.bd/100*a."N40100") AS "N40100", (b.bd/100*a."N40110") AS "N40110", (b.bd/100*a."N40120") AS "N40120", (b.bd/100*a."N40130") AS "N40130", (b.bd/100*a."N40140") AS "N40140", (b.bd/100*a."N40200") AS "N40200", (b.bd/100*a."N40300") AS "N40300", (b.bd/100*a."N40400") AS "N40400", (b.bd/100*a."N40600") AS "N40600", (b.bd/100*a."N40610") AS "N40610", (b.bd/100*a."N40620") AS "N40620", (b.bd/100*a."N40630") AS "N40630", (b.bd/100*a."N40700") AS "N40700", (b.bd/100*a."N40710") AS "N40710", (b.bd/100*a."N40720") AS "N40720", (b.bd/100*a."N40730") AS "N40730", (b.bd/100*a."N40800") AS "N40800", (b.bd/100*a."N40810") AS "N40810", (b.bd/100*a."N40820") AS "N40820", (b.bd/100*a."N40830") AS "N40830"
                 , (b.bd/100*a."N50000") AS "N50000", (b.bd/100*a."N50100") AS "N50100", (b.bd/100*a."N50200") AS "N50200", (b.bd/100*a."N50300") AS "N50300", (b.bd/100*a."N50400") AS "N50400"
                 FROM mo_data.bc_kls as a
                 join
                 (
-                 SELECT DISTINCT "S20300",coalesce("s20200",'--------') as oktmo,
-                 Case WHEN 0 not in (select count(*) as ex1 from mo_dict.reg_budget as b1 where "s20300" = b1.kod and b1.year = {{reportFilter.reportParam.year}})
+                 SELECT DISTINCT "S20300",coalesce("S20200",'--------') as oktmo,
+                 Case WHEN 0 not in (select count(*) as ex1 from mo_dict.reg_budget as b1 where "S20300" = b1.kod and b1.year = {{reportFilter.reportParam.year}})
                  THEN CASE WHEN  0 not in (select count(*) as ex2 from mo_dict.fed_budget as b2 where "S20300" = b2.kod and b2.year = {{reportFilter.reportParam.year}})
                       THEN 
-                       (select ({{ffixedBudget}}) from mo_dict.reg_budget as b11,mo_dict.fed_budget as b71  where "S20300" = b71.kod and "S20300" =b11.kod and "s20200" =b11.oktmo and b11.year = {{reportFilter.reportParam.year}} and b71.year = {{reportFilter.reportParam.year}} limit 1)
+                       (select ({{ffixedBudget}}) from mo_dict.reg_budget as b11,mo_dict.fed_budget as b71  where "S20300" = b71.kod and "S20300" =b11.kod and "S20200" =b11.oktmo and b11.year = {{reportFilter.reportParam.year}} and b71.year = {{reportFilter.reportParam.year}} limit 1)
                        ELSE coalesce( 
-                       (select ({{ffixedRegBudget}}) from mo_dict.reg_budget as b21 where "S20300" = b21.kod and "s20200" = b21.oktmo and b21.year = {{reportFilter.reportParam.year}} limit 1),
-                       (select ({{ffixedRegBudget}}) from mo_dict.reg_budget as b21 where "S20300" = b21.kod and b21.year = {{reportFilter.reportParam.year}} order by "s20200" limit 1)) 
+                       (select ({{ffixedRegBudget}}) from mo_dict.reg_budget as b21 where "S20300" = b21.kod and "S20200" = b21.oktmo and b21.year = {{reportFilter.reportParam.year}} limit 1),
+                       (select ({{ffixedRegBudget}}) from mo_dict.reg_budget as b21 where "S20300" = b21.kod and b21.year = {{reportFilter.reportParam.year}} order by "S20200" limit 1)) 
                        END 
                  Else 
                    Case WHEN 0 not in (select count(*) as ex2 from mo_dict.fed_budget as b2 where "S20300" = b2.kod and b2.year = {{reportFilter.reportParam.year}})
@@ -225,7 +225,7 @@ internal class DynamicReportWorker
                    End 
                  END As bd 
                  From  mo_data.bc_kls
-                 ) as b on a."S20300" = b."S20300" and a."s20200" = b.oktmo ) 
+                 ) as b on a."S20300" = b."S20300" and a."S20200" = b.oktmo ) 
                 """;
         }
 

@@ -356,8 +356,8 @@ namespace MO_Cross.Workers.Report
                 ignoreKBKFilter = ignoreKBKFilter.Substring(0, ignoreKBKFilter.Length - 1);
 
             }
-            string sIsMo = "";
-            string sIsMoLast = "";
+            string sIsMo = ", 1";
+            string sIsMoLast = ", 1";
 
             if (reportName == "mo_enp_lastyear")
             {
@@ -388,7 +388,7 @@ namespace MO_Cross.Workers.Report
                     sIsMoLast = $", (coalesce (\r\n\t\t\t\t\t\t\t(select b.bud_ffoms + b.bud_tfoms + b.bud_fss + b.bud_pfr from mo_dict.reg_budget b where b.kod = kbk and OKTMO = min(s.oktmo) and b.year = {Convert.ToInt32(reportFilter.reportParam.year) - 1} limit 1),\r\n\t\t\t\t\t\t\t(select b.bud_ffoms + b.bud_tfoms + b.bud_fss + b.bud_pfr from mo_dict.fed_budget b where b.kod = kbk and b.year = {Convert.ToInt32(reportFilter.reportParam.year) - 1} limit 1) ,\r\n\t\t\t\t\t\t\t(select b.bud_ffoms + b.bud_tfoms + b.bud_fss + b.bud_pfr from mo_dict.reg_budget b where b.kod = kbk and b.year = {Convert.ToInt32(reportFilter.reportParam.year) - 1} order by OKTMO limit 1),\r\n\t\t\t\t\t\t\t0)/ 100.0)";
 
 
-                string s5 = $"\r\n\t\t\t\t\t\t\t\t(SELECT inn,kpp,naim,kbk,coalesce(sum(summ),0) summ\r\n\t\t\t\t\t\t\t\t\t, coalesce((select sum(summ) summ_last from mo_enp.enp l \r\n                                      where extract(year from l.\"date\") = {((int.Parse(reportFilter.reportParam.year) - 1))}\r\n                                          {((string.IsNullOrEmpty(reportFilter.reportParam.month)) ? "" : " and extract(month from l.\"date\") = " + reportFilter.reportParam.month + " ")} \r\n                                          {((string.IsNullOrEmpty(paramOKTMO)) ? "" : " and s.oktmo='" + paramOKTMO + "' ")}\r\n                                          and l.inn = s.inn and l.naim = s.naim and l.kbk = s.kbk) \r\n                                    ,0) summ_last\r\n                                    {sIsMo} budget\r\n                                    {sIsMoLast} budget_last\r\n\t\t\t\t\t\t\t\tFROM  mo_enp.enp s\r\n\t\t\t\t\t\t\t\twhere extract(year from s.\"date\") = {reportFilter.reportParam.year}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(paramINN)) ? "" : " and s.inn='" + paramINN + "' ")}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(paramOKTMO)) ? "" : " and s.oktmo='" + paramOKTMO + "' ")}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(paramKBK)) ? "" : " and s.kbk='" + paramKBK + "' ")}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(KBKFilter)) ? "" : " and s.kbk in (" + KBKFilter + ") ")}\r\n                            {((string.IsNullOrEmpty(ignoreKBKFilter)) ? "" : " and s.kbk not in (" + ignoreKBKFilter + ") ")}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(paramKBKList)) ? "" : " and s.kbk in (select KBK from mo_dict.listkbk2 k2 where k2.idParent = '" + paramKBKList + "') ")}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(paramKBKElementCode)) ? "" : " and SUBSTRING(s.kbk,12,2) in (" + paramKBKElementCode + ") ")}\t\t\t\t\r\n\t\t\t\t\t\t\t\tgroup by inn,kpp,naim,kbk ) \r\n\t\t\t\t";
+                string s5 = $"\r\n\t\t\t\t\t\t\t\t(SELECT inn,kpp,naim,kbk,coalesce(sum(summ),0) summ\r\n\t\t\t\t\t\t\t\t\t, coalesce((select sum(summ) summ_last from mo_enp.enp l \r\n                                      where extract(year from l.\"date\") = {((int.Parse(reportFilter.reportParam.year) - 1))}\r\n                                          {((string.IsNullOrEmpty(reportFilter.reportParam.month)) ? "" : " and extract(month from l.\"date\") = " + reportFilter.reportParam.month + " ")} \r\n                                          {((string.IsNullOrEmpty(paramOKTMO)) ? "" : " and l.oktmo='" + paramOKTMO + "' ")}\r\n                                          and l.inn = s.inn and l.naim = s.naim and l.kbk = s.kbk) \r\n                                    ,0) summ_last\r\n                                    {sIsMo} budget\r\n                                    {sIsMoLast} budget_last\r\n\t\t\t\t\t\t\t\tFROM  mo_enp.enp s\r\n\t\t\t\t\t\t\t\twhere extract(year from s.\"date\") = {reportFilter.reportParam.year}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(paramINN)) ? "" : " and s.inn='" + paramINN + "' ")}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(paramOKTMO)) ? "" : " and s.oktmo='" + paramOKTMO + "' ")}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(paramKBK)) ? "" : " and s.kbk='" + paramKBK + "' ")}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(KBKFilter)) ? "" : " and s.kbk in (" + KBKFilter + ") ")}\r\n                            {((string.IsNullOrEmpty(ignoreKBKFilter)) ? "" : " and s.kbk not in (" + ignoreKBKFilter + ") ")}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(paramKBKList)) ? "" : " and s.kbk in (select KBK from mo_dict.listkbk2 k2 where k2.idParent = '" + paramKBKList + "') ")}\r\n\t\t\t\t\t\t\t{((string.IsNullOrEmpty(paramKBKElementCode)) ? "" : " and SUBSTRING(s.kbk,12,2) in (" + paramKBKElementCode + ") ")}\t\t\t\t\r\n\t\t\t\t\t\t\t\tgroup by inn,kpp,naim,kbk ) \r\n\t\t\t\t";
 
                 string sWhere = (!isNull) ? " where (budget_last*t.summ_last<>0 or budget*t.summ<>0)  " : "";
 
@@ -408,7 +408,7 @@ namespace MO_Cross.Workers.Report
             if (reportName == "mo_enp_month")
             {
 
-                string sIsMoBudget = "";
+                string sIsMoBudget = ", 1";
 
                 if (reportFilter.reportParam.budget == "00-Все")
                     sIsMoBudget = ", 1";

@@ -1150,7 +1150,7 @@ namespace MO_Cross.Workers.Report
 
             #region Qyert Otchet4_OKTMO
 
-            if (reportName == "mo_Otrsl4_OKTMO")
+            if (reportName == "mo_otrsl4_oktmo")
             {
                 var qPartOtchet3 = "";
                 if (A_paymentType == "01")

@@ -514,7 +514,7 @@ namespace MO_Cross.Workers.Report
 											,1 fed_bud,1 reg_bud,1 local_bud
 									from mo_data.bc_kls a join mo_data.file_info f on a.file_id = f.file_id 
 									left join (select kod from mo_dict.fed_budget union select kod from mo_dict.reg_budget) b on a.""S20300"" = b.kod
-									where f.file_year = {reportFilter.reportParam.year} and f.file_month = {reportFilter.reportParam.month} 
+									where f.file_year = {reportFilter.reportParam.year} {(String.IsNullOrEmpty(reportFilter.reportParam.month) ? "" : " and f.file_month = " + reportFilter.reportParam.month + " ")} 
 												{(String.IsNullOrEmpty(OKTMO) ? "" : " and a.\"S20200\"='" + OKTMO + "' ")}
 												{(String.IsNullOrEmpty(KBK) ? "" : " and a.\"S20300\"='" + KBK + "' ")}
 												{(String.IsNullOrEmpty(KBK_in) ? "" : " and a.\"S20300\" in (" + KBK_in + ") ")}
@@ -545,7 +545,7 @@ namespace MO_Cross.Workers.Report
 														20)/100) local_bud
 									from mo_data.bc_kls a join mo_data.file_info f on a.file_id = f.file_id 
                                     join (select kod from mo_dict.fed_budget union select kod from mo_dict.reg_budget) b on a.""S20300"" = b.kod
-									where f.file_year = {reportFilter.reportParam.year} and f.file_month = {reportFilter.reportParam.month} 
+									where f.file_year = {reportFilter.reportParam.year} {(String.IsNullOrEmpty(reportFilter.reportParam.month) ? "" : " and f.file_month = " + reportFilter.reportParam.month + " ")} 
 												{(String.IsNullOrEmpty(OKTMO) ? "" : " and a.\"S20200\"='" + OKTMO + "' ")}
 												{(String.IsNullOrEmpty(KBK) ? "" : " and a.\"S20300\"='" + KBK + "' ")}
 												{(String.IsNullOrEmpty(KBK_in) ? "" : " and a.\"S20300\" in (" + KBK_in + ") ")}
