@@ -244,13 +244,19 @@ public class DictTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void AutoFillWindowsOpenForTheBudgetNorms()
+    public void AutoFillWindowsOpenForTheBudgetNormsAndCopyAnotherYear()
     {
-        Open("", 4);
+        Open($@"insert into mo_dict.fed_budget (kod, naim, fed_bud, year) values ('{Kbk}', 'НДФЛ', 0.5, 2023);
+                insert into mo_dict.reg_budget (oktmo, kod, naim, reg_bud, year) values ('98701000', '{Kbk}', 'НДФЛ', 0.3, 2023);", 4);
+        Assert.Equal(0, Rows);
         Click(C<Button>("btnAutoFill"));
-        Assert.Single(Windows.OfType<AutoFillWindow>());
+        var fed = Windows.OfType<AutoFillWindow>().Single();
+        Refill(() => Click(fed.btn_copy)); // from 2023, the year it offers, into 2025
+        Assert.Equal(0.5m, decimal.Parse(MainView.mvm.FedBudget_dict_Data.Single().FED_BUD!));
         Refill(() => C<ComboBox>("cmbDict").SelectedIndex = 5);
         Click(C<Button>("btnAutoFill"));
-        Assert.Single(Windows.OfType<AutoFillOKTMOWindow>());
+        Refill(() => Click(Windows.OfType<AutoFillOKTMOWindow>().Single().btn_copy));
+        Assert.Equal("98701000", MainView.mvm.RegBudget_dict_Data.Single().OKTMO);
+        Assert.Equal(2L, Db.Scalar("select count(*) from mo_dict.reg_budget"));
     }
 }

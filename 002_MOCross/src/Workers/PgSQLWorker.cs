@@ -1245,6 +1245,24 @@ namespace MO_Cross.Workers
             }
         }
 
+        public static void CopyFedBudget(int srcYear, int distYear)
+        {
+            ExecuteNonQuery(@"delete from mo_dict.fed_budget where year = @dist;
+                insert into mo_dict.fed_budget (kod, naim, fed_bud, reg_bud, bud_m_mr, bud_m_p, bud_m_go, bud_m_dop, bud_m_gd, bud_m_vr, bud_m_ps, bud_dr_reg, bud_ffoms, bud_tfoms, bud_fss, bud_pfr, year)
+                select kod, naim, fed_bud, reg_bud, bud_m_mr, bud_m_p, bud_m_go, bud_m_dop, bud_m_gd, bud_m_vr, bud_m_ps, bud_dr_reg, bud_ffoms, bud_tfoms, bud_fss, bud_pfr, @dist
+                from mo_dict.fed_budget where year = @src;", _cs_data,
+                new List<NpgsqlParameter> { new NpgsqlParameter("src", srcYear), new NpgsqlParameter("dist", distYear) });
+        }
+
+        public static void CopyRegBudget(int srcYear, int distYear)
+        {
+            ExecuteNonQuery(@"delete from mo_dict.reg_budget where year = @dist;
+                insert into mo_dict.reg_budget (okato, kod, naim, reg_bud, bud_m_mr, bud_m_p, bud_m_go, bud_m_dop, bud_m_gd, bud_m_vr, bud_m_ps, bud_dr_reg, bud_ffoms, bud_tfoms, bud_fss, bud_pfr, oktmo, year)
+                select okato, kod, naim, reg_bud, bud_m_mr, bud_m_p, bud_m_go, bud_m_dop, bud_m_gd, bud_m_vr, bud_m_ps, bud_dr_reg, bud_ffoms, bud_tfoms, bud_fss, bud_pfr, oktmo, @dist
+                from mo_dict.reg_budget where year = @src;", _cs_data,
+                new List<NpgsqlParameter> { new NpgsqlParameter("src", srcYear), new NpgsqlParameter("dist", distYear) });
+        }
+
         public static void BulkInsertRegBudget(List<RegBudget> list, int year)
         {
             var cs = _cs_data;
