@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using MO_Cross.Views;
+using ReactiveUI;
+using System.Reactive.Concurrency;
 
 namespace MO_Cross;
 
@@ -18,6 +20,8 @@ public class App : Application
     /// </summary>
     public override void OnFrameworkInitializationCompleted()
     {
+        // Commands' canExecute reach the controls on the UI thread.
+        RxApp.MainThreadScheduler = new SynchronizationContextScheduler(SynchronizationContext.Current!, false);
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.MainWindow = new MainWindow

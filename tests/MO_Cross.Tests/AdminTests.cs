@@ -208,6 +208,21 @@ public class AdminTests
     }
 
     [AvaloniaFact]
+    public async Task UserCommandRunOffTheUiThreadUpdatesItsButtonsOnTheUiThread()
+    {
+        Db.Fresh();
+        PgSQLWorker.AddUser(new User { Login = "sidorov", Pwd = "s1", Privilege = "" });
+        MainView.mvm.ShowUsersWindow();
+        var users = Opened<UsersWindow>();
+        users.dataGridView_Users.SelectedIndex = 0;
+        Dispatcher.UIThread.RunJobs();
+        await Task.Run(() => MainView.mvm.EditUserCommand.Execute().Subscribe());
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(users.buttonEdit.IsEffectivelyEnabled);
+        users.Close();
+    }
+
+    [AvaloniaFact]
     public void OrganisationIsCheckedSavedAndLoadedAtNextLogin()
     {
         Db.Fresh();
