@@ -184,6 +184,10 @@ public class DictTests : IDisposable
         Assert.Equal(0.7m, Db.Scalar($"select reg_bud from mo_dict.fed_budget where year = 2025 and kod = '{Kbk}'"));
         Assert.Equal(1L, Db.Scalar("select count(*) from mo_dict.fed_budget"));
 
+        // Headless the save picker gives no file, as when it is cancelled: the export stops there.
+        Click(C<Button>("btnExport"));
+        Assert.True(C<Button>("btnExport").IsEnabled);
+
         // Export (what btnExport_Click writes after its picker), delete, and the export loads back.
         var export = Path.Combine(dir, "fed_budget.xlsx");
         ExcelWorker.SaveDataSetAsExcel(PgSQLWorker.GetFullDictData("fed_budget", 2025), export);

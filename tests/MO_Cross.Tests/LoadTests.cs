@@ -1,5 +1,6 @@
 using System.Text;
 using Avalonia;
+using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
@@ -143,6 +144,16 @@ public class LoadTests
 
     static Window Box() => Boxes.LastOrDefault(w => w.IsVisible);
 
+    /// <summary>Whether a click starts the export (its button is turned off while it runs).</summary>
+    static bool StartsExport(Button b)
+    {
+        var started = false;
+        b.PropertyChanged += (_, e) => started |= e.Property == InputElement.IsEnabledProperty;
+        Click(b);
+        Dispatcher.UIThread.RunJobs();
+        return started;
+    }
+
     static void Start()
     {
         if (Directory.Exists(Root))
@@ -262,6 +273,7 @@ public class LoadTests
     {
         Start();
         var dir = NewDir();
+        MainView.mvm.CurrentUser = new Registration.User { Login = "petrov", userInfo = new Registration.UserInfo { Fam = "Петров" } };
         FileWorker.ParseBcKls(Tax(dir, "TAX_1.txt"), new ProgressBar());
         FileWorker.ParseBcKls(Tax(dir, "TAX_2.txt"), new ProgressBar());
         XmlFileWorker.ParseENP(EnpXml(dir, "enp.xml"));
@@ -274,6 +286,9 @@ public class LoadTests
         var vm = MainView.mvm;
         Assert.Equal(["TAX_1"], vm.dgvImport_Data.Select(l => l.file_name));
         Assert.Equal("1", w.tSSLnRows.Content);
+        Assert.Contains("\"Login\":\"petrov\",\"Fam\":\"Петров\"", Q("select user_info from mo_data.import_log where file_path like '%TAX_1.txt'"));
+        var passed = w.dgvImport.Columns.Single(c => (string)c.Header == "Количество групп, прошедших форматный контроль");
+        Assert.Equal("2", ((TextBlock)passed.GetCellContent(vm.dgvImport_Data[0])!).Text);
         w.rbAllTime.IsChecked = true;
         Assert.Equal(["TAX_1", "TAX_2"], vm.dgvImport_Data.Select(l => l.file_name).Order());
         w.rbMonth.IsChecked = true;
@@ -299,6 +314,11 @@ public class LoadTests
         ExcelWorker.SaveDataSetAsExcel(PgSQLWorker.GetDataLogDT(null, null, null), tmp);
         AssertXlsx(tmp, "file_path", 2);
 
+        // Headless the save picker gives no file, as when it is cancelled: the export stops there.
+        Assert.False(StartsExport(w.btn_ExcelExport));
+
+        // the load is taken from the row chosen in the sorted grid
+        w.dgvImportENP.CollectionView.SortDescriptions.Add(DataGridSortDescription.FromPath("file_name", System.ComponentModel.ListSortDirection.Descending));
         w.dgvImportENP.SelectedItem = vm.dgvImport_ENPData.Single(l => l.file_name == "enp.xml");
         Click(w.btnFLK_Delete);
         Pump(() => vm.dgvImport_ENPData.Count == 1, "Yes");
@@ -306,6 +326,7 @@ public class LoadTests
 
         w.rbShowFNS.IsChecked = true;
         w.rbAllTime.IsChecked = true;
+        w.dgvImport.CollectionView.SortDescriptions.Add(DataGridSortDescription.FromPath("file_name", System.ComponentModel.ListSortDirection.Descending));
         w.dgvImport.SelectedItem = vm.dgvImport_Data.Single(l => l.file_name == "TAX_2");
         Click(w.btnFLK_Delete);
         Pump(() => vm.dgvImport_Data.Count == 1, "Yes");
@@ -345,6 +366,7 @@ public class LoadTests
         var tmp = Path.Combine(NewDir(), "enp.xlsx");
         ExcelWorker.SaveDataSetAsExcel(PgSQLWorker.GetENPDataByFilters(new ENPSearchFilters { year = 2024, month = 5, INN = "77" }), tmp);
         AssertXlsx(tmp, "Наименование ОКТMО", 1);
+        Assert.False(StartsExport(w.btnExport));
         Close(w);
     }
 }

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using MO_Cross.Entity;
 using MO_Cross.Views;
 using MO_Cross.Workers;
@@ -43,7 +44,7 @@ public class ReportTests
         PgSQLWorker.BulkInsertEnp([.. new[] { (120, new DateTime(2025, 1, 15)), (30, new DateTime(2025, 2, 5)), (100, new DateTime(2024, 1, 10)) }.Select(p =>
             new ENP { FileID = smev.fileID, Naim = "ООО Ромашка", INN = "7701000001", KPP = "770101001", KBK = A, Oktmo = O1, Summ = p.Item1, Date = p.Item2 })]);
         PgSQLWorker.ImportSMEVLog(smev, 1);
-        PgSQLWorker.BulkInsertKBK([new KBK { kod = A, naim = "НДФЛ", year = 2025 }, new KBK { kod = B, naim = "Налог на имущество физических лиц", year = 2025 }]);
+        PgSQLWorker.BulkInsertKBK([new KBK { kod = A, naim = "НДФЛ", year = 2025 }, new KBK { kod = B, naim = "Налог на имущество физических лиц", year = 2025 }, new KBK { kod = A, naim = "НДФЛ", year = 2024 }]);
         PgSQLWorker.BulkInsertOKTMO([new OKTMO { kod = O1, naim = "Город" }, new OKTMO { kod = O2, naim = "Село" }]);
         PgSQLWorker.BulkInsertOKVEDList([new OKVEDList { id = "1", name_str = "Торговля", OKVED = "G", Kod_str = "1100", nachalo = "450000", konec = "479999", Kod_str1 = "", adm = "" }]);
         // A in O1: 90% to the region, 10% to the settlement
@@ -173,6 +174,12 @@ public class ReportTests
             Until(() => Views.MainView.mvm.dgv_kbkList_Data.Count == 2); // dictionaries and KBK list loaded
             window.ReportsFolderAndProtokolsFolderSettings(folder, "");
             Assert.Equal(folder, Properties.Settings.Default.ReportsFolder);
+
+            // no report chosen: nothing is queued and the button stays on, here and in the main view's group
+            window.btnRunReport.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var view = ((Window)((Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)Avalonia.Application.Current!.ApplicationLifetime!).MainWindow!).GetVisualDescendants().OfType<MainView>().Single();
+            view.btnRunReport.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.True(window.btnRunReport.IsEnabled && view.btnRunReport.IsEnabled);
 
             window.trReports.SelectedItem = window.FindControl<TreeViewItem>("mo_enp_month");
             Filter("Ед. измерения").SelectedItem = "Рублей";

@@ -179,11 +179,13 @@ namespace MO_Cross.ViewModels
             set => this.RaiseAndSetIfChanged(ref _selectedUser, value);
         }
 
-        private User _currentUser = null!;
+        /// <summary>
+        /// Pass-through to Entity.Global.User, the user the workers write into the logs.
+        /// </summary>
         public User CurrentUser
         {
-            get => _currentUser;
-            set => this.RaiseAndSetIfChanged(ref _currentUser, value);
+            get => Entity.Global.User;
+            set { Entity.Global.User = value; this.RaisePropertyChanged(); }
         }
 
         /// <summary>

@@ -183,10 +183,9 @@ public partial class DataViewWindow : Window
         }];
 
         var result = (await StorageProvider.SaveFilePickerAsync(fbd))?.Path.LocalPath;
-        if (result != null)
-        {
-            excelPath = result;
-        }
+        if (result is null)
+            return;
+        excelPath = result;
 
         var filters = CollectENPSearchFilters();
         DataTable dt = new DataTable();

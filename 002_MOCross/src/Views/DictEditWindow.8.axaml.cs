@@ -317,10 +317,9 @@ namespace MO_Cross.Views;
            
 
             var excelPathY = (await StorageProvider.SaveFilePickerAsync(fileDialog))?.Path.LocalPath;
-            if (excelPathY != null)
-            {
-                excelPath = excelPathY;
-            }
+            if (excelPathY is null)
+                return;
+            excelPath = excelPathY;
 
             var dt = new DataTable();
 

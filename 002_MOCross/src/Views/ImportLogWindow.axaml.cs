@@ -545,9 +545,7 @@ namespace MO_Cross.Views
                     return;
                 if (this.dgvImport.SelectedItems.Count == 1)
                 {
-                    // SelectedIndex is used directly as an index into the collection. This relies
-                    // on the grid showing rows in collection order.
-                    this.selRowIndex = this.dgvImport.SelectedIndex;
+                    this.selRowIndex = MainView.mvm.dgvImport_Data.IndexOf((ImportLog)this.dgvImport.SelectedItem);
                     var selected_file_path = MainView.mvm.dgvImport_Data[this.selRowIndex].file_name;
 
                     // A null file_id becomes 0 and is passed on unchanged.
@@ -649,7 +647,7 @@ namespace MO_Cross.Views
                     return;
                 if (this.dgvImportENP.SelectedItems.Count == 1)
                 {
-                    this.selRowIndex = this.dgvImportENP.SelectedIndex;
+                    this.selRowIndex = MainView.mvm.dgvImport_ENPData.IndexOf((ImportENPLog)this.dgvImportENP.SelectedItem);
                     fileToDelEnp = MainView.mvm.dgvImport_ENPData[this.selRowIndex].file_name;
 
                     idToDelEnp = MainView.mvm.dgvImport_ENPData[this.selRowIndex].file_id.GetValueOrDefault();
@@ -800,8 +798,9 @@ namespace MO_Cross.Views
 
             var result = (await StorageProvider.SaveFilePickerAsync(dialog))?.Path.LocalPath;
 
-            if (result != null)
-                excelPath = result;
+            if (result is null)
+                return;
+            excelPath = result;
 
 
             // The export refetches by period only. The error and path filters shown in the grid

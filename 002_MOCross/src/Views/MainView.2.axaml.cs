@@ -274,6 +274,7 @@ namespace MO_Cross.Views
             
             if (null == trReports.SelectedItem)
             {
+                btnRunReport.IsEnabled = true;
                 return;
             }
             mvm.ReportsQueue.Add(AddReportToQueue(report));

@@ -154,6 +154,7 @@ public partial class ReportsWindow : Window
 
         if ((HeaderedItemsControl)trReports.SelectedItem == null)
         {
+            btnRunReport.IsEnabled = true;
             return;
         }
 

@@ -1209,7 +1209,7 @@ namespace MO_Cross.Workers.Report
                 {
                     sql = $@"
                             SELECT b.NAIM, ""S20300"",'',coalesce(ROUND(SUM(NachUm)/{minValue},{intValue}),0) gr01,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr02,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr03,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr04
-                            FROM {Ba1NM} LEFT JOIN mo_dict.KBK b ON b.KOD =""S20300"" 
+                            FROM {Ba1NM} LEFT JOIN (select KOD, max(NAIM) NAIM from mo_dict.KBK group by KOD) b ON b.KOD =""S20300"" 
 							GROUP BY ""S20300"",b.NAIM  
 							ORDER BY ""S20300"",b.NAIM 
                             ";
@@ -1219,7 +1219,7 @@ namespace MO_Cross.Workers.Report
                 {
                     sql = $@"
                             SELECT b.NAIM, ""S20300"",'',coalesce(ROUND(SUM(NachUm)/{minValue},{intValue}),0) gr01,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr02
-                            FROM {Ba1NM} LEFT JOIN mo_dict.KBK b ON b.KOD =""S20300"" 
+                            FROM {Ba1NM} LEFT JOIN (select KOD, max(NAIM) NAIM from mo_dict.KBK group by KOD) b ON b.KOD =""S20300"" 
 							where b.KOD in ('18210909000000000110','18210909010010000110','18210909020070000110','18210909030080000110','18210908020060000140','18210908030070000140','18210908040080000140')
 							GROUP BY ""S20300"",b.NAIM  
 							ORDER BY ""S20300"",b.NAIM 
@@ -1229,7 +1229,7 @@ namespace MO_Cross.Workers.Report
                 {
                     sql = $@"
                             SELECT b.NAIM, ""S20300"",'',coalesce(ROUND(SUM(NachUm)/{minValue},{intValue}),0) gr01,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr02,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr03,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr04,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr05,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr06,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr07
-                            FROM {Ba1NM} LEFT JOIN mo_dict.KBK b ON b.KOD =""S20300"" 
+                            FROM {Ba1NM} LEFT JOIN (select KOD, max(NAIM) NAIM from mo_dict.KBK group by KOD) b ON b.KOD =""S20300"" 
 							where b.KOD in ('18210501000000000110','18210501010010000110','18210501011010000110','18210501012010000110','18210501020010000110','18210501021010000110','18210501022010000110','18210501030010000110','18210501050010000110','18210502000020000110','18210502010020000110','18210502020020000110','18210503000010000110','18210503010010000110','18210503020010000110','18210504000020000110','18210504010020000110','18210504020020000110','18210504030020000110','18210504040020000110','18210504050020000110','18210911000020000110','18210911010020000110','18210911020020000110')
 							GROUP BY ""S20300"",b.NAIM  
 							ORDER BY ""S20300"",b.NAIM 
