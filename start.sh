@@ -6,8 +6,8 @@ cd "$(dirname "$0")"
 # The program is written for a Russian desktop: dates, numbers and file names follow ru-RU.
 export LANG=ru_RU.UTF-8
 dotnet build 002_MOCross/src/MO_Cross.csproj -o build/app
-# Справка opens PK_MO.chm with the system's viewer.
-command -v xdg-open >/dev/null && command -v xchm >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq xdg-utils xchm >/dev/null; }
+# Справка (PK_MO.chm) and the two links to the PDFs of Инструкции/ open in the system's viewers.
+command -v xdg-open >/dev/null && command -v xchm >/dev/null && command -v mupdf >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq xdg-utils xchm mupdf >/dev/null; }
 cd build/app
 if [ -z "${DISPLAY:-}" ]; then
     command -v xvfb-run >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq xvfb xauth >/dev/null; }
