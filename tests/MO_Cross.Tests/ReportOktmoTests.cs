@@ -74,8 +74,8 @@ public class ReportOktmoTests
         foreach (var (name, total) in totals)
             Assert.EndsWith("Итого=" + total, Rows(Run(name, ReportForm.KBK)));
 
-        // строка КБК A: начислено 3250.5, поступило 900-100 + 1500; в разрезе Н,П,Ш,% - всего, налог, пени, штраф, проценты
-        using var file = File.OpenRead(Run("mo_br_otch2_oktmo", ReportForm.KBK).outputPath);
+        // строка КБК A отчёта mo_br_otch2_oktmo: начислено 3250.5, поступило 900-100 + 1500; в разрезе Н,П,Ш,% - всего, налог, пени, штраф, проценты
+        using var file = File.OpenRead(Path.Combine(Path.GetTempPath(), "mo_br_otch2_oktmo_test.xlsx"));
         IRow row = new XSSFWorkbook(file).GetSheetAt(1).GetRow(5);
         Assert.Equal(new[] { A, "НДФЛ" }, new[] { 0, 1 }.Select(j => row.GetCell(j).StringCellValue));
         Assert.Equal(new[] { 3250.5, 3000, 200.5, 50, 0, 2300, 2300, 0, 0, 0 }, Enumerable.Range(2, 10).Select(j => row.GetCell(j).NumericCellValue));
