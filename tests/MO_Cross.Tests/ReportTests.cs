@@ -175,7 +175,7 @@ public class ReportTests
             window.ReportsFolderAndProtokolsFolderSettings(folder, "");
             Assert.Equal(folder, Properties.Settings.Default.ReportsFolder);
 
-            // no report chosen: nothing is queued and the button stays on, here and in the main view's group
+            // no report chosen: the button comes back on, here and in the main view's group
             window.btnRunReport.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             var view = ((Window)((Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)Avalonia.Application.Current!.ApplicationLifetime!).MainWindow!).GetVisualDescendants().OfType<MainView>().Single();
             view.btnRunReport.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
