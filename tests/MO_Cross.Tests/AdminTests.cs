@@ -136,7 +136,7 @@ public class AdminTests
     }
 
     [AvaloniaFact]
-    public void UsersAreAddedCheckedEditedGivenPrivilegesAndDeleted()
+    public async Task UsersAreAddedCheckedEditedGivenPrivilegesAndDeleted()
     {
         Db.Fresh();
         var vm = MainView.mvm;
@@ -191,6 +191,13 @@ public class AdminTests
         Click(privileges.buttonSave);
         Assert.Equal("Операции|Приём|", vm.DataGridView_Users_Data.Single().Privilege);
 
+        // A command run off the UI thread updates its buttons on the UI thread.
+        users.dataGridView_Users.SelectedIndex = 0;
+        Dispatcher.UIThread.RunJobs();
+        await Task.Run(() => vm.EditUserCommand.Execute().Subscribe());
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(users.buttonEdit.IsEffectivelyEnabled);
+
         users.dataGridView_Users.SelectedIndex = 0;
         Dispatcher.UIThread.RunJobs();
         ICommand delete = vm.DeleteUserCommand;
@@ -205,21 +212,6 @@ public class AdminTests
         users.Close();
         vm.ShowUsersWindow();
         Opened<UsersWindow>().Close();
-    }
-
-    [AvaloniaFact]
-    public async Task UserCommandRunOffTheUiThreadUpdatesItsButtonsOnTheUiThread()
-    {
-        Db.Fresh();
-        PgSQLWorker.AddUser(new User { Login = "sidorov", Pwd = "s1", Privilege = "" });
-        MainView.mvm.ShowUsersWindow();
-        var users = Opened<UsersWindow>();
-        users.dataGridView_Users.SelectedIndex = 0;
-        Dispatcher.UIThread.RunJobs();
-        await Task.Run(() => MainView.mvm.EditUserCommand.Execute().Subscribe());
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(users.buttonEdit.IsEffectivelyEnabled);
-        users.Close();
     }
 
     [AvaloniaFact]
