@@ -171,7 +171,7 @@ public class ReportTests
         {
             // Not shown: the headless layout of a queued row loops ("Infinite layout loop detected"; not so under Xvfb).
             var window = new ReportsWindow();
-            Until(() => Views.MainView.mvm.dgv_kbkList_Data.Count == 2); // dictionaries and KBK list loaded
+            Until(() => window._reports != null && Views.MainView.mvm.dgv_kbkList_Data.Count == 2); // its Loaded ran: dictionaries and KBK list loaded
             window.ReportsFolderAndProtokolsFolderSettings(folder, "");
             Assert.Equal(folder, Properties.Settings.Default.ReportsFolder);
 
