@@ -4,6 +4,13 @@ set -euo pipefail
 cd "$(dirname "$0")"
 ./services.sh
 # The program is written for a Russian desktop: dates, numbers and file names follow ru-RU.
+# xdg-open's MIME lookup and xchm need the locale itself to read the Cyrillic file names.
+locale -a | grep -qi '^ru_RU\.utf-\?8$' || {
+    command -v locale-gen >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq locales >/dev/null; }
+    sed -i 's/^# *ru_RU.UTF-8 UTF-8/ru_RU.UTF-8 UTF-8/' /etc/locale.gen
+    grep -q '^ru_RU.UTF-8 UTF-8' /etc/locale.gen || echo 'ru_RU.UTF-8 UTF-8' >> /etc/locale.gen
+    locale-gen >/dev/null
+}
 export LANG=ru_RU.UTF-8
 dotnet build 002_MOCross/src/MO_Cross.csproj -o build/app
 # Справка (PK_MO.chm) and the two links to the PDFs of Инструкции/ open in the system's viewers.
