@@ -46,11 +46,13 @@ namespace MO_Cross.Update
                 dbVersion = new System.Version(versionStr);
             }
             //validate file hichest version
-            var topFolder = Directory.GetDirectories("Scripts").FirstOrDefault();
-            // Only the first folder returned is checked, and the file system does not guarantee an
-            // order. A null topFolder gives a null file name, which differs from "init" and makes
-            // the Version constructor throw.
-            if (Path.GetFileName(topFolder) != "init")
+            var folders = Directory.GetDirectories("Scripts").Select(Path.GetFileName).ToList();
+            // Without a database version the "init" folder is checked when present; otherwise the
+            // highest numbered folder is checked. No such folder leaves the file version unknown.
+            var topFolder = dbVersion == null && folders.Contains("init")
+                ? "init"
+                : folders.Where(n => n != "init").OrderByDescending(n => new System.Version(n)).FirstOrDefault();
+            if (topFolder != null && topFolder != "init")
             {
                 fileVersion = new System.Version(Path.GetFileName(topFolder));
             }
@@ -136,7 +138,7 @@ namespace MO_Cross.Update
                             }
                         }
                         // All files of one folder commit together; any failure rolls back that
-                        // folder only, and the loop goes on to later folders.
+                        // folder and is passed on to the caller, so later folders do not run.
                         transaction.Commit();
                     }
                     catch (Exception e)
@@ -144,6 +146,7 @@ namespace MO_Cross.Update
                         transaction.Rollback();
                         Console.WriteLine(e.Message);
                         WriteLog(e.Message);
+                        throw;
                     }
                     finally
                     {
