@@ -58,10 +58,9 @@ namespace MO_Cross.Update
                 cur_version = new Version(cur_version_str);
             }
             up_version = GetUpdateVersion();
-            // This is true when there is neither an installed version nor a script folder, or when
-            // the newest folder is above the installed version. It is false when only one of the
-            // two exists.
-            if (cur_version == null && up_version == null || cur_version != null && up_version != null && up_version.CompareTo(cur_version) > 0)
+            // This is true when there is no installed version, or when the newest folder is above
+            // the installed version.
+            if (cur_version == null || up_version != null && up_version.CompareTo(cur_version) > 0)
                 return true;
             return false;
         }
@@ -79,7 +78,7 @@ namespace MO_Cross.Update
                 cur_version = new Version(cur_version_str);
             }
             WriteLog($"GetCurrentVersion()");
-            foreach (string DIR in Directory.GetDirectories("Scripts"))
+            foreach (string DIR in Directory.GetDirectories("Scripts").OrderBy(d => Version.TryParse(Path.GetFileName(d), out Version v) ? v : null))
             {
                 WriteLog($"Check folder {DIR}");
                 up_version = null;
