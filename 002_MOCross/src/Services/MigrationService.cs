@@ -79,9 +79,10 @@ public class MigrationService
         long rowCount = 0;
         var pkColumn = DetectPrimaryKey(mysql, map.MySqlTable);
 
-        // Keyset paging needs an integer primary key. Without one, the table is paged by offset,
-        // ordered by its first column.
+        // Keyset paging needs a single-column integer primary key. Without one, the table is paged
+        // by offset, ordered by all of its columns.
         var useKeyset = pkColumn != null;
+        var orderBy = useKeyset ? "" : GetAllColumnsOrder(mysql, map.MySqlTable);
         long lastId = 0;
         long offset = 0;
 
@@ -102,7 +103,7 @@ public class MigrationService
             // 5000, and the short last batch ends the loop.
             var selectSql = useKeyset
                 ? $"SELECT * FROM {map.MySqlTable} WHERE {pkColumn} > {lastId} ORDER BY {pkColumn} LIMIT {10000}"
-                : $"SELECT * FROM {map.MySqlTable} ORDER BY 1 LIMIT {10000} OFFSET {offset}";
+                : $"SELECT * FROM {map.MySqlTable} ORDER BY {orderBy} LIMIT {10000} OFFSET {offset}";
 
             // The reader is disposed at the end of each pass, before the next query, since a MySQL
             // connection serves one open reader at a time.
@@ -213,19 +214,28 @@ ORDER BY k.ORDINAL_POSITION";
         "int", "bigint", "smallint", "mediumint", "tinyint"
     };
         string? chosen = null;
+        var pkCount = 0;
 
-        // Takes the first integer column of the primary key in key order, and returns null if
-        // there is none.
+        // Returns the primary key column when the key is a single integer column, and null
+        // otherwise.
         while (r.Read())
         {
             var col = r.GetString(0);
             var typ = r.GetString(1);
+            pkCount++;
 
             if (chosen == null && intTypes.Contains(typ))
                 chosen = col;
         }
 
-        return chosen;
+        return pkCount == 1 ? chosen : null;
+    }
+
+    private string GetAllColumnsOrder(MySqlConnection mysql, string table)
+    {
+        using var cmd = new MySqlCommand($"SELECT * FROM {table} LIMIT 0", mysql);
+        using var r = cmd.ExecuteReader();
+        return string.Join(",", Enumerable.Range(1, r.FieldCount));
     }
     /// <summary>
     /// Collects the positions of the file_id and log_id columns, matched by exact, case-sensitive
@@ -367,6 +377,15 @@ ORDER BY ordinal_position";
 
                 case NpgsqlDbType.Bytea:
                     await writer.WriteAsync((byte[])value, targetType, ct);
+                    break;
+                case NpgsqlDbType.Uuid:
+                    await writer.WriteAsync(value is Guid g ? g : Guid.Parse(value.ToString()!), targetType, ct);
+                    break;
+                case NpgsqlDbType.Time:
+                    await writer.WriteAsync(value is TimeSpan ts ? ts : TimeSpan.Parse(value.ToString()!), targetType, ct);
+                    break;
+                case NpgsqlDbType.Jsonb:
+                    await writer.WriteAsync(value.ToString()!, targetType, ct);
                     break;
                 default:
                     await writer.WriteAsync(value.ToString()!, NpgsqlDbType.Text, ct);
