@@ -108,18 +108,20 @@ namespace MO_Cross.Views
                     switch (comboBoxFilter?.SelectedIndex)
                     {
                         case 0:
-                            // Field<string> needs a text column. A non-text column or a null cell
-                            // throws, and the catch below handles that. CopyToDataTable also
-                            // throws when no row matches, so in that case the unfiltered table is
+                            // Field<string> needs a text column. A non-text column throws, and
+                            // the catch below handles that. A null cell counts as empty text.
+                            // When no row matches, an empty table with the same columns is
                             // shown.
-                            dtDict = dtDict.AsEnumerable()
-      .Where(r => r.Field<string>(_filterColumn ?? "").ToUpper().Contains(textBoxFilterValue.Text.ToUpper()))
-      .CopyToDataTable();
+                            var rowsContains = dtDict.AsEnumerable()
+      .Where(r => (r.Field<string>(_filterColumn ?? "") ?? "").ToUpper().Contains(textBoxFilterValue.Text.ToUpper()))
+      .ToList();
+                            dtDict = rowsContains.Count > 0 ? rowsContains.CopyToDataTable() : dtDict.Clone();
                             break;
                         case 1:
-                            dtDict = dtDict.AsEnumerable()
-                                  .Where(r => r.Field<string>(_filterColumn ?? "").ToUpper().StartsWith(textBoxFilterValue.Text.ToUpper()))
-                                  .CopyToDataTable();
+                            var rowsStarts = dtDict.AsEnumerable()
+                                  .Where(r => (r.Field<string>(_filterColumn ?? "") ?? "").ToUpper().StartsWith(textBoxFilterValue.Text.ToUpper()))
+                                  .ToList();
+                            dtDict = rowsStarts.Count > 0 ? rowsStarts.CopyToDataTable() : dtDict.Clone();
                             break;
                         default:
                             throw new Exception();
