@@ -334,7 +334,15 @@ public partial class GetDataWindow : Window
     {
         buttonLoad.Content = "Загрузить";
         buttonLoad.IsEnabled = true;
-        MessageBoxManager.GetMessageBoxStandard("", "Загрузка файла(ов) завершена!").ShowAsync();
+        if (e.Error != null)
+        {
+            Services.Logger.Error(e.Error);
+            MessageBoxManager.GetMessageBoxStandard("Ошибка!", e.Error.Message).ShowAsync();
+        }
+        else if (parseError)
+            MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Ошибка при разборе файла(ов)!").ShowAsync();
+        else
+            MessageBoxManager.GetMessageBoxStandard("", "Загрузка файла(ов) завершена!").ShowAsync();
     }
 
     private static void SetProgressBarMaximum(ProgressBar progressBar, int maximum)
@@ -447,13 +455,13 @@ public partial class GetDataWindow : Window
 
 
 ";
-                // The name is identifier_date__time.txt. Dots and dashes in the date become "_",
+                // The name is identifier_date__time.txt. Dots, dashes and slashes in the date become "_",
                 // and colons in the time become "." because they are not allowed in file names.
                 // The exact text depends on the current culture.
                 File.AppendAllText(
                     tmpFolderPath + Path.DirectorySeparatorChar + row["Идентификатор файла"].ToString()
                         .Replace("*", "_")
-                    + "_" + DateTime.Now.ToShortDateString().Replace(".", "_").Replace("-", "_") + "__" +
+                    + "_" + DateTime.Now.ToShortDateString().Replace(".", "_").Replace("-", "_").Replace("/", "_") + "__" +
                     DateTime.Now.ToLongTimeString().Replace(".", "_").Replace("-", "_").Replace(":", ".") + ".txt",
                     tmpText);
             }
