@@ -239,7 +239,7 @@ namespace MO_Cross.Views
         /// </summary>
         private void trReports_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (null == ((HeaderedItemsControl)trReports.SelectedItem).Tag)
+            if (null == trReports.SelectedItem || null == ((HeaderedItemsControl)trReports.SelectedItem).Tag)
             {
                 return;
             }
