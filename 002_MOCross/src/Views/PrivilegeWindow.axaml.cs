@@ -67,10 +67,14 @@ public partial class PrivilegeWindow : Window
         {
             if (item.IsChecked==true)
             {
-                // Leaves a trailing "|", e.g. "A|B|". If nothing is ticked, the value is empty, so
-                // the next load grants every right again.
+                // Leaves a trailing "|", e.g. "A|B|". If nothing is ticked, the value is a lone "|",
+                // which matches no right on the next load.
                 _user.Privilege += item.Content?.ToString() + "|";
             }
+        }
+        if (_user.Privilege == "")
+        {
+            _user.Privilege = "|";
         }
         PgSQLWorker.ChangeUser(_user);
         Close();        
