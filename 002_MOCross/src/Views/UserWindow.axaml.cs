@@ -107,7 +107,7 @@ namespace MO_Cross.Views
                     }
                     if (PgSQLWorker.AddUser(user))
                     {
-                        string userinfo = JsonConvert.SerializeObject(user);
+                        string userinfo = SerializeWithoutPwd(user);
                         Properties.UsersSettings.Default.UsersInfo = userinfo;
                         Properties.UsersSettings.Default.Save();
                         Close();
@@ -122,7 +122,7 @@ namespace MO_Cross.Views
                 {
                     if (PgSQLWorker.ChangeUser(user))
                     {
-                        string userinfo = JsonConvert.SerializeObject(user);
+                        string userinfo = SerializeWithoutPwd(user);
                         Properties.UsersSettings.Default.UsersInfo = userinfo;
                         Properties.UsersSettings.Default.Save();
                         Close();
@@ -143,6 +143,23 @@ namespace MO_Cross.Views
         private void buttonCancel_Click(object sender, RoutedEventArgs e)
         {
             Close();
+        }
+
+        private static string SerializeWithoutPwd(User user)
+        {
+            string pwd = user.Pwd;
+            string pwdRep = user.PwdRep;
+            user.Pwd = null;
+            user.PwdRep = null;
+            try
+            {
+                return JsonConvert.SerializeObject(user);
+            }
+            finally
+            {
+                user.Pwd = pwd;
+                user.PwdRep = pwdRep;
+            }
         }
 
         private void Window_Closing(object sender, WindowClosingEventArgs e)
