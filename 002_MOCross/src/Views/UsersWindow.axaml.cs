@@ -38,8 +38,8 @@ public partial class UsersWindow : Window
             return;
         }
 
-        // This assumes the grid shows rows in the same order as DataGridView_Users_Data.
-        User u = MainView.mvm.DataGridView_Users_Data[dataGridView_Users.SelectedIndex];
+        // The user is taken from the grid's selected row, whatever the grid's sort order.
+        User u = dataGridView_Users.SelectedItem as User;
         if (u == null)
         {
             MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для редактирования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
@@ -86,7 +86,7 @@ public partial class UsersWindow : Window
             return;
         }
 
-        User u = MainView.mvm.DataGridView_Users_Data[dataGridView_Users.SelectedIndex];
+        User u = dataGridView_Users.SelectedItem as User;
         if (u == null)
         {
             MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для редактирования!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
@@ -125,7 +125,7 @@ public partial class UsersWindow : Window
             return;
         }
 
-        User selectedUser = MainView.mvm.DataGridView_Users_Data[dataGridView_Users.SelectedIndex];
+        User selectedUser = dataGridView_Users.SelectedItem as User;
         if (selectedUser == null)
         {
             MessageBoxManager.GetMessageBoxStandard("Ошибка!", "Выберите пользователя для удаления!", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
@@ -162,10 +162,10 @@ public partial class UsersWindow : Window
     private void dataGridView_Users_SelectionChanged(object sender, Avalonia.Controls.SelectionChangedEventArgs e)
     {
         // The index is -1 when nothing is selected, and SelectedUser then keeps its previous
-        // value. The grid's own index is read: the bound one is written back after this event.
+        // value. The grid's own selected row is read: the bound index is written back after this event.
         if (dataGridView_Users.SelectedIndex != -1)
         {
-            MainView.mvm.SelectedUser = MainView.mvm.DataGridView_Users_Data[dataGridView_Users.SelectedIndex];
+            MainView.mvm.SelectedUser = dataGridView_Users.SelectedItem as User;
         }
     }
 }
