@@ -43,6 +43,10 @@ namespace MO_Cross.Workers
             // Invoke is synchronous, so each consumed line waits for the UI thread. The check
             // stops Value at Maximum, so a file with more lines than Maximum just leaves the bar
             // full.
+            if (progressBar == null)
+            {
+                return;
+            }
             Dispatcher.UIThread.Invoke(new Action(() =>
             {
                 if (progressBar.Maximum > progressBar.Value)
@@ -121,6 +125,7 @@ namespace MO_Cross.Workers
                     try
                     {
                         next_line.Trim();
+                        string pass_line = next_line;
                         // Only the first character of the delimiter is used, and only line[1] is
                         // read, so a value that holds a colon is cut at it: "ИдФайл:a:b" stores
                         // "a". A line without any colon has no line[1], and the
@@ -854,6 +859,14 @@ namespace MO_Cross.Workers
                             line = next_line.Split(delimeter.ToCharArray()[0]);
                         }
 
+                        // A line that no branch consumed in this pass is skipped without making a row.
+                        if (ReferenceEquals(pass_line, next_line))
+                        {
+                            next_line = sr.ReadLine();
+                            UpdateProgressBar(progressBar);
+                            continue;
+                        }
+
                         // The row is added even if only the document fields were set in this pass.
                         BC_rows.Add(bc);
 
@@ -869,6 +882,11 @@ namespace MO_Cross.Workers
                     }
                 } // Закрывает цикл while
 
+                // Rows of the last document are written when the file ends without a closing "@@@".
+                if (BC_rows.Count > 0)
+                {
+                    PgSQLWorker.BulkInsertBcKls(BC_rows);
+                }
                 sr.Close();
                 // Status 1 is logged only when the loop ends without an exception.
                 PgSQLWorker.ImportLog(tf, 1);
