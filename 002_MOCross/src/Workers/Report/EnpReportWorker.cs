@@ -366,7 +366,7 @@ namespace MO_Cross.Workers.Report
                     sIsMo = ", 1";
 
                 if (reportFilter.reportParam.budget == "01-Федеральный")
-                    sIsMo = $", (coalesce(\r\n                            (select fed_bud from mo_dict.rnrdb where kbk = kbk and oktmo = min(s.oktmo) and year = {reportFilter.reportParam.year} limit 1),\r\n                            (select b.fed_bud from mo_dict.fed_budget b where b.kod = kbk and b.year = {reportFilter.reportParam.year} limit 1),\r\n                            0)/ 100.0)";
+                    sIsMo = $", (coalesce(\r\n                            (select fed_bud from mo_dict.rnrdb where kbk = s.kbk and oktmo = min(s.oktmo) and year = {reportFilter.reportParam.year} limit 1),\r\n                            (select b.fed_bud from mo_dict.fed_budget b where b.kod = kbk and b.year = {reportFilter.reportParam.year} limit 1),\r\n                            0)/ 100.0)";
                 if (reportFilter.reportParam.budget == "02-Субьекта РФ")
                     sIsMo = $", (coalesce(\r\n\t\t\t\t\t\t\t(select b.reg_bud from mo_dict.reg_budget b where b.kod = kbk and OKTMO = min(s.oktmo) and b.year = {reportFilter.reportParam.year} limit 1),\r\n\t\t\t\t\t\t\t(select b.reg_bud from mo_dict.fed_budget b where b.kod = kbk and b.year = {reportFilter.reportParam.year} limit 1),\r\n\t\t\t\t\t\t\t(select b.reg_bud from mo_dict.reg_budget b where b.kod = kbk and b.year = {reportFilter.reportParam.year} order by OKTMO limit 1),\r\n\t\t\t\t\t\t\t0)/ 100.0)";
                 if (reportFilter.reportParam.budget == "03-Местный бюджет")
@@ -379,7 +379,7 @@ namespace MO_Cross.Workers.Report
                     sIsMoLast = ", 1";
 
                 if (reportFilter.reportParam.budget == "01-Федеральный")
-                    sIsMoLast = $", (coalesce(\r\n\t\t\t\t\t\t\t(select fed_bud from mo_dict.rnrdb where kbk = kbk and oktmo = min(s.oktmo) and year = {Convert.ToInt32(reportFilter.reportParam.year) - 1} limit 1),\r\n\t\t\t\t\t\t\t(select b.fed_bud from mo_dict.fed_budget b where b.kod = kbk and b.year = {Convert.ToInt32(reportFilter.reportParam.year) - 1} limit 1),\r\n\t\t\t\t\t\t\t0)/ 100.0)";
+                    sIsMoLast = $", (coalesce(\r\n\t\t\t\t\t\t\t(select fed_bud from mo_dict.rnrdb where kbk = s.kbk and oktmo = min(s.oktmo) and year = {Convert.ToInt32(reportFilter.reportParam.year) - 1} limit 1),\r\n\t\t\t\t\t\t\t(select b.fed_bud from mo_dict.fed_budget b where b.kod = kbk and b.year = {Convert.ToInt32(reportFilter.reportParam.year) - 1} limit 1),\r\n\t\t\t\t\t\t\t0)/ 100.0)";
                 if (reportFilter.reportParam.budget == "02-Субьекта РФ")
                     sIsMoLast = $", (coalesce(\r\n\t\t\t\t\t\t\t(select b.reg_bud from mo_dict.reg_budget b where b.kod = kbk and OKTMO = min(s.oktmo) and b.year = {Convert.ToInt32(reportFilter.reportParam.year) - 1} limit 1),\r\n\t\t\t\t\t\t\t(select b.reg_bud from mo_dict.fed_budget b where b.kod = kbk and b.year = {Convert.ToInt32(reportFilter.reportParam.year) - 1} limit 1),\r\n\t\t\t\t\t\t\t(select b.reg_bud from mo_dict.reg_budget b where b.kod = kbk and b.year = {Convert.ToInt32(reportFilter.reportParam.year) - 1} order by OKTMO limit 1),\r\n\t\t\t\t\t\t\t0)/ 100.0)";
                 if (reportFilter.reportParam.budget == "03-Местный бюджет")
@@ -413,7 +413,7 @@ namespace MO_Cross.Workers.Report
                 if (reportFilter.reportParam.budget == "00-Все")
                     sIsMoBudget = ", 1";
                 if (reportFilter.reportParam.budget == "01-Федеральный")
-                    sIsMoBudget = $", (coalesce(\r\n\t\t\t\t\t\t\t(select fed_bud from mo_dict.rnrdb where kbk = kbk and oktmo = min(s.oktmo) and year = {reportFilter.reportParam.year} limit 1),\r\n\t\t\t\t\t\t\t(select b.fed_bud from mo_dict.fed_budget b where b.kod = kbk and b.year = {reportFilter.reportParam.year} limit 1),\r\n\t\t\t\t\t\t\t0)/ 100.0)";
+                    sIsMoBudget = $", (coalesce(\r\n\t\t\t\t\t\t\t(select fed_bud from mo_dict.rnrdb where kbk = s.kbk and oktmo = min(s.oktmo) and year = {reportFilter.reportParam.year} limit 1),\r\n\t\t\t\t\t\t\t(select b.fed_bud from mo_dict.fed_budget b where b.kod = kbk and b.year = {reportFilter.reportParam.year} limit 1),\r\n\t\t\t\t\t\t\t0)/ 100.0)";
                 if (reportFilter.reportParam.budget == "02-Субьекта РФ")
                     sIsMoBudget = $", (coalesce(\r\n\t\t\t\t\t\t\t(select b.reg_bud from mo_dict.reg_budget b where b.kod = kbk and OKTMO = min(s.oktmo) and b.year = {reportFilter.reportParam.year} limit 1),\r\n\t\t\t\t\t\t\t(select b.reg_bud from mo_dict.fed_budget b where b.kod = kbk and b.year = {reportFilter.reportParam.year} limit 1),\r\n\t\t\t\t\t\t\t(select b.reg_bud from mo_dict.reg_budget b where b.kod = kbk and b.year = {reportFilter.reportParam.year} order by OKTMO limit 1),\r\n\t\t\t\t\t\t\t0)/ 100.0)";
                 if (reportFilter.reportParam.budget == "03-Местный бюджет")
