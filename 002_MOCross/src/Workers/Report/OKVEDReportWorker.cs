@@ -228,6 +228,7 @@ namespace MO_Cross.Workers.Report
                         int startAlgRow = 0;
 
 
+                        var userKBK = reportFilter.reportParam.KBK;
                         dtKBK = await GetReportsDataAsync(reportFilter.reportName, list, 3, reportFilter);
                         for (int i = 0; i < dtKBK.Rows.Count; i++)
                         {
@@ -334,7 +335,7 @@ namespace MO_Cross.Workers.Report
                         lastRowNumKBK = sheetMain.LastRowNum;
 
                         ///Итоговая строка
-                        reportFilter.reportParam.KBK = "";
+                        reportFilter.reportParam.KBK = userKBK;
                         var dtItogoReport = await GetReportsDataAsync(reportFilter.reportName, list, 2, reportFilter);
 
                         for (int i = 0; i < dtItogoReport.Rows.Count; i++)
@@ -1348,7 +1349,7 @@ namespace MO_Cross.Workers.Report
 						group by okved,kbk,oktmo,Kod_np,status) t 
 					right join mo_dict.okved o on t.nokved >= o.nachalo and  t.nokved<=o.konec
 											and case when t.nokved = '000000' and status != '13' and kod_np != '19' then '1500'
-											         when t.nokved = '000000' and (status != '13' or kod_np != '19') then '1510'
+											         when t.nokved = '000000' then '1510'
                                                 else o.kod_str end = o.kod_str
 					group by o.name_str,o.okved,o.kod_str ) old
 					join
@@ -1383,6 +1384,7 @@ namespace MO_Cross.Workers.Report
 										{(string.IsNullOrEmpty(A_KBK) ? "" : " and a.\"S20300\"='" + A_KBK + "' ")}
 										{(string.IsNullOrEmpty(_parKBK) ? "" : " and a.\"S20300\" in (" + _parKBK + ") ")}
 										{(string.IsNullOrEmpty(_parIgonreKBK) ? "" : " and a.\"S20300\" not in (" + _parIgonreKBK + ") ")}
+										{(string.IsNullOrEmpty(A_KBKList) ? "" : " and a.\"S20300\" in (select KBK from mo_dict.listkbk2 k2 where k2.idParent = '" + A_KBKList + "') ")}
 										{(string.IsNullOrEmpty(A_npCode) ? "" : " and a.\"S10300\"='" + A_npCode + "' ")}
 										{(string.IsNullOrEmpty(A_npStatus) ? "" : " and a.\"S10200\" in (" + A_npStatus + ") ")}
 										{(string.IsNullOrEmpty(A_KBKElementCode) ? "" : " and SUBSTRING(a.\"S20300\",12,2) in (" + A_KBKElementCode + ") ")}	
