@@ -111,7 +111,7 @@ public partial class ReportsWindow : Window
     private void trReports_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Tree items without a Tag are ignored and leave the current report and filters unchanged.
-        if (((HeaderedItemsControl)trReports.SelectedItem).Tag == null)
+        if (trReports.SelectedItem == null || ((HeaderedItemsControl)trReports.SelectedItem).Tag == null)
         {
             return;
         }
