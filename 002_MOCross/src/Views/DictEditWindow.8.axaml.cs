@@ -312,7 +312,7 @@ namespace MO_Cross.Views;
             fileDialog.SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(excelPath);
             // The name is built from key, year and today's date, e.g. key "fed_budget", year 2023,
             // date "15.03.2023" gives "fed_budget_2023_15_03_2023.xlsx".
-            fileDialog.SuggestedFileName = dict+"_"+((this.cmbYear.SelectedItem as ComboBoxItem).Content) +"_"+ DateTime.Now.ToShortDateString().Replace(".", "_").Replace("-", "_") + ".xlsx";
+            fileDialog.SuggestedFileName = dict+"_"+((this.cmbYear.SelectedItem as ComboBoxItem).Content) +"_"+ DateTime.Now.ToShortDateString().Replace(".", "_").Replace("-", "_").Replace("/", "_") + ".xlsx";
             fileDialog.FileTypeChoices = [new FilePickerFileType("Excel files (*.xlsx)") { Patterns = ["*.xlsx"] }];
            
 

@@ -789,9 +789,9 @@ namespace MO_Cross.Views
 
             var dialog = new FilePickerSaveOptions();
             dialog.SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(excelPath);
-            // Dots and dashes from the culture's short date are turned into underscores in the
+            // Dots, dashes and slashes from the culture's short date are turned into underscores in the
             // suggested file name.
-            dialog.SuggestedFileName = $"Выгрузка_журнала_ПК_МО_{DateTime.Now.ToShortDateString().Replace(".", "_").Replace("-", "_")}.xlsx";
+            dialog.SuggestedFileName = $"Выгрузка_журнала_ПК_МО_{DateTime.Now.ToShortDateString().Replace(".", "_").Replace("-", "_").Replace("/", "_")}.xlsx";
 
 
             dialog.FileTypeChoices = [new FilePickerFileType("Excel files (*.xlsx)") { Patterns = new List<string> { "*.xlsx" } }];
