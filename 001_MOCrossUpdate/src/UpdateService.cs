@@ -100,8 +100,8 @@ namespace MO_Cross.Update
                     Console.WriteLine("Идёт обновлении базы данных, пожалуйста, подождите...");
                     NpgsqlConnection conn = new NpgsqlConnection(_connectionString);
                     conn.Open();
-                    // Each folder gets its own transaction. A failing file rolls back only that
-                    // folder, and the loop goes on with the next.
+                    // Each folder gets its own transaction. A failing file rolls back that folder
+                    // and is passed on to the caller, so later folders do not run.
                     NpgsqlTransaction transaction = conn.BeginTransaction();
                     try
                     {
@@ -128,7 +128,7 @@ namespace MO_Cross.Update
                         transaction.Rollback();
                         Console.WriteLine(ex.Message);
                         WriteLog($"{ex.Message}");
-
+                        throw;
                     }
                     finally
                     {
