@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Reflection;
 using System.Windows.Input;
 using Avalonia;
@@ -190,6 +191,17 @@ public class AdminTests
             c.IsChecked = (string)c.Content! is "Операции" or "Приём";
         Click(privileges.buttonSave);
         Assert.Equal("Операции|Приём|", vm.DataGridView_Users_Data.Single().Privilege);
+        // With every right unticked, the next opening still shows none ticked.
+        users.dataGridView_Users.SelectedIndex = 0;
+        Click(users.buttonPrivilege);
+        privileges = Opened<PrivilegeWindow>();
+        foreach (CheckBox c in privileges.checkedListBoxPrivilege.Items) c.IsChecked = false;
+        Click(privileges.buttonSave);
+        users.dataGridView_Users.SelectedIndex = 0;
+        Click(users.buttonPrivilege);
+        privileges = Opened<PrivilegeWindow>();
+        Assert.DoesNotContain(privileges.checkedListBoxPrivilege.Items.Cast<CheckBox>(), c => c.IsChecked == true);
+        privileges.Close();
 
         // A command run off the UI thread updates its buttons on the UI thread.
         users.dataGridView_Users.SelectedIndex = 0;
@@ -198,7 +210,20 @@ public class AdminTests
         Dispatcher.UIThread.RunJobs();
         Assert.True(users.buttonEdit.IsEffectivelyEnabled);
 
-        users.dataGridView_Users.SelectedIndex = 0;
+        // Sorted by login descending, the user added last is the first row, and the one deleted.
+        PgSQLWorker.AddUser(new User { Login = "zhukov", Pwd = "z" });
+        users.Close();
+        vm.ShowUsersWindow();
+        users = Opened<UsersWindow>();
+        users.dataGridView_Users.Columns[0].Sort(ListSortDirection.Descending);
+        Dispatcher.UIThread.RunJobs();
+        users.dataGridView_Users.SelectedItem = vm.DataGridView_Users_Data.Last();
+        Assert.Equal(0, users.dataGridView_Users.SelectedIndex);
+        Click(users.buttonDelete);
+        Answer("Вы желаете удалить пользователя zhukov?", "Yes");
+        Assert.Equal("sidorov", vm.DataGridView_Users_Data.Single().Login);
+
+        users.dataGridView_Users.SelectedItem = vm.DataGridView_Users_Data[0];
         Dispatcher.UIThread.RunJobs();
         ICommand delete = vm.DeleteUserCommand;
         vm.CurrentUser = PgSQLWorker.LoadUser("sidorov");
