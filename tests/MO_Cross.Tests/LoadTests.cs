@@ -224,6 +224,15 @@ public class LoadTests
         Assert.Equal("bank.xls;bank2.npe;enp.xml", Q("select string_agg(file_name, ';' order by file_name) from mo_enp.file_info"));
         Click(w.buttonUp);
         Assert.Equal(4, w.listBoxFiles.ItemCount);
+
+        // A file that its parser refuses: the load ends with an error, not with "завершена".
+        Write(Path.Combine(dir, "архив"), "other.xml", Encoding.UTF8, "<Документ/>");
+        w.listBoxFolders.SelectedIndex = 0;
+        w.listBoxFolders.RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null));
+        w.listBoxFiles.SelectedItem = "other.xml";
+        Click(w.buttonLoad);
+        Pump(() => w.buttonLoad.IsEnabled);
+        Assert.Contains(Box()!.GetVisualDescendants().OfType<TextBox>(), t => t.Text == "Ошибка при разборе файла(ов)!");
         Close(w);
     }
 
@@ -258,6 +267,12 @@ public class LoadTests
         // A TAX file with a bad number: the load is marked failed.
         FileWorker.ParseBcKls(Tax(dir, "TAX_2.txt", "сто"), new ProgressBar());
         Assert.Equal("Загружен с ошибкой", Q("select import_status from mo_data.import_log"));
+
+        // A line of an unknown key, an empty line, and no "@@@" after the last document: the load
+        // ends and keeps the rows of both documents.
+        var tax = Write(dir, "TAX_3.txt", Win1251, File.ReadAllText(Tax(dir, "TAX_3.txt"), Win1251).Replace("30200:40.50", "30200:40.50\n99999:x\n").TrimEnd('@', '\n'));
+        Assert.True(Task.Run(() => FileWorker.ParseBcKls(tax)).Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal("Успешно загружен|2", Q("""select concat_ws('|', l.import_status, (select count(*) from mo_data.bc_kls b where b.file_id = l.file_id)) from mo_data.import_log l where file_path like '%TAX_3.txt'"""));
     }
 
     static void AssertXlsx(string path, string header, int rows)
