@@ -27,7 +27,12 @@ public class ConnectionsTests
         Assert.Equal(1L, Db.Scalar("select count(*) from mo_auth.db_version"));
 
         Directory.CreateDirectory(Path.Combine("Scripts", "1.0.1"));
-        try { Assert.True(new UpdateService(Db.Cs).IsNeedUpdate()); }
+        try
+        {
+            Assert.True(new UpdateService(Db.Cs).IsNeedUpdate());
+            // No database yet, with a numbered folder beside init: the install is still needed.
+            Assert.True(new UpdateService(Db.Cs.Replace("Database=mo;", "Database=mo_none;")).IsNeedUpdate());
+        }
         finally { Directory.Delete(Path.Combine("Scripts", "1.0.1")); }
     }
 
