@@ -142,9 +142,11 @@ public class ReportTests
     [InlineData("mo_din_kv_oktmo", "dynamic", "Рублей", "02-Субьекта РФ", "", 900)] // 90% of 1000, B has no norm
     [InlineData("mo_k4nm1", "system", "Тыс. рублей", "", "year", 0.3)] // "За весь год"
     [InlineData("mo_enp_lastyear", "enp", "Рублей", "", "oktmo", 100)]
+    [InlineData("mo_enp_lastyear", "enp", "Рублей", "01-Федеральный", "rnrdb", 100)] // A's own federal share (100%), not B's (50%)
     public void UnitsBudgetsAndFiltersShapeTheFigure(string name, string tag, string unit, string budget, string filter, double figure)
     {
         Load();
+        if (filter == "rnrdb") Db.Scalar($"insert into mo_dict.rnrdb values ('{B}', '{O1}', 50, 2024), ('{A}', '{O1}', 100, 2024)");
         (int, int, int) at = tag switch { "budget" => (1, 9, 1), "debt" => (1, -1, 5), "dynamic" => (2, 14, 1), "system" => (1, 8, 3), _ => (1, 3, 6) };
         Assert.Equal(figure, Run(name, tag, at, p =>
         {
