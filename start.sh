@@ -12,7 +12,7 @@ locale -a | grep -qi '^ru_RU\.utf-\?8$' || {
     locale-gen >/dev/null
 }
 export LANG=ru_RU.UTF-8
-dotnet build 002_MOCross/src/MO_Cross.csproj -o build/app
+dotnet build MO_Cross/MO_Cross.csproj -o build/app
 # Справка (PK_MO.chm) and the two links to the PDFs of Инструкции/ open in the system's viewers.
 command -v xdg-open >/dev/null && command -v xchm >/dev/null && command -v mupdf >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq xdg-utils xchm mupdf >/dev/null; }
 cd build/app
