@@ -154,10 +154,10 @@ internal class DynamicReportWorker
     {
         DataTable dt_result = new DataTable();
         // Служебные переменные для управления отчетом
-        string filter = "";
-        string oktmoFilter = Prepare.prepareParamName(reportFilter.reportParam.KBK)?.Replace("'", "''");
-        string kbkFilter = Prepare.prepareParamName(reportFilter.reportParam.OKTMO)?.Replace("'", "''");
-        string oktmoShort = string.IsNullOrEmpty(reportFilter.reportParam.paymentType) ? "" : reportFilter.reportParam.paymentType[..2];
+        string query = "";
+        string kbkFilter = Prepare.prepareParamName(reportFilter.reportParam.KBK)?.Replace("'", "''");
+        string oktmoFilter = Prepare.prepareParamName(reportFilter.reportParam.OKTMO)?.Replace("'", "''");
+        string paymentTypeShort = string.IsNullOrEmpty(reportFilter.reportParam.paymentType) ? "" : reportFilter.reportParam.paymentType[..2];
         string kbkList = Prepare.prepareParamName(reportFilter.reportParam.KBKList)?.Replace("'", "''");
         string KBKElementCode = Prepare.prepareKBKElementCode(reportFilter.reportParam.KBKElementCode);
         string npCodeShort = string.IsNullOrEmpty(reportFilter.reportParam.npCode) ? "" : reportFilter.reportParam.npCode[..2].Replace("'", "''");
@@ -234,50 +234,50 @@ internal class DynamicReportWorker
         {
             if (list == 1 || list == 3) return null;
             string Where = "";
-            string uh = "";
-            if (oktmoShort == "01")
+            string sumColumns = "";
+            if (paymentTypeShort == "01")
             {
-                uh = """
+                sumColumns = """
                                     SUM("N30100") as NachUm, 
                                     SUM("N30200"-"N30300") as PostVoz 
                                 
                 """;
             }
-            if (oktmoShort == "02")
+            if (paymentTypeShort == "02")
             {
-                uh = """
+                sumColumns = """
                                     SUM((("N30110"))) as NachUm, 
                                     SUM((("N30210"))-(("N30310"))) as PostVoz 
                                 
                 """;
             }
-            if (oktmoShort == "03")
+            if (paymentTypeShort == "03")
             {
-                uh = """
+                sumColumns = """
                                     SUM((0+("N30120")+("N30130"))) as NachUm, 
                                     SUM((0+("N30220")+("N30230"))-(0+("N30320")+("N30330"))) as PostVoz 
                                 
                 """;
             }
-            if (oktmoShort == "04")
+            if (paymentTypeShort == "04")
             {
-                uh = """
+                sumColumns = """
                                     SUM((("N30120"))) as NachUm, 
                                     SUM((("N30220"))-(("N30320"))) as PostVoz 
                                 
                 """;
             }
-            if (oktmoShort == "05")
+            if (paymentTypeShort == "05")
             {
-                uh = """
+                sumColumns = """
                                     SUM((("N30130"))) as NachUm, 
                                     SUM((("N30230"))-(("N30330"))) as PostVoz 
                                 
                 """;
             }
-            if (oktmoShort == "06")
+            if (paymentTypeShort == "06")
             {
-                uh = """
+                sumColumns = """
                                      SUM((("N30140"))) as NachUm, 
                                      SUM((("N30240"))-(("N30340"))) as PostVoz 
                                  
@@ -286,12 +286,12 @@ internal class DynamicReportWorker
 
             string Query = $"""
                             (SELECT m.mn,
-                                            {uh}  
+                                            {sumColumns}  
                                          FROM  (
                                             SELECT f.file_month,coalesce(a."S20200",'--------') as OKTMO,a."S10100",a."S10200",a."S10300",a."S20200",a."S20300", a."N30100", a."N30200", a."N30300", a."N30110" AS "N30110", a."N30120" AS "N30120", a."N30130" AS "N30130", a."N30140" AS "N30140", a."N30210" AS "N30210", a."N30220" AS "N30220", a."N30230" AS "N30230", a."N30240" AS "N30240", a."N30310" AS "N30310", a."N30320" AS "N30320", a."N30330" AS "N30330", a."N30340" AS "N30340" 
                                             FROM  {forJoin} a join mo_data.file_info f on a.file_id = f.file_id where f.file_year = {reportFilter.reportParam.year} {(string.IsNullOrEmpty(reportFilter.reportParam.month) ? "" : " and f.file_month <= " + reportFilter.reportParam.month + " ")} 
-                                                {(string.IsNullOrEmpty(kbkFilter) ? "" : " and a.\"S20200\"='" + kbkFilter + "' ")}
-                                                {(string.IsNullOrEmpty(oktmoFilter) ? "" : " and a.\"S20300\"='" + oktmoFilter + "' ")}
+                                                {(string.IsNullOrEmpty(oktmoFilter) ? "" : " and a.\"S20200\"='" + oktmoFilter + "' ")}
+                                                {(string.IsNullOrEmpty(kbkFilter) ? "" : " and a.\"S20300\"='" + kbkFilter + "' ")}
                                                 {(string.IsNullOrEmpty(kbkList) ? "" : " and a.\"S20300\" in (select KBK from mo_dict.listkbk2 k2 where k2.idParent = '" + kbkList + "') ")}
                                                 {(string.IsNullOrEmpty(npCodeShort) ? "" : " and a.\"S10300\"='" + npCodeShort + "' ")}
                                                 {(string.IsNullOrEmpty(NPStatus) ? "" : " and a.\"S10200\" in (" + NPStatus + ") ")}
@@ -304,7 +304,7 @@ internal class DynamicReportWorker
                 """;
             if (list == 2)
             {
-                filter = $"""
+                query = $"""
 
                                                 SELECT coalesce(ROUND(NachUm/{divide},{round}),0) as NachUm
                                                 FROM {Query} 
@@ -315,7 +315,7 @@ internal class DynamicReportWorker
             }
             if (list == 4)
             {
-                filter = $"""
+                query = $"""
 
                                                 SELECT coalesce(ROUND(PostVoz/{divide},{round}),0) as PostVoz
                                                 FROM {Query} 
@@ -329,50 +329,50 @@ internal class DynamicReportWorker
         {
             if (list == 1 || list == 3) return null;
             string Where = "";
-            string uh = "";
-            if (oktmoShort == "01")
+            string sumColumns = "";
+            if (paymentTypeShort == "01")
             {
-                uh = """
+                sumColumns = """
                                     SUM("N30100") as NachUm, 
                                     SUM("N30200"-"N30300") as PostVoz 
                                 
                 """;
             }
-            if (oktmoShort == "02")
+            if (paymentTypeShort == "02")
             {
-                uh = """
+                sumColumns = """
                                     SUM((("N30110"))) as NachUm, 
                                     SUM((("N30210"))-(("N30310"))) as PostVoz 
                                 
                 """;
             }
-            if (oktmoShort == "03")
+            if (paymentTypeShort == "03")
             {
-                uh = """
+                sumColumns = """
                                     SUM((0+("N30120")+("N30130"))) as NachUm, 
                                     SUM((0+("N30220")+("N30230"))-(0+("N30320")+("N30330"))) as PostVoz 
                                 
                 """;
             }
-            if (oktmoShort == "04")
+            if (paymentTypeShort == "04")
             {
-                uh = """
+                sumColumns = """
                                     SUM((("N30120"))) as NachUm, 
                                     SUM((("N30220"))-(("N30320"))) as PostVoz 
                                 
                 """;
             }
-            if (oktmoShort == "05")
+            if (paymentTypeShort == "05")
             {
-                uh = """
+                sumColumns = """
                                     SUM((("N30130"))) as NachUm, 
                                     SUM((("N30230"))-(("N30330"))) as PostVoz 
                                 
                 """;
             }
-            if (oktmoShort == "06")
+            if (paymentTypeShort == "06")
             {
-                uh = """
+                sumColumns = """
                                      SUM((("N30140"))) as NachUm, 
                                      SUM((("N30240"))-(("N30340"))) as PostVoz 
                                  
@@ -381,12 +381,12 @@ internal class DynamicReportWorker
 
             string Query = $"""
                             (SELECT m.mn,
-                                            {uh}  
+                                            {sumColumns}  
                                          FROM  (
                                             SELECT f.file_month,coalesce(a."S20200",'--------') as OKTMO,a."S10100",a."S10200",a."S10300",a."S20200",a."S20300", a."N30100", a."N30200", a."N30300", a."N30110" AS "N30110", a."N30120" AS "N30120", a."N30130" AS "N30130", a."N30140" AS "N30140", a."N30210" AS "N30210", a."N30220" AS "N30220", a."N30230" AS "N30230", a."N30240" AS "N30240", a."N30310" AS "N30310", a."N30320" AS "N30320", a."N30330" AS "N30330", a."N30340" AS "N30340" 
                                             FROM  {forJoin} a join mo_data.file_info f on a.file_id = f.file_id where f.file_year = {reportFilter.reportParam.year} {(string.IsNullOrEmpty(reportFilter.reportParam.month) ? "" : " and f.file_month <= " + reportFilter.reportParam.month + " ")}
-                                                {(string.IsNullOrEmpty(kbkFilter) ? "" : " and a.\"S20200\"='" + kbkFilter + "' ")}
-                                                {(string.IsNullOrEmpty(oktmoFilter) ? "" : " and a.\"S20300\"='" + oktmoFilter + "' ")}
+                                                {(string.IsNullOrEmpty(oktmoFilter) ? "" : " and a.\"S20200\"='" + oktmoFilter + "' ")}
+                                                {(string.IsNullOrEmpty(kbkFilter) ? "" : " and a.\"S20300\"='" + kbkFilter + "' ")}
                                                 {(string.IsNullOrEmpty(kbkList) ? "" : " and a.\"S20300\" in (select KBK from mo_dict.listkbk2 k2 where k2.idParent = '" + kbkList + "') ")}
                                                 {(string.IsNullOrEmpty(npCodeShort) ? "" : " and a.\"S10300\"='" + npCodeShort + "' ")}
                                                 {(string.IsNullOrEmpty(NPStatus) ? "" : " and a.\"S10200\" in (" + NPStatus + ") ")}
@@ -399,7 +399,7 @@ internal class DynamicReportWorker
                 """;
             if (list == 2)
             {
-                filter = $"""
+                query = $"""
 
                                                 SELECT coalesce(ROUND(NachUm/{divide},{round}),0) as NachUm
                                                 FROM {Query} 
@@ -410,7 +410,7 @@ internal class DynamicReportWorker
             }
             if (list == 4)
             {
-                filter = $"""
+                query = $"""
 
                                                 SELECT coalesce(ROUND(PostVoz/{divide},{round}),0) as PostVoz
                                                 FROM {Query} 
@@ -422,53 +422,53 @@ internal class DynamicReportWorker
         }
         if (reportName == "mo_din_nedoimka")
         {
-            string uh = "";
-            if (oktmoShort == "01")
+            string sumColumns = "";
+            if (paymentTypeShort == "01")
             {
-                uh = """
+                sumColumns = """
                                      sum((0+("N40200")+("N40300")+("N40400")+(0))) AS NachUm
                 """;
             }
-            if (oktmoShort == "02")
+            if (paymentTypeShort == "02")
             {
-                uh = """
+                sumColumns = """
                                      sum((("N40200"))) AS NachUm
                 """;
             }
-            if (oktmoShort == "03")
+            if (paymentTypeShort == "03")
             {
-                uh = """
+                sumColumns = """
                                     sum((0+("N40300")+("N40400"))) AS NachUm
                 """;
             }
-            if (oktmoShort == "04")
+            if (paymentTypeShort == "04")
             {
-                uh = """
+                sumColumns = """
                                      sum((("N40300"))) AS NachUm
                 """;
             }
-            if (oktmoShort == "05")
+            if (paymentTypeShort == "05")
             {
-                uh = """
+                sumColumns = """
                                      sum((("N40400"))) AS NachUm
                 """;
             }
-            if (oktmoShort == "06")
+            if (paymentTypeShort == "06")
             {
-                uh = """
+                sumColumns = """
                                      sum((0)) AS NachUm
                 """;
             }
 
             string frmLvl1 = $"""
                               (SELECT "S20300" KBK,
-                                              {uh}  
+                                              {sumColumns}  
                                            FROM  (
                                               SELECT coalesce(a."S20200",'--------') as OKTMO,a.*	
                                               FROM  {forJoin} a join mo_data.file_info f on a.file_id = f.file_id where f.file_year = {reportFilter.reportParam.year} {(string.IsNullOrEmpty(reportFilter.reportParam.month) ? "" : " and f.file_month = " + reportFilter.reportParam.month + " ")}
                                                   and coalesce(a."S20300",'') != '' 
-                                                  {(string.IsNullOrEmpty(kbkFilter) ? "" : " and a.\"S20200\"='" + kbkFilter + "' ")}
-                                                  {(string.IsNullOrEmpty(oktmoFilter) ? "" : " and a.\"S20300\"='" + oktmoFilter + "' ")}
+                                                  {(string.IsNullOrEmpty(oktmoFilter) ? "" : " and a.\"S20200\"='" + oktmoFilter + "' ")}
+                                                  {(string.IsNullOrEmpty(kbkFilter) ? "" : " and a.\"S20300\"='" + kbkFilter + "' ")}
                                                   {(string.IsNullOrEmpty(kbkList) ? "" : " and a.\"S20300\" in (select KBK from mo_dict.listkbk2 k2 where k2.idParent = '" + kbkList + "') ")}
                                                   {(string.IsNullOrEmpty(npCodeShort) ? "" : " and a.\"S10300\"='" + npCodeShort + "' ")}
                                                   {(string.IsNullOrEmpty(NPStatus) ? "" : " and a.\"S10200\" in (" + NPStatus + ") ")}
@@ -479,13 +479,13 @@ internal class DynamicReportWorker
 
             string frmLvl2 = $"""
                               (SELECT "S20300" KBK,
-                                              {uh}  
+                                              {sumColumns}  
                                            FROM  (
                                               SELECT coalesce(a."S20200",'--------') as OKTMO,a.*	
                                               FROM  {forJoin} a join mo_data.file_info f on a.file_id = f.file_id where f.file_year = {reportFilter.reportParam.year} - 1 and f.file_month = 12
                                                   and coalesce(a."S20300",'') != '' 
-                                                  {(string.IsNullOrEmpty(kbkFilter) ? "" : " and a.\"S20200\"='" + kbkFilter + "' ")}
-                                                  {(string.IsNullOrEmpty(oktmoFilter) ? "" : " and a.\"S20300\"='" + oktmoFilter + "' ")}
+                                                  {(string.IsNullOrEmpty(oktmoFilter) ? "" : " and a.\"S20200\"='" + oktmoFilter + "' ")}
+                                                  {(string.IsNullOrEmpty(kbkFilter) ? "" : " and a.\"S20300\"='" + kbkFilter + "' ")}
                                                   {(string.IsNullOrEmpty(kbkList) ? "" : " and a.\"S20300\" in (select KBK from mo_dict.listkbk2 k2 where k2.idParent = '" + kbkList + "') ")}
                                                   {(string.IsNullOrEmpty(npCodeShort) ? "" : " and a.\"S10300\"='" + npCodeShort + "' ")}
                                                   {(string.IsNullOrEmpty(NPStatus) ? "" : " and a.\"S10200\" in (" + NPStatus + ") ")}
@@ -493,7 +493,7 @@ internal class DynamicReportWorker
                                               ) t  
                                               group by "S20300" )
                               """;
-            filter = $"""
+            query = $"""
                       select n_date.KBK,b.NAIM, coalesce(ROUND(n_jan.NachUm/{divide},{round}),0) as NachUmJan,coalesce(ROUND(n_date.NachUm/{divide},{round}),0) as NachUmDate
                       				, (case when n_jan.NachUm = 0 then 100 else coalesce(n_date.NachUm*100/n_jan.NachUm,100) end) - 100 Procent
                                       , ROUND((coalesce(n_date.NachUm,0)-coalesce(n_jan.NachUm,0))/{divide},{round}) summ
@@ -507,10 +507,10 @@ internal class DynamicReportWorker
 
 
 
-        PgSQLWorker sh = new PgSQLWorker();
+        PgSQLWorker pgSQLWorker = new PgSQLWorker();
         try
         {
-            dt_result = await sh.GetDataAsync(filter); 
+            dt_result = await pgSQLWorker.GetDataAsync(query); 
         }
         catch (Exception ex)
         {

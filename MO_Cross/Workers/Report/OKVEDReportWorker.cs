@@ -517,7 +517,7 @@ namespace MO_Cross.Workers.Report
             var A_npStatus = Prepare.prepareNPStatus(reportFilter.reportParam.npStatus);
 
             var measure = reportFilter.reportParam.measureUnit == "Тыс. рублей" ? 1000 : 1;
-            var nuWidgets = reportFilter.reportParam.isInteger == "Да" ? 0 : 2;
+            var round = reportFilter.reportParam.isInteger == "Да" ? 0 : 2;
             var isNull = reportFilter.reportParam.isNull == "Да" ? true : false;
 
             var itogo = reportFilter.reportParam.reportForm == Entity.ReportForm.KBK_OKTMO &&
@@ -658,8 +658,8 @@ namespace MO_Cross.Workers.Report
 
                 query = $@"
 					select o.name_str,null,null,o.okved
-						,ROUND(SUM(GR01)/{measure},{nuWidgets}),ROUND(SUM(GR02)/{measure},{nuWidgets}),ROUND(SUM(GR03)/{measure},{nuWidgets}),ROUND(SUM(GR04)/{measure},{nuWidgets}),ROUND(SUM(GR05)/{measure},{nuWidgets})
-						,ROUND(SUM(GR06)/{measure},{nuWidgets}),ROUND(SUM(GR07)/{measure},{nuWidgets}),ROUND(SUM(GR08)/{measure},{nuWidgets}),ROUND(SUM(GR09)/{measure},{nuWidgets}),ROUND(SUM(GR10)/{measure},{nuWidgets}),ROUND(SUM(GR11)/{measure},{nuWidgets})
+						,ROUND(SUM(GR01)/{measure},{round}),ROUND(SUM(GR02)/{measure},{round}),ROUND(SUM(GR03)/{measure},{round}),ROUND(SUM(GR04)/{measure},{round}),ROUND(SUM(GR05)/{measure},{round})
+						,ROUND(SUM(GR06)/{measure},{round}),ROUND(SUM(GR07)/{measure},{round}),ROUND(SUM(GR08)/{measure},{round}),ROUND(SUM(GR09)/{measure},{round}),ROUND(SUM(GR10)/{measure},{round}),ROUND(SUM(GR11)/{measure},{round})
 					from 
 						(select kbk,oktmo,Kod_np,okved,status,
 								{qPartOtchet1}
@@ -859,8 +859,8 @@ namespace MO_Cross.Workers.Report
                     {
                         query = $@"
 								select kbk
-									,ROUND(SUM(GR01)/{measure},{nuWidgets}),ROUND(SUM(GR02)/{measure},{nuWidgets}),ROUND(SUM(GR03)/{measure},{nuWidgets}),ROUND(SUM(GR04)/{measure},{nuWidgets}),ROUND(SUM(GR05)/{measure},{nuWidgets})
-									,ROUND(SUM(GR06)/{measure},{nuWidgets}),ROUND(SUM(GR07)/{measure},{nuWidgets}),ROUND(SUM(GR08)/{measure},{nuWidgets}),ROUND(SUM(GR09)/{measure},{nuWidgets}),ROUND(SUM(GR10)/{measure},{nuWidgets}),ROUND(SUM(GR11)/{measure},{nuWidgets})
+									,ROUND(SUM(GR01)/{measure},{round}),ROUND(SUM(GR02)/{measure},{round}),ROUND(SUM(GR03)/{measure},{round}),ROUND(SUM(GR04)/{measure},{round}),ROUND(SUM(GR05)/{measure},{round})
+									,ROUND(SUM(GR06)/{measure},{round}),ROUND(SUM(GR07)/{measure},{round}),ROUND(SUM(GR08)/{measure},{round}),ROUND(SUM(GR09)/{measure},{round}),ROUND(SUM(GR10)/{measure},{round}),ROUND(SUM(GR11)/{measure},{round})
 									,b.naim
 								from {addFielter}  
 								LEFT JOIN (select KOD, max(NAIM) NAIM from mo_dict.KBK group by KOD) b ON b.KOD = kbk
@@ -874,8 +874,8 @@ namespace MO_Cross.Workers.Report
                     {
                         query = $@"
                             SELECT '{itogo}'
-									,ROUND(SUM(GR01)/{measure},{nuWidgets}),ROUND(SUM(GR02)/{measure},{nuWidgets}),ROUND(SUM(GR03)/{measure},{nuWidgets}),ROUND(SUM(GR04)/{measure},{nuWidgets}),ROUND(SUM(GR05)/{measure},{nuWidgets})
-									,ROUND(SUM(GR06)/{measure},{nuWidgets}),ROUND(SUM(GR07)/{measure},{nuWidgets}),ROUND(SUM(GR08)/{measure},{nuWidgets}),ROUND(SUM(GR09)/{measure},{nuWidgets}),ROUND(SUM(GR10)/{measure},{nuWidgets}),ROUND(SUM(GR11)/{measure},{nuWidgets})
+									,ROUND(SUM(GR01)/{measure},{round}),ROUND(SUM(GR02)/{measure},{round}),ROUND(SUM(GR03)/{measure},{round}),ROUND(SUM(GR04)/{measure},{round}),ROUND(SUM(GR05)/{measure},{round})
+									,ROUND(SUM(GR06)/{measure},{round}),ROUND(SUM(GR07)/{measure},{round}),ROUND(SUM(GR08)/{measure},{round}),ROUND(SUM(GR09)/{measure},{round}),ROUND(SUM(GR10)/{measure},{round}),ROUND(SUM(GR11)/{measure},{round})
 								from {addFielter}  
                             ";
                     }
@@ -897,8 +897,8 @@ namespace MO_Cross.Workers.Report
                     {
                         query = $@"
 								select OKTMO
-									,ROUND(SUM(GR01)/{measure},{nuWidgets}),ROUND(SUM(GR02)/{measure},{nuWidgets}),ROUND(SUM(GR03)/{measure},{nuWidgets}),ROUND(SUM(GR04)/{measure},{nuWidgets}),ROUND(SUM(GR05)/{measure},{nuWidgets})
-									,ROUND(SUM(GR06)/{measure},{nuWidgets}),ROUND(SUM(GR07)/{measure},{nuWidgets}),ROUND(SUM(GR08)/{measure},{nuWidgets}),ROUND(SUM(GR09)/{measure},{nuWidgets}),ROUND(SUM(GR10)/{measure},{nuWidgets}),ROUND(SUM(GR11)/{measure},{nuWidgets})
+									,ROUND(SUM(GR01)/{measure},{round}),ROUND(SUM(GR02)/{measure},{round}),ROUND(SUM(GR03)/{measure},{round}),ROUND(SUM(GR04)/{measure},{round}),ROUND(SUM(GR05)/{measure},{round})
+									,ROUND(SUM(GR06)/{measure},{round}),ROUND(SUM(GR07)/{measure},{round}),ROUND(SUM(GR08)/{measure},{round}),ROUND(SUM(GR09)/{measure},{round}),ROUND(SUM(GR10)/{measure},{round}),ROUND(SUM(GR11)/{measure},{round})
 									,b.naim
 								from {addFielter}  
 								LEFT JOIN mo_dict.OKTMO b ON b.KOD = OKTMO
@@ -912,8 +912,8 @@ namespace MO_Cross.Workers.Report
                     {
                         query = $@"
                             SELECT ' '
-									,ROUND(SUM(GR01)/{measure},{nuWidgets}),ROUND(SUM(GR02)/{measure},{nuWidgets}),ROUND(SUM(GR03)/{measure},{nuWidgets}),ROUND(SUM(GR04)/{measure},{nuWidgets}),ROUND(SUM(GR05)/{measure},{nuWidgets})
-									,ROUND(SUM(GR06)/{measure},{nuWidgets}),ROUND(SUM(GR07)/{measure},{nuWidgets}),ROUND(SUM(GR08)/{measure},{nuWidgets}),ROUND(SUM(GR09)/{measure},{nuWidgets}),ROUND(SUM(GR10)/{measure},{nuWidgets}),ROUND(SUM(GR11)/{measure},{nuWidgets})
+									,ROUND(SUM(GR01)/{measure},{round}),ROUND(SUM(GR02)/{measure},{round}),ROUND(SUM(GR03)/{measure},{round}),ROUND(SUM(GR04)/{measure},{round}),ROUND(SUM(GR05)/{measure},{round})
+									,ROUND(SUM(GR06)/{measure},{round}),ROUND(SUM(GR07)/{measure},{round}),ROUND(SUM(GR08)/{measure},{round}),ROUND(SUM(GR09)/{measure},{round}),ROUND(SUM(GR10)/{measure},{round}),ROUND(SUM(GR11)/{measure},{round})
 								from {addFielter}  
 								LEFT JOIN mo_dict.OKTMO b ON b.KOD = OKTMO
 								";
@@ -1120,9 +1120,9 @@ namespace MO_Cross.Workers.Report
                 {
                     query = $@"
                     select o.name_str,null,null,o.okved
-						,ROUND(SUM(gr02{qList}+gr05{qList}+gr09{qList}+gr12{qList})/{measure},{nuWidgets})
-						,ROUND(SUM(GR02{qList})/{measure},{nuWidgets}),ROUND(SUM(GR03{qList})/{measure},{nuWidgets}),ROUND(SUM(GR04{qList})/{measure},{nuWidgets}),ROUND(SUM(GR05{qList})/{measure},{nuWidgets}),ROUND(SUM(GR06{qList})/{measure},{nuWidgets}),ROUND(SUM(GR07{qList})/{measure},{nuWidgets})
-						,ROUND(SUM(GR08{qList})/{measure},{nuWidgets}),ROUND(SUM(GR09{qList})/{measure},{nuWidgets}),ROUND(SUM(GR10{qList})/{measure},{nuWidgets}),ROUND(SUM(GR11{qList})/{measure},{nuWidgets}),ROUND(SUM(GR12{qList})/{measure},{nuWidgets})
+						,ROUND(SUM(gr02{qList}+gr05{qList}+gr09{qList}+gr12{qList})/{measure},{round})
+						,ROUND(SUM(GR02{qList})/{measure},{round}),ROUND(SUM(GR03{qList})/{measure},{round}),ROUND(SUM(GR04{qList})/{measure},{round}),ROUND(SUM(GR05{qList})/{measure},{round}),ROUND(SUM(GR06{qList})/{measure},{round}),ROUND(SUM(GR07{qList})/{measure},{round})
+						,ROUND(SUM(GR08{qList})/{measure},{round}),ROUND(SUM(GR09{qList})/{measure},{round}),ROUND(SUM(GR10{qList})/{measure},{round}),ROUND(SUM(GR11{qList})/{measure},{round}),ROUND(SUM(GR12{qList})/{measure},{round})
 					from {addFielter} 
 					join mo_dict.okved o on t.nokved >= o.nachalo and  t.nokved<=o.konec
 											and case when t.nokved = '000000' and status != '13' and kod_np != '19' then '1500'
@@ -1138,9 +1138,9 @@ namespace MO_Cross.Workers.Report
                 {
                     query = $@"
                     select 'Всего',null,null,''
-						,ROUND(SUM(gr02{qList}+gr05{qList}+gr09{qList}+gr12{qList})/{measure},{nuWidgets})
-						,ROUND(SUM(GR02{qList})/{measure},{nuWidgets}),ROUND(SUM(GR03{qList})/{measure},{nuWidgets}),ROUND(SUM(GR04{qList})/{measure},{nuWidgets}),ROUND(SUM(GR05{qList})/{measure},{nuWidgets}),ROUND(SUM(GR06{qList})/{measure},{nuWidgets}),ROUND(SUM(GR07{qList})/{measure},{nuWidgets})
-						,ROUND(SUM(GR08{qList})/{measure},{nuWidgets}),ROUND(SUM(GR09{qList})/{measure},{nuWidgets}),ROUND(SUM(GR10{qList})/{measure},{nuWidgets}),ROUND(SUM(GR11{qList})/{measure},{nuWidgets}),ROUND(SUM(GR12{qList})/{measure},{nuWidgets})
+						,ROUND(SUM(gr02{qList}+gr05{qList}+gr09{qList}+gr12{qList})/{measure},{round})
+						,ROUND(SUM(GR02{qList})/{measure},{round}),ROUND(SUM(GR03{qList})/{measure},{round}),ROUND(SUM(GR04{qList})/{measure},{round}),ROUND(SUM(GR05{qList})/{measure},{round}),ROUND(SUM(GR06{qList})/{measure},{round}),ROUND(SUM(GR07{qList})/{measure},{round})
+						,ROUND(SUM(GR08{qList})/{measure},{round}),ROUND(SUM(GR09{qList})/{measure},{round}),ROUND(SUM(GR10{qList})/{measure},{round}),ROUND(SUM(GR11{qList})/{measure},{round}),ROUND(SUM(GR12{qList})/{measure},{round})
 					from {addFielter} {isZeroOstat}
                             ";
                 }
@@ -1203,7 +1203,7 @@ namespace MO_Cross.Workers.Report
                 }
 
                 query = $@"
-					select o.name_str,null,null,o.okved,ROUND(SUM(GR01)/{measure},{nuWidgets}),ROUND(SUM(GR02)/{measure},{nuWidgets}),ROUND(SUM(GR03)/{measure},{nuWidgets})
+					select o.name_str,null,null,o.okved,ROUND(SUM(GR01)/{measure},{round}),ROUND(SUM(GR02)/{measure},{round}),ROUND(SUM(GR03)/{measure},{round})
 					from 
 						(select kbk,oktmo,Kod_np,okved,status,
 								{qPartOtchet3}
@@ -1310,7 +1310,7 @@ namespace MO_Cross.Workers.Report
                 query = $@"
 					select old.name_str,null,null,old.okved,old.g2, new.g2, new.g2 - old.g2, case when old.g2 = 0 then 0 else (new.g2*100)/old.g2 end
 					from
-						(select o.name_str,o.okved,o.kod_str,ROUND(SUM(coalesce(GR01,0))/{measure},{nuWidgets}) g1,ROUND(SUM(coalesce(GR02,0))/{measure},{nuWidgets}) g2,ROUND(SUM(coalesce(GR03,0))/{measure},{nuWidgets}) g3
+						(select o.name_str,o.okved,o.kod_str,ROUND(SUM(coalesce(GR01,0))/{measure},{round}) g1,ROUND(SUM(coalesce(GR02,0))/{measure},{round}) g2,ROUND(SUM(coalesce(GR03,0))/{measure},{round}) g3
 					from 
 						(select kbk,oktmo,Kod_np,okved,status,
 							 {qPartOtchet3}
@@ -1353,7 +1353,7 @@ namespace MO_Cross.Workers.Report
                                                 else o.kod_str end = o.kod_str
 					group by o.name_str,o.okved,o.kod_str ) old
 					join
-										(select o.name_str,o.okved,o.kod_str,ROUND(SUM(coalesce(GR01,0))/{measure},{nuWidgets}) g1,ROUND(SUM(coalesce(GR02,0))/{measure},{nuWidgets}) g2,ROUND(SUM(coalesce(GR03,0))/{measure},{nuWidgets}) g3
+										(select o.name_str,o.okved,o.kod_str,ROUND(SUM(coalesce(GR01,0))/{measure},{round}) g1,ROUND(SUM(coalesce(GR02,0))/{measure},{round}) g2,ROUND(SUM(coalesce(GR03,0))/{measure},{round}) g3
 					from 
 						(select kbk,oktmo,Kod_np,okved,status,
 							 {qPartOtchet3}
@@ -1506,7 +1506,7 @@ namespace MO_Cross.Workers.Report
                     {
                         query = $@"
 							select kbk
-								,ROUND(SUM(GR01)/{measure},{nuWidgets}),ROUND(SUM(GR02)/{measure},{nuWidgets}),ROUND(SUM(GR03)/{measure},{nuWidgets}) 
+								,ROUND(SUM(GR01)/{measure},{round}),ROUND(SUM(GR02)/{measure},{round}),ROUND(SUM(GR03)/{measure},{round}) 
 								,b.naim
 							from {addFielter}  
 							LEFT JOIN (select KOD, max(NAIM) NAIM from mo_dict.KBK group by KOD) b ON b.KOD = kbk
@@ -1520,7 +1520,7 @@ namespace MO_Cross.Workers.Report
                     {
                         query = $@"
                             SELECT '{itogo}'
-								,ROUND(SUM(GR01)/{measure},{nuWidgets}),ROUND(SUM(GR02)/{measure},{nuWidgets}),ROUND(SUM(GR03)/{measure},{nuWidgets}) 
+								,ROUND(SUM(GR01)/{measure},{round}),ROUND(SUM(GR02)/{measure},{round}),ROUND(SUM(GR03)/{measure},{round}) 
 							from {addFielter}  
                             ";
                     }
@@ -1542,7 +1542,7 @@ namespace MO_Cross.Workers.Report
                     {
                         query = $@"
 							select OKTMO
-								,ROUND(SUM(GR01)/{measure},{nuWidgets}),ROUND(SUM(GR02)/{measure},{nuWidgets}),ROUND(SUM(GR03)/{measure},{nuWidgets}) 
+								,ROUND(SUM(GR01)/{measure},{round}),ROUND(SUM(GR02)/{measure},{round}),ROUND(SUM(GR03)/{measure},{round}) 
 								,b.naim
 							from {addFielter}  
 							LEFT JOIN mo_dict.OKTMO b ON b.KOD = OKTMO
@@ -1556,7 +1556,7 @@ namespace MO_Cross.Workers.Report
                     {
                         query = $@"
                             SELECT ' '
-								,ROUND(SUM(GR01)/{measure},{nuWidgets}),ROUND(SUM(GR02)/{measure},{nuWidgets}),ROUND(SUM(GR03)/{measure},{nuWidgets}) 
+								,ROUND(SUM(GR01)/{measure},{round}),ROUND(SUM(GR02)/{measure},{round}),ROUND(SUM(GR03)/{measure},{round}) 
 							from {addFielter}  
 							LEFT JOIN mo_dict.OKTMO b ON b.KOD = OKTMO
 							";

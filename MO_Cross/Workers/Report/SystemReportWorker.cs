@@ -309,8 +309,8 @@ namespace MO_Cross.Workers.Report
             var npCode = Prepare.prepareParamName(reportFilter.reportParam.npCode)?.Replace("'", "''");
             var npStatus = Prepare.prepareNPStatus(reportFilter.reportParam.npStatus);
 
-            int minValue = reportFilter.reportParam.measureUnit == "Тыс. рублей" ? 1000 : 1;
-            int intValue = reportFilter.reportParam.isInteger == "Да" ? 0 : 2;
+            int divide = reportFilter.reportParam.measureUnit == "Тыс. рублей" ? 1000 : 1;
+            int round = reportFilter.reportParam.isInteger == "Да" ? 0 : 2;
             var isNull = reportFilter.reportParam.isNull == "Да" ? true : false;
 
             if (reportFilter.reportParam.reportForm == Entity.ReportForm.KBK_OKTMO)
@@ -558,10 +558,10 @@ namespace MO_Cross.Workers.Report
 									)  t ) t
 				";
 
-                var reg01 = $@"coalesce(ROUND(SUM(GR0010)/{minValue},{intValue}),0) as GR0010, coalesce(ROUND(SUM(GR0020)/{minValue},{intValue}),0) as GR0020,' ' space0,coalesce(ROUND(SUM(GR0021)/{minValue},{intValue}),0) as GR0021, coalesce(ROUND(SUM(GR0023)/{minValue},{intValue}),0) as GR0023,coalesce(ROUND(SUM(GR0025)/{minValue},{intValue}),0) as GR0025, coalesce(ROUND(SUM(GR0027)/{minValue},{intValue}),0) as GR0027,coalesce(ROUND(SUM(GR0050)/{minValue},{intValue}),0) as GR0050, coalesce(ROUND(SUM(GR0060)/{minValue},{intValue}),0) as GR0060,coalesce(ROUND(SUM(GR0070)/{minValue},{intValue}),0) as GR0070,' ' space1 , coalesce(ROUND(SUM(GR0201)/{minValue},{intValue}),0) as GR0201,coalesce(ROUND(SUM(GR0203)/{minValue},{intValue}),0) as GR0203, coalesce(ROUND(SUM(GR0205)/{minValue},{intValue}),0) as GR0205,coalesce(ROUND(SUM(GR0207)/{minValue},{intValue}),0) as GR0207, coalesce(ROUND(SUM(GR0210)/{minValue},{intValue}),0) as GR0210,coalesce(ROUND(SUM(GR0211)/{minValue},{intValue}),0) as GR0211, coalesce(ROUND(SUM(GR0212)/{minValue},{intValue}),0) as GR0212,coalesce(ROUND(SUM(GR0214)/{minValue},{intValue}),0) as GR0214, coalesce(ROUND(SUM(GR0215)/{minValue},{intValue}),0) as GR0215,coalesce(ROUND(SUM(GR0220)/{minValue},{intValue}),0) as GR0220 ";
-                var reg02 = $@"coalesce(ROUND(SUM(GR0010 * fed_bud)/{minValue},{intValue}),0) as GR0010, coalesce(ROUND(SUM(GR0020 * fed_bud)/{minValue},{intValue}),0) as GR0020,' ' space0,coalesce(ROUND(SUM(GR0021 * fed_bud)/{minValue},{intValue}),0) as GR0021, coalesce(ROUND(SUM(GR0023 * fed_bud)/{minValue},{intValue}),0) as GR0023,coalesce(ROUND(SUM(GR0025 * fed_bud)/{minValue},{intValue}),0) as GR0025, coalesce(ROUND(SUM(GR0027 * fed_bud)/{minValue},{intValue}),0) as GR0027,coalesce(ROUND(SUM(GR0050 * fed_bud)/{minValue},{intValue}),0) as GR0050, coalesce(ROUND(SUM(GR0060 * fed_bud)/{minValue},{intValue}),0) as GR0060,coalesce(ROUND(SUM(GR0070 * fed_bud)/{minValue},{intValue}),0) as GR0070,' ' space1 , coalesce(ROUND(SUM(GR0201 * fed_bud)/{minValue},{intValue}),0) as GR0201,coalesce(ROUND(SUM(GR0203 * fed_bud)/{minValue},{intValue}),0) as GR0203, coalesce(ROUND(SUM(GR0205 * fed_bud)/{minValue},{intValue}),0) as GR0205,coalesce(ROUND(SUM(GR0207 * fed_bud)/{minValue},{intValue}),0) as GR0207, coalesce(ROUND(SUM(GR0210 * fed_bud)/{minValue},{intValue}),0) as GR0210,coalesce(ROUND(SUM(GR0211 * fed_bud)/{minValue},{intValue}),0) as GR0211, coalesce(ROUND(SUM(GR0212 * fed_bud)/{minValue},{intValue}),0) as GR0212,coalesce(ROUND(SUM(GR0214 * fed_bud)/{minValue},{intValue}),0) as GR0214, coalesce(ROUND(SUM(GR0215 * fed_bud)/{minValue},{intValue}),0) as GR0215,coalesce(ROUND(SUM(GR0220 * fed_bud)/{minValue},{intValue}),0) as GR0220 ";
-                var reg03 = $@"coalesce(ROUND(SUM(GR0010 * reg_bud)/{minValue},{intValue}),0) as GR0010, coalesce(ROUND(SUM(GR0020 * reg_bud)/{minValue},{intValue}),0) as GR0020,' ' space0,coalesce(ROUND(SUM(GR0021 * reg_bud)/{minValue},{intValue}),0) as GR0021, coalesce(ROUND(SUM(GR0023 * reg_bud)/{minValue},{intValue}),0) as GR0023,coalesce(ROUND(SUM(GR0025 * reg_bud)/{minValue},{intValue}),0) as GR0025, coalesce(ROUND(SUM(GR0027 * reg_bud)/{minValue},{intValue}),0) as GR0027,coalesce(ROUND(SUM(GR0050 * reg_bud)/{minValue},{intValue}),0) as GR0050, coalesce(ROUND(SUM(GR0060 * reg_bud)/{minValue},{intValue}),0) as GR0060,coalesce(ROUND(SUM(GR0070 * reg_bud)/{minValue},{intValue}),0) as GR0070,' ' space1 , coalesce(ROUND(SUM(GR0201 * reg_bud)/{minValue},{intValue}),0) as GR0201,coalesce(ROUND(SUM(GR0203 * reg_bud)/{minValue},{intValue}),0) as GR0203, coalesce(ROUND(SUM(GR0205 * reg_bud)/{minValue},{intValue}),0) as GR0205,coalesce(ROUND(SUM(GR0207 * reg_bud)/{minValue},{intValue}),0) as GR0207, coalesce(ROUND(SUM(GR0210 * reg_bud)/{minValue},{intValue}),0) as GR0210,coalesce(ROUND(SUM(GR0211 * reg_bud)/{minValue},{intValue}),0) as GR0211, coalesce(ROUND(SUM(GR0212 * reg_bud)/{minValue},{intValue}),0) as GR0212,coalesce(ROUND(SUM(GR0214 * reg_bud)/{minValue},{intValue}),0) as GR0214, coalesce(ROUND(SUM(GR0215 * reg_bud)/{minValue},{intValue}),0) as GR0215,coalesce(ROUND(SUM(GR0220 * reg_bud)/{minValue},{intValue}),0) as GR0220 ";
-                var reg04 = $@"coalesce(ROUND(SUM(GR0010 * local_bud)/{minValue},{intValue}),0) as GR0010, coalesce(ROUND(SUM(GR0020 * local_bud)/{minValue},{intValue}),0) as GR0020,' ' space0,coalesce(ROUND(SUM(GR0021 * local_bud)/{minValue},{intValue}),0) as GR0021, coalesce(ROUND(SUM(GR0023 * local_bud)/{minValue},{intValue}),0) as GR0023,coalesce(ROUND(SUM(GR0025 * local_bud)/{minValue},{intValue}),0) as GR0025, coalesce(ROUND(SUM(GR0027 * local_bud)/{minValue},{intValue}),0) as GR0027,coalesce(ROUND(SUM(GR0050 * local_bud)/{minValue},{intValue}),0) as GR0050, coalesce(ROUND(SUM(GR0060 * local_bud)/{minValue},{intValue}),0) as GR0060,coalesce(ROUND(SUM(GR0070 * local_bud)/{minValue},{intValue}),0) as GR0070,' ' space1 , coalesce(ROUND(SUM(GR0201 * local_bud)/{minValue},{intValue}),0) as GR0201,coalesce(ROUND(SUM(GR0203 * local_bud)/{minValue},{intValue}),0) as GR0203, coalesce(ROUND(SUM(GR0205 * local_bud)/{minValue},{intValue}),0) as GR0205,coalesce(ROUND(SUM(GR0207 * local_bud)/{minValue},{intValue}),0) as GR0207, coalesce(ROUND(SUM(GR0210 * local_bud)/{minValue},{intValue}),0) as GR0210,coalesce(ROUND(SUM(GR0211 * local_bud)/{minValue},{intValue}),0) as GR0211, coalesce(ROUND(SUM(GR0212 * local_bud)/{minValue},{intValue}),0) as GR0212,coalesce(ROUND(SUM(GR0214 * local_bud)/{minValue},{intValue}),0) as GR0214, coalesce(ROUND(SUM(GR0215 * local_bud)/{minValue},{intValue}),0) as GR0215,coalesce(ROUND(SUM(GR0220 * local_bud)/{minValue},{intValue}),0) as GR0220 ";
+                var reg01 = $@"coalesce(ROUND(SUM(GR0010)/{divide},{round}),0) as GR0010, coalesce(ROUND(SUM(GR0020)/{divide},{round}),0) as GR0020,' ' space0,coalesce(ROUND(SUM(GR0021)/{divide},{round}),0) as GR0021, coalesce(ROUND(SUM(GR0023)/{divide},{round}),0) as GR0023,coalesce(ROUND(SUM(GR0025)/{divide},{round}),0) as GR0025, coalesce(ROUND(SUM(GR0027)/{divide},{round}),0) as GR0027,coalesce(ROUND(SUM(GR0050)/{divide},{round}),0) as GR0050, coalesce(ROUND(SUM(GR0060)/{divide},{round}),0) as GR0060,coalesce(ROUND(SUM(GR0070)/{divide},{round}),0) as GR0070,' ' space1 , coalesce(ROUND(SUM(GR0201)/{divide},{round}),0) as GR0201,coalesce(ROUND(SUM(GR0203)/{divide},{round}),0) as GR0203, coalesce(ROUND(SUM(GR0205)/{divide},{round}),0) as GR0205,coalesce(ROUND(SUM(GR0207)/{divide},{round}),0) as GR0207, coalesce(ROUND(SUM(GR0210)/{divide},{round}),0) as GR0210,coalesce(ROUND(SUM(GR0211)/{divide},{round}),0) as GR0211, coalesce(ROUND(SUM(GR0212)/{divide},{round}),0) as GR0212,coalesce(ROUND(SUM(GR0214)/{divide},{round}),0) as GR0214, coalesce(ROUND(SUM(GR0215)/{divide},{round}),0) as GR0215,coalesce(ROUND(SUM(GR0220)/{divide},{round}),0) as GR0220 ";
+                var reg02 = $@"coalesce(ROUND(SUM(GR0010 * fed_bud)/{divide},{round}),0) as GR0010, coalesce(ROUND(SUM(GR0020 * fed_bud)/{divide},{round}),0) as GR0020,' ' space0,coalesce(ROUND(SUM(GR0021 * fed_bud)/{divide},{round}),0) as GR0021, coalesce(ROUND(SUM(GR0023 * fed_bud)/{divide},{round}),0) as GR0023,coalesce(ROUND(SUM(GR0025 * fed_bud)/{divide},{round}),0) as GR0025, coalesce(ROUND(SUM(GR0027 * fed_bud)/{divide},{round}),0) as GR0027,coalesce(ROUND(SUM(GR0050 * fed_bud)/{divide},{round}),0) as GR0050, coalesce(ROUND(SUM(GR0060 * fed_bud)/{divide},{round}),0) as GR0060,coalesce(ROUND(SUM(GR0070 * fed_bud)/{divide},{round}),0) as GR0070,' ' space1 , coalesce(ROUND(SUM(GR0201 * fed_bud)/{divide},{round}),0) as GR0201,coalesce(ROUND(SUM(GR0203 * fed_bud)/{divide},{round}),0) as GR0203, coalesce(ROUND(SUM(GR0205 * fed_bud)/{divide},{round}),0) as GR0205,coalesce(ROUND(SUM(GR0207 * fed_bud)/{divide},{round}),0) as GR0207, coalesce(ROUND(SUM(GR0210 * fed_bud)/{divide},{round}),0) as GR0210,coalesce(ROUND(SUM(GR0211 * fed_bud)/{divide},{round}),0) as GR0211, coalesce(ROUND(SUM(GR0212 * fed_bud)/{divide},{round}),0) as GR0212,coalesce(ROUND(SUM(GR0214 * fed_bud)/{divide},{round}),0) as GR0214, coalesce(ROUND(SUM(GR0215 * fed_bud)/{divide},{round}),0) as GR0215,coalesce(ROUND(SUM(GR0220 * fed_bud)/{divide},{round}),0) as GR0220 ";
+                var reg03 = $@"coalesce(ROUND(SUM(GR0010 * reg_bud)/{divide},{round}),0) as GR0010, coalesce(ROUND(SUM(GR0020 * reg_bud)/{divide},{round}),0) as GR0020,' ' space0,coalesce(ROUND(SUM(GR0021 * reg_bud)/{divide},{round}),0) as GR0021, coalesce(ROUND(SUM(GR0023 * reg_bud)/{divide},{round}),0) as GR0023,coalesce(ROUND(SUM(GR0025 * reg_bud)/{divide},{round}),0) as GR0025, coalesce(ROUND(SUM(GR0027 * reg_bud)/{divide},{round}),0) as GR0027,coalesce(ROUND(SUM(GR0050 * reg_bud)/{divide},{round}),0) as GR0050, coalesce(ROUND(SUM(GR0060 * reg_bud)/{divide},{round}),0) as GR0060,coalesce(ROUND(SUM(GR0070 * reg_bud)/{divide},{round}),0) as GR0070,' ' space1 , coalesce(ROUND(SUM(GR0201 * reg_bud)/{divide},{round}),0) as GR0201,coalesce(ROUND(SUM(GR0203 * reg_bud)/{divide},{round}),0) as GR0203, coalesce(ROUND(SUM(GR0205 * reg_bud)/{divide},{round}),0) as GR0205,coalesce(ROUND(SUM(GR0207 * reg_bud)/{divide},{round}),0) as GR0207, coalesce(ROUND(SUM(GR0210 * reg_bud)/{divide},{round}),0) as GR0210,coalesce(ROUND(SUM(GR0211 * reg_bud)/{divide},{round}),0) as GR0211, coalesce(ROUND(SUM(GR0212 * reg_bud)/{divide},{round}),0) as GR0212,coalesce(ROUND(SUM(GR0214 * reg_bud)/{divide},{round}),0) as GR0214, coalesce(ROUND(SUM(GR0215 * reg_bud)/{divide},{round}),0) as GR0215,coalesce(ROUND(SUM(GR0220 * reg_bud)/{divide},{round}),0) as GR0220 ";
+                var reg04 = $@"coalesce(ROUND(SUM(GR0010 * local_bud)/{divide},{round}),0) as GR0010, coalesce(ROUND(SUM(GR0020 * local_bud)/{divide},{round}),0) as GR0020,' ' space0,coalesce(ROUND(SUM(GR0021 * local_bud)/{divide},{round}),0) as GR0021, coalesce(ROUND(SUM(GR0023 * local_bud)/{divide},{round}),0) as GR0023,coalesce(ROUND(SUM(GR0025 * local_bud)/{divide},{round}),0) as GR0025, coalesce(ROUND(SUM(GR0027 * local_bud)/{divide},{round}),0) as GR0027,coalesce(ROUND(SUM(GR0050 * local_bud)/{divide},{round}),0) as GR0050, coalesce(ROUND(SUM(GR0060 * local_bud)/{divide},{round}),0) as GR0060,coalesce(ROUND(SUM(GR0070 * local_bud)/{divide},{round}),0) as GR0070,' ' space1 , coalesce(ROUND(SUM(GR0201 * local_bud)/{divide},{round}),0) as GR0201,coalesce(ROUND(SUM(GR0203 * local_bud)/{divide},{round}),0) as GR0203, coalesce(ROUND(SUM(GR0205 * local_bud)/{divide},{round}),0) as GR0205,coalesce(ROUND(SUM(GR0207 * local_bud)/{divide},{round}),0) as GR0207, coalesce(ROUND(SUM(GR0210 * local_bud)/{divide},{round}),0) as GR0210,coalesce(ROUND(SUM(GR0211 * local_bud)/{divide},{round}),0) as GR0211, coalesce(ROUND(SUM(GR0212 * local_bud)/{divide},{round}),0) as GR0212,coalesce(ROUND(SUM(GR0214 * local_bud)/{divide},{round}),0) as GR0214, coalesce(ROUND(SUM(GR0215 * local_bud)/{divide},{round}),0) as GR0215,coalesce(ROUND(SUM(GR0220 * local_bud)/{divide},{round}),0) as GR0220 ";
                 if (list == 1)
                 {
                     sql = $@"
@@ -672,15 +672,15 @@ namespace MO_Cross.Workers.Report
                 string cond3BC_F_ = "";
                 if (list == 6)
                 {
-                    cond2BC_F_ = $", ROUND(SUM(coalesce(gr13_3,0))/{minValue},{intValue}) gr13";
+                    cond2BC_F_ = $", ROUND(SUM(coalesce(gr13_3,0))/{divide},{round}) gr13";
                 }
                 if (list == 1)
                 {
-                    cond2BC_F_ = $", ROUND(SUM(coalesce(gr131,0))/{minValue},{intValue}) gr13";
+                    cond2BC_F_ = $", ROUND(SUM(coalesce(gr131,0))/{divide},{round}) gr13";
                 }
                 if (list == 1)
                 {
-                    cond3BC_F_ = $", ROUND(SUM(coalesce(gr141,0))/{minValue},{intValue}) gr14";
+                    cond3BC_F_ = $", ROUND(SUM(coalesce(gr141,0))/{divide},{round}) gr14";
                 }
 
                 string cond_NA = "";
@@ -873,9 +873,9 @@ namespace MO_Cross.Workers.Report
                 if (part == 1)
                 {
                     sql = $@"
-                    select ROUND(SUM(coalesce({condBC_F_},0))/{minValue},{intValue})
-						,ROUND(SUM(coalesce(GR02{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR03{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR04{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR05{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR06{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR07{admData_F},0))/{minValue},{intValue})
-						,ROUND(SUM(coalesce(GR08{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR09{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR10{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR11{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR12{admData_F},0))/{minValue},{intValue})
+                    select ROUND(SUM(coalesce({condBC_F_},0))/{divide},{round})
+						,ROUND(SUM(coalesce(GR02{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR03{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR04{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR05{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR06{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR07{admData_F},0))/{divide},{round})
+						,ROUND(SUM(coalesce(GR08{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR09{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR10{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR11{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR12{admData_F},0))/{divide},{round})
 						{cond2BC_F_}{cond3BC_F_}
 					from {condBC_F} 
 					right join mo_dict.okved_system o on t.nokved >= o.nachalo and  t.nokved<=o.konec
@@ -890,9 +890,9 @@ namespace MO_Cross.Workers.Report
                 {
                     sql = $@" 
 					select sum(gr1),sum(gr2),sum(gr3),sum(gr4),sum(gr5),sum(gr6),sum(gr7),sum(gr8),sum(gr9),sum(gr10),sum(gr11),sum(gr12){(string.IsNullOrEmpty(cond2BC_F_) ? "" : ",sum(gr13)")}
-					from (select ROUND(SUM(coalesce({condBC_F_},0))/{minValue},{intValue}) gr1
-							,ROUND(SUM(coalesce(GR02{admData_F},0))/{minValue},{intValue})  gr2,ROUND(SUM(coalesce(GR03{admData_F},0))/{minValue},{intValue}) gr3,ROUND(SUM(coalesce(GR04{admData_F},0))/{minValue},{intValue}) gr4,ROUND(SUM(coalesce(GR05{admData_F},0))/{minValue},{intValue}) gr5,ROUND(SUM(coalesce(GR06{admData_F},0))/{minValue},{intValue}) gr6,ROUND(SUM(coalesce(GR07{admData_F},0))/{minValue},{intValue}) gr7
-							,ROUND(SUM(coalesce(GR08{admData_F},0))/{minValue},{intValue}) gr8,ROUND(SUM(coalesce(GR09{admData_F},0))/{minValue},{intValue}) gr9,ROUND(SUM(coalesce(GR10{admData_F},0))/{minValue},{intValue}) gr10,ROUND(SUM(coalesce(GR11{admData_F},0))/{minValue},{intValue}) gr11,ROUND(SUM(coalesce(GR12{admData_F},0))/{minValue},{intValue}) gr12
+					from (select ROUND(SUM(coalesce({condBC_F_},0))/{divide},{round}) gr1
+							,ROUND(SUM(coalesce(GR02{admData_F},0))/{divide},{round})  gr2,ROUND(SUM(coalesce(GR03{admData_F},0))/{divide},{round}) gr3,ROUND(SUM(coalesce(GR04{admData_F},0))/{divide},{round}) gr4,ROUND(SUM(coalesce(GR05{admData_F},0))/{divide},{round}) gr5,ROUND(SUM(coalesce(GR06{admData_F},0))/{divide},{round}) gr6,ROUND(SUM(coalesce(GR07{admData_F},0))/{divide},{round}) gr7
+							,ROUND(SUM(coalesce(GR08{admData_F},0))/{divide},{round}) gr8,ROUND(SUM(coalesce(GR09{admData_F},0))/{divide},{round}) gr9,ROUND(SUM(coalesce(GR10{admData_F},0))/{divide},{round}) gr10,ROUND(SUM(coalesce(GR11{admData_F},0))/{divide},{round}) gr11,ROUND(SUM(coalesce(GR12{admData_F},0))/{divide},{round}) gr12
 							{cond2BC_F_}{cond3BC_F_}
 						from {condBC_F} 
 						right join mo_dict.okved_system o on t.nokved >= o.nachalo and  t.nokved<=o.konec
@@ -1097,9 +1097,9 @@ namespace MO_Cross.Workers.Report
                 if (part == 1)
                 {
                     sql = $@"
-                    select ROUND(SUM(coalesce(gr02{admData_F}+gr04{admData_F}+gr10{admData_F}+gr14{admData_F},0))/{minValue},{intValue})
-						,ROUND(SUM(coalesce(GR02{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR03{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR04{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR05{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR06{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR07{admData_F},0))/{minValue},{intValue})
-						,ROUND(SUM(coalesce(GR08{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR09{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR10{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR11{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR12{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR13{admData_F},0))/{minValue},{intValue}),ROUND(SUM(coalesce(GR14{admData_F},0))/{minValue},{intValue})
+                    select ROUND(SUM(coalesce(gr02{admData_F}+gr04{admData_F}+gr10{admData_F}+gr14{admData_F},0))/{divide},{round})
+						,ROUND(SUM(coalesce(GR02{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR03{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR04{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR05{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR06{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR07{admData_F},0))/{divide},{round})
+						,ROUND(SUM(coalesce(GR08{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR09{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR10{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR11{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR12{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR13{admData_F},0))/{divide},{round}),ROUND(SUM(coalesce(GR14{admData_F},0))/{divide},{round})
 					from {condBC_F} 
 					right join mo_dict.okved_system o on t.nokved >= o.nachalo and  t.nokved<=o.konec
 											and (case when t.nokved = '000000' and status != '13' and kod_np != '19' then '1500'
@@ -1113,9 +1113,9 @@ namespace MO_Cross.Workers.Report
                 {
                     sql = $@" 
 					select sum(gr1),sum(gr2),sum(gr3),sum(gr4),sum(gr5),sum(gr6),sum(gr7),sum(gr8),sum(gr9),sum(gr10),sum(gr11),sum(gr12)
-					from (select ROUND(SUM(coalesce(gr02{admData_F}+gr04{admData_F}+gr10{admData_F}+gr14{admData_F},0))/{minValue},{intValue}) gr1
-							,ROUND(SUM(coalesce(GR02{admData_F},0))/{minValue},{intValue})  gr2,ROUND(SUM(coalesce(GR03{admData_F},0))/{minValue},{intValue}) gr3,ROUND(SUM(coalesce(GR04{admData_F},0))/{minValue},{intValue}) gr4,ROUND(SUM(coalesce(GR05{admData_F},0))/{minValue},{intValue}) gr5,ROUND(SUM(coalesce(GR06{admData_F},0))/{minValue},{intValue}) gr6,ROUND(SUM(coalesce(GR07{admData_F},0))/{minValue},{intValue}) gr7
-							,ROUND(SUM(coalesce(GR08{admData_F},0))/{minValue},{intValue}) gr8,ROUND(SUM(coalesce(GR09{admData_F},0))/{minValue},{intValue}) gr9,ROUND(SUM(coalesce(GR10{admData_F},0))/{minValue},{intValue}) gr10,ROUND(SUM(coalesce(GR11{admData_F},0))/{minValue},{intValue}) gr11,ROUND(SUM(coalesce(GR12{admData_F},0))/{minValue},{intValue}) gr12,ROUND(SUM(coalesce(GR13{admData_F},0))/{minValue},{intValue}) gr13,ROUND(SUM(coalesce(GR14{admData_F},0))/{minValue},{intValue}) gr14
+					from (select ROUND(SUM(coalesce(gr02{admData_F}+gr04{admData_F}+gr10{admData_F}+gr14{admData_F},0))/{divide},{round}) gr1
+							,ROUND(SUM(coalesce(GR02{admData_F},0))/{divide},{round})  gr2,ROUND(SUM(coalesce(GR03{admData_F},0))/{divide},{round}) gr3,ROUND(SUM(coalesce(GR04{admData_F},0))/{divide},{round}) gr4,ROUND(SUM(coalesce(GR05{admData_F},0))/{divide},{round}) gr5,ROUND(SUM(coalesce(GR06{admData_F},0))/{divide},{round}) gr6,ROUND(SUM(coalesce(GR07{admData_F},0))/{divide},{round}) gr7
+							,ROUND(SUM(coalesce(GR08{admData_F},0))/{divide},{round}) gr8,ROUND(SUM(coalesce(GR09{admData_F},0))/{divide},{round}) gr9,ROUND(SUM(coalesce(GR10{admData_F},0))/{divide},{round}) gr10,ROUND(SUM(coalesce(GR11{admData_F},0))/{divide},{round}) gr11,ROUND(SUM(coalesce(GR12{admData_F},0))/{divide},{round}) gr12,ROUND(SUM(coalesce(GR13{admData_F},0))/{divide},{round}) gr13,ROUND(SUM(coalesce(GR14{admData_F},0))/{divide},{round}) gr14
 						from {condBC_F} 
 						right join mo_dict.okved_system o on t.nokved >= o.nachalo and  t.nokved<=o.konec
 												and (case when t.nokved = '000000' and status != '13' and kod_np != '19' then '1500'
@@ -1208,7 +1208,7 @@ namespace MO_Cross.Workers.Report
                 if (list == 1)
                 {
                     sql = $@"
-                            SELECT b.NAIM, ""S20300"",'',coalesce(ROUND(SUM(NachUm)/{minValue},{intValue}),0) gr01,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr02,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr03,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr04
+                            SELECT b.NAIM, ""S20300"",'',coalesce(ROUND(SUM(NachUm)/{divide},{round}),0) gr01,coalesce(ROUND(SUM(PostVoz)/{divide},{round}),0) gr02,coalesce(ROUND(SUM(PostVoz)/{divide},{round}),0) gr03,coalesce(ROUND(SUM(PostVoz)/{divide},{round}),0) gr04
                             FROM {Ba1NM} LEFT JOIN (select KOD, max(NAIM) NAIM from mo_dict.KBK group by KOD) b ON b.KOD =""S20300"" 
 							GROUP BY ""S20300"",b.NAIM  
 							ORDER BY ""S20300"",b.NAIM 
@@ -1218,7 +1218,7 @@ namespace MO_Cross.Workers.Report
                 if (list == 2)
                 {
                     sql = $@"
-                            SELECT b.NAIM, ""S20300"",'',coalesce(ROUND(SUM(NachUm)/{minValue},{intValue}),0) gr01,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr02
+                            SELECT b.NAIM, ""S20300"",'',coalesce(ROUND(SUM(NachUm)/{divide},{round}),0) gr01,coalesce(ROUND(SUM(PostVoz)/{divide},{round}),0) gr02
                             FROM {Ba1NM} LEFT JOIN (select KOD, max(NAIM) NAIM from mo_dict.KBK group by KOD) b ON b.KOD =""S20300"" 
 							where b.KOD in ('18210909000000000110','18210909010010000110','18210909020070000110','18210909030080000110','18210908020060000140','18210908030070000140','18210908040080000140')
 							GROUP BY ""S20300"",b.NAIM  
@@ -1228,7 +1228,7 @@ namespace MO_Cross.Workers.Report
                 if (list == 3)
                 {
                     sql = $@"
-                            SELECT b.NAIM, ""S20300"",'',coalesce(ROUND(SUM(NachUm)/{minValue},{intValue}),0) gr01,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr02,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr03,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr04,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr05,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr06,coalesce(ROUND(SUM(PostVoz)/{minValue},{intValue}),0) gr07
+                            SELECT b.NAIM, ""S20300"",'',coalesce(ROUND(SUM(NachUm)/{divide},{round}),0) gr01,coalesce(ROUND(SUM(PostVoz)/{divide},{round}),0) gr02,coalesce(ROUND(SUM(PostVoz)/{divide},{round}),0) gr03,coalesce(ROUND(SUM(PostVoz)/{divide},{round}),0) gr04,coalesce(ROUND(SUM(PostVoz)/{divide},{round}),0) gr05,coalesce(ROUND(SUM(PostVoz)/{divide},{round}),0) gr06,coalesce(ROUND(SUM(PostVoz)/{divide},{round}),0) gr07
                             FROM {Ba1NM} LEFT JOIN (select KOD, max(NAIM) NAIM from mo_dict.KBK group by KOD) b ON b.KOD =""S20300"" 
 							where b.KOD in ('18210501000000000110','18210501010010000110','18210501011010000110','18210501012010000110','18210501020010000110','18210501021010000110','18210501022010000110','18210501030010000110','18210501050010000110','18210502000020000110','18210502010020000110','18210502020020000110','18210503000010000110','18210503010010000110','18210503020010000110','18210504000020000110','18210504010020000110','18210504020020000110','18210504030020000110','18210504040020000110','18210504050020000110','18210911000020000110','18210911010020000110','18210911020020000110')
 							GROUP BY ""S20300"",b.NAIM  
@@ -1239,12 +1239,12 @@ namespace MO_Cross.Workers.Report
             }
 
 
-            PgSQLWorker dt = new PgSQLWorker();
+            PgSQLWorker pgSQLWorker = new PgSQLWorker();
 
             //Выполняем запрос
             try
             {
-                dt_result = await dt.GetDataAsync(sql);
+                dt_result = await pgSQLWorker.GetDataAsync(sql);
             }
             catch (Exception any)
             {
