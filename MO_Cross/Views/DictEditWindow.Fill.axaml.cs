@@ -291,12 +291,11 @@ namespace MO_Cross.Views
                     dgvDict.Columns.Add(new DataGridTextColumn { Header = "Норма отчисления в бюджет Пенсионного фонда РФ", Binding = new Binding { Path = "BUD_PFR" } });
 
 
-                    // This list holds FedBudget rows.
-                    var oktmo_list = new List<FedBudget>();
+                    var fedBudget_list = new List<FedBudget>();
 
                     foreach (DataRow item_row in dtDict.Rows)
                     {
-                        oktmo_list.Add(new FedBudget()
+                        fedBudget_list.Add(new FedBudget()
                         {
                             KOD = item_row["KOD"].ToString(),
                             NAIM = item_row["NAIM"].ToString(),
@@ -316,7 +315,7 @@ namespace MO_Cross.Views
                             BUD_PFR = item_row["BUD_PFR"].ToString()
                         });
                     }
-                    MainView.mvm.FedBudget_dict_Data = new ObservableCollection<FedBudget>(oktmo_list);
+                    MainView.mvm.FedBudget_dict_Data = new ObservableCollection<FedBudget>(fedBudget_list);
                     dgvDict.ItemsSource = MainView.mvm.FedBudget_dict_Data;
                 }
 
@@ -345,13 +344,13 @@ namespace MO_Cross.Views
                     dgvDict.Columns.Add(new DataGridTextColumn { Header = "Код ОКАТО", Binding = new Binding { Path = "OKATO" } });
 
 
-                    var oktmo_list = new List<RegBudget>();
+                    var regBudget_list = new List<RegBudget>();
 
                     foreach (DataRow item_row in dtDict.Rows)
                     {
                         // Every column listed in the headers above is read here. A query without
                         // OKATO or OKTMO throws on the first row.
-                        oktmo_list.Add(new RegBudget()
+                        regBudget_list.Add(new RegBudget()
                         {
                             OKTMO = item_row["OKTMO"].ToString(),
                             KOD = item_row["KOD"].ToString(),
@@ -373,7 +372,7 @@ namespace MO_Cross.Views
 
                         });
                     }
-                    MainView.mvm.RegBudget_dict_Data = new ObservableCollection<RegBudget>(oktmo_list);
+                    MainView.mvm.RegBudget_dict_Data = new ObservableCollection<RegBudget>(regBudget_list);
                     dgvDict.ItemsSource = MainView.mvm.RegBudget_dict_Data;
                 }
 
