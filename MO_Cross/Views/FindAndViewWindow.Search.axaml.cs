@@ -77,7 +77,7 @@ public partial class FindAndViewWindow : Window
                 MainView.mvm.dgvFindResult_Data = new System.Collections.ObjectModel.ObservableCollection<FindResult>(GetDataByFilters(filters));
 
                 // Отображение данных в DataGrid
-                for (int i = 0; i < 59; i++)
+                for (int i = 0; i < ListFieldsLB.Items.Count; i++)
                 {
                     var t = (CheckBox)((ListBoxItem)ListFieldsLB.Items[i]!).Content!;
                     MainView.mvm.dgvFindResult_Data_IsVisible[i] = t.IsChecked!.Value;

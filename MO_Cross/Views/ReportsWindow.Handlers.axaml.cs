@@ -152,7 +152,7 @@ public partial class ReportsWindow : Window
 
         Report report = FillReportFilterChoise();
 
-        if ((HeaderedItemsControl)trReports.SelectedItem == null)
+        if (trReports.SelectedItem == null)
         {
             btnRunReport.IsEnabled = true;
             return;
