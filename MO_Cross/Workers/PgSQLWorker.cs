@@ -954,10 +954,9 @@ namespace MO_Cross.Workers
         #region Добавление записей в БД
         public static void BulkInsertOKVED(List<OKVED> list)
         {
-            var cs = _cs_data;
             ExecuteNonQuery($@"DELETE from mo_dict.okved_all;", _cs_data);
 
-            using (var connection = new NpgsqlConnection(cs))
+            using (var connection = new NpgsqlConnection(_cs_data))
             {
                 connection.Open();
                 List<string> parts = new List<string>();
@@ -986,10 +985,9 @@ namespace MO_Cross.Workers
 
         public static void BulkInsertOKTMO(List<OKTMO> list)
         {
-            var cs = _cs_data;
             ExecuteNonQuery($@"DELETE from mo_dict.oktmo;", _cs_data);
 
-            using (var connection = new NpgsqlConnection(cs))
+            using (var connection = new NpgsqlConnection(_cs_data))
             {
                 connection.Open();
                 List<string> parts = new List<string>();
@@ -1018,10 +1016,9 @@ namespace MO_Cross.Workers
 
         public static void BulkInsertKBK(List<KBK> list)
         {
-            var cs = _cs_data;
             ExecuteNonQuery($@"DELETE from mo_dict.kbk where year = {list[0].year};", _cs_data);
 
-            using (var connection = new NpgsqlConnection(cs))
+            using (var connection = new NpgsqlConnection(_cs_data))
             {
                 connection.Open();
                 List<string> parts = new List<string>();
@@ -1184,10 +1181,9 @@ namespace MO_Cross.Workers
 
         public static void BulkInsertOKVEDList(List<OKVEDList> list)
         {
-            var cs = _cs_data;
             ExecuteNonQuery($@"DELETE from mo_dict.okved;", _cs_data);
 
-            using (var connection = new NpgsqlConnection(cs))
+            using (var connection = new NpgsqlConnection(_cs_data))
             {
                 connection.Open();
                 List<string> parts = new List<string>();
@@ -1216,9 +1212,8 @@ namespace MO_Cross.Workers
 
         public static void BulkInsertFedBudget(List<FedBudget> list, int year)
         {
-            var cs = _cs_data;
             ExecuteNonQuery($@" delete from mo_dict.fed_budget where year = {year};", _cs_data);
-            using (var connection = new NpgsqlConnection(cs))
+            using (var connection = new NpgsqlConnection(_cs_data))
             {
                 connection.Open();
                 List<string> parts = new List<string>();
@@ -1265,9 +1260,8 @@ namespace MO_Cross.Workers
 
         public static void BulkInsertRegBudget(List<RegBudget> list, int year)
         {
-            var cs = _cs_data;
             ExecuteNonQuery($@" delete from mo_dict.reg_budget where year = {year};", _cs_data);
-            using (var connection = new NpgsqlConnection(cs))
+            using (var connection = new NpgsqlConnection(_cs_data))
             {
                 connection.Open();
                 List<string> parts = new List<string>();
@@ -1660,7 +1654,7 @@ namespace MO_Cross.Workers
                 int fileID = 0;
 
                 string? result2 = ExecuteScalar("select file_id from mo_enp.import_log where file_path = '" + smev.filePath.Replace("\\", "\\\\") + "'; ", _cs_data);
-                if (result2 != null && int.TryParse(result2.ToString(), out int result))
+                if (result2 != null && int.TryParse(result2, out int result))
                 {
                     fileID = result;
                 }
