@@ -91,8 +91,7 @@ namespace MO_Cross.Views
             {
                 // Экземпляр класса PgSQLWorker еще не создавался, поэтому
                 //  здесь допускается вызов статического метода этого класса
-                DataTable result = await PgSQLWorker.GetDictDataWithFiltersAsync(dict, filters, 10000);
-               dtDict = result;
+                dtDict = await PgSQLWorker.GetDictDataWithFiltersAsync(dict, filters, 10000);
             }
 
             // Fill mode replaces dtDict and ignores the text filter built above; only the selected
