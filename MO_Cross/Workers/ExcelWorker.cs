@@ -102,29 +102,29 @@ namespace MO_Cross.Workers
                         {
                             numberStyle.DataFormat = workbook.CreateDataFormat().GetFormat("0");
                         }
-                        ICell formatting = row.CreateCell(cellIndex);
+                        ICell cell = row.CreateCell(cellIndex);
                         try
                         {
-                            formatting.SetCellType(NPOI.SS.UserModel.CellType.Numeric);
+                            cell.SetCellType(NPOI.SS.UserModel.CellType.Numeric);
                             // A double holds only about 15 to 17 significant digits. Longer
                             // strings, such as long digit codes, are kept as text so they are not
                             // rounded.
                             if (dsrow[col].ToString().Length > 16)
                             {
-                                formatting.SetCellValue(dsrow[col].ToString());
+                                cell.SetCellValue(dsrow[col].ToString());
                             }
                             else
                             {
-                                formatting.SetCellValue(Convert.ToDouble(dsrow[col].ToString()));
+                                cell.SetCellValue(Convert.ToDouble(dsrow[col].ToString()));
                             }
 
                         }
                         catch
                         {
-                            formatting.SetCellType(NPOI.SS.UserModel.CellType.String);
-                            formatting.SetCellValue(dsrow[col].ToString());
+                            cell.SetCellType(NPOI.SS.UserModel.CellType.String);
+                            cell.SetCellValue(dsrow[col].ToString());
                         }
-                        formatting.CellStyle = numberStyle;
+                        cell.CellStyle = numberStyle;
                         cellIndex++;
                     }
 

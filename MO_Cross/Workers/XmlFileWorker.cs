@@ -117,8 +117,8 @@ namespace MO_Cross.Workers
                                 // lets it span lines, and the lazy match stops at the first
                                 // closing tag. With no match, the empty string fails to
                                 // deserialize and the outer catch logs status 2.
-                                Regex regexCount = new Regex("(<SVZACHResponse:SVZACHResponse)(.*?)(</SVZACHResponse:SVZACHResponse>)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
-                                MatchCollection regex1Matches = regexCount.Matches(localXmlString);
+                                Regex regexSVZACH = new Regex("(<SVZACHResponse:SVZACHResponse)(.*?)(</SVZACHResponse:SVZACHResponse>)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
+                                MatchCollection regex1Matches = regexSVZACH.Matches(localXmlString);
                                 if (regex1Matches.Count > 0)
                                 {
                                     localStr = regex1Matches[0].Value;
