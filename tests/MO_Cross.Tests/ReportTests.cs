@@ -159,6 +159,25 @@ public class ReportTests
         }));
     }
 
+    /// <summary>A figure that rests on one column, code or period of the data.</summary>
+    [Theory]
+    [InlineData("mo_bud1_15oktmo", "budget", 1, 9, 1, "05", 70)] // "05-Штрафы" is the N30130 column
+    [InlineData("mo_bud1_15oktmo", "budget", 1, 9, 5, "gd", 350)] // local budgets of an FKB code: 10% + the federal norm's 20% + 5% (gd)
+    [InlineData("mo_bud2_15oktmo", "budget", 1, 9, 5, "gd", 315)]
+    [InlineData("mo_enp_lastyear", "enp", 1, 3, 7, "", 120)] // January 2025, as January 2024 beside it
+    [InlineData("ba1NM08", "system", 1, 6, 4, "", 900)] // received less refunded
+    [InlineData("rmo_anom1", "system", 5, 7, 10, "18210402100010000110", 77)] // column 8 of sheet 5 takes both codes of its pair
+    public void EachFigureTakesItsOwnColumnCodeAndPeriod(string name, string tag, int sheet, int row, int column, string setup, double figure)
+    {
+        Load();
+        if (setup == "05") Db.Scalar($"update mo_data.bc_kls set \"N30130\" = 70 where \"S20300\" = '{A}'");
+        if (setup == "gd") Db.Scalar($"update mo_dict.fed_budget set bud_m_gd = 5 where kod = '{A}'");
+        if (setup.Length == 20)
+            Db.Scalar($"insert into mo_dict.listkbk2 values (2, 10, '{setup}', 'Госпошлина', '2015-01-01', '2079-01-01'); "
+                + $"insert into mo_data.bc_kls (file_id, \"S10100\", \"S20200\", \"S20300\", \"N30200\", \"N30300\") select file_id, '47.11', '{O1}', '{setup}', 77, 0 from mo_data.file_info where file_year = 2025");
+        Assert.Equal(figure, Run(name, tag, (sheet, row, column), p => { if (setup == "05") p.paymentType = "05-Штрафы"; }));
+    }
+
     /// <summary>
     /// ReportsWindow: the chosen report goes to the queue with its progress bar and "Открыть", is written
     /// into the reports folder and only then re-enables "Построить отчёт".

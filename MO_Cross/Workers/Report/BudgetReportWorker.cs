@@ -545,7 +545,7 @@ internal class BudgetReportWorker
             if (sPItype == "02") TypeCondition = "  sum(((\"N30110\"))) AS NachUd, ";
             if (sPItype == "03") TypeCondition = "  sum((0 + (\"N30120\") + (\"N30130\"))) AS NachUd, ";
             if (sPItype == "04") TypeCondition = "  sum(((\"N30120\"))) AS NachUd, ";
-            if (sPItype == "05") TypeCondition = "  sum(((\"N30120\"))) AS NachUd, ";
+            if (sPItype == "05") TypeCondition = "  sum(((\"N30130\"))) AS NachUd, ";
             if (sPItype == "06") TypeCondition = " sum(((\"N30140\"))) AS NachUd, ";
 
             string innerQuery = $@"
@@ -628,9 +628,9 @@ internal class BudgetReportWorker
    
 											 SELECT j.OKA_KDB_NET,j.""S20300"",j.""S10100"",j.OKTMO, j.NachUd, 
 												  b2.fed_bud*j.NachUd/100 as b_fed, 
-												 (b1.bud_m_mr+b1.bud_m_go+b1.bud_m_gd+b1.bud_m_vr+b1.bud_m_p+b1.bud_m_ps+b1.bud_m_dop+b1.reg_bud+b2.bud_m_mr+b2.bud_m_go+b2.bud_m_p+b2.bud_m_dop+b2.reg_bud)*j.NachUd/100 as b_sub_itogo, 
+												 (b1.bud_m_mr+b1.bud_m_go+b1.bud_m_gd+b1.bud_m_vr+b1.bud_m_p+b1.bud_m_ps+b1.bud_m_dop+b1.reg_bud+b2.bud_m_mr+b2.bud_m_go+b2.bud_m_gd+b2.bud_m_vr+b2.bud_m_p+b2.bud_m_ps+b2.bud_m_dop+b2.reg_bud)*j.NachUd/100 as b_sub_itogo, 
 												 (b2.reg_bud+b1.reg_bud)*j.NachUd/100 as b_reg, 
-												 (b1.bud_m_mr+b1.bud_m_go+b1.bud_m_gd+b1.bud_m_vr+b1.bud_m_p+b1.bud_m_ps+b1.bud_m_dop+b2.bud_m_mr+b2.bud_m_go+b2.bud_m_p+b2.bud_m_dop)*j.NachUd/100 as b_m_itogo, 
+												 (b1.bud_m_mr+b1.bud_m_go+b1.bud_m_gd+b1.bud_m_vr+b1.bud_m_p+b1.bud_m_ps+b1.bud_m_dop+b2.bud_m_mr+b2.bud_m_go+b2.bud_m_gd+b2.bud_m_vr+b2.bud_m_p+b2.bud_m_ps+b2.bud_m_dop)*j.NachUd/100 as b_m_itogo, 
 												 (b2.bud_m_mr+b1.bud_m_mr)*NachUd/100 as b_m_mr,(b2.bud_m_go+b1.bud_m_go)*j.NachUd/100 as b_m_go, 
 												 (b2.bud_m_gd+b1.bud_m_gd)*j.NachUd/100 as b_m_gd,(b2.bud_m_vr+b1.bud_m_vr)*j.NachUd/100 as b_m_vr, 
 												 (b2.bud_m_p+b1.bud_m_p)*j.NachUd/100 as b_m_p,(b2.bud_m_ps+b1.bud_m_ps)*j.NachUd/100 as b_m_ps, 
@@ -769,9 +769,9 @@ internal class BudgetReportWorker
  
 										  SELECT j.OKA_KDB_NET,j.""S20300"",j.""S10100"",j.OKTMO, j.NachUd, 
 													b2.fed_bud*j.NachUd/100 as b_fed, 
-													(b1.bud_m_mr+b1.bud_m_go+b1.bud_m_gd+b1.bud_m_vr+b1.bud_m_p+b1.bud_m_ps+b1.bud_m_dop+b1.reg_bud+b2.bud_m_mr+b2.bud_m_go+b2.bud_m_p+b2.bud_m_dop+b2.reg_bud)*j.NachUd/100 as b_sub_itogo, 
+													(b1.bud_m_mr+b1.bud_m_go+b1.bud_m_gd+b1.bud_m_vr+b1.bud_m_p+b1.bud_m_ps+b1.bud_m_dop+b1.reg_bud+b2.bud_m_mr+b2.bud_m_go+b2.bud_m_gd+b2.bud_m_vr+b2.bud_m_p+b2.bud_m_ps+b2.bud_m_dop+b2.reg_bud)*j.NachUd/100 as b_sub_itogo, 
 													(b2.reg_bud+b1.reg_bud)*j.NachUd/100 as b_reg, 
-													(b1.bud_m_mr+b1.bud_m_go+b1.bud_m_gd+b1.bud_m_vr+b1.bud_m_p+b1.bud_m_ps+b1.bud_m_dop+b2.bud_m_mr+b2.bud_m_go+b2.bud_m_p+b2.bud_m_dop)*j.NachUd/100 as b_m_itogo, 
+													(b1.bud_m_mr+b1.bud_m_go+b1.bud_m_gd+b1.bud_m_vr+b1.bud_m_p+b1.bud_m_ps+b1.bud_m_dop+b2.bud_m_mr+b2.bud_m_go+b2.bud_m_gd+b2.bud_m_vr+b2.bud_m_p+b2.bud_m_ps+b2.bud_m_dop)*j.NachUd/100 as b_m_itogo, 
 													(b2.bud_m_mr+b1.bud_m_mr)*NachUd/100 as b_m_mr,(b2.bud_m_go+b1.bud_m_go)*j.NachUd/100 as b_m_go, 
 													(b2.bud_m_gd+b1.bud_m_gd)*j.NachUd/100 as b_m_gd,(b2.bud_m_vr+b1.bud_m_vr)*j.NachUd/100 as b_m_vr, 
 													(b2.bud_m_p+b1.bud_m_p)*j.NachUd/100 as b_m_p,(b2.bud_m_ps+b1.bud_m_ps)*j.NachUd/100 as b_m_ps, 

@@ -758,7 +758,7 @@ namespace MO_Cross.Workers.Report
 							,case when kbk in ('18210302100010000110','18210402100010000110') then gr01 else 0 end gr082
 							,case when kbk in ( select kbk from mo_dict.listkbk2 where date(Data_End) = '2079-01-01' and idparent in (select id from mo_dict.listkbk1 where idl=34)) then gr01 else 0 end gr083
 							,case when kbk in ( select kbk from mo_dict.listkbk2 where date(Data_End) = '2079-01-01' and idparent in (select id from mo_dict.listkbk1 where idl=16)) then gr01_ else 0 end gr08_1
-							,case when kbk in ('18210302100010000110','18210302100010000110') then gr01_ else 0 end gr08_2
+							,case when kbk in ('18210302100010000110','18210402100010000110') then gr01_ else 0 end gr08_2
 							,case when kbk in ( select kbk from mo_dict.listkbk2 where date(Data_End) = '2079-01-01' and idparent in (select id from mo_dict.listkbk1 where idl=33)) then gr01_ else 0 end gr08_3
 
 							,case when kbk in ( select kbk from mo_dict.listkbk2 where date(Data_End) = '2079-01-01' and idparent in (select id from mo_dict.listkbk1 where idl=17)) then gr01 * reg_bud else 0 end gr091
@@ -1177,7 +1177,7 @@ namespace MO_Cross.Workers.Report
 								(	 
 	                            SELECT ""S20300"",""S10100"",OKTMO, 
 	                             SUM(NachUm) as NachUm, 
-	                             0 as PostVoz, 
+	                             SUM(PostVoz) as PostVoz, 
 	                             0 as PostVoz_2, 
 	                             0 as PostVoz_3, 
 	                             0 as PostVoz_4, 
