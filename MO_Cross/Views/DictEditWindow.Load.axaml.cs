@@ -348,7 +348,7 @@ namespace MO_Cross.Views
 
         /// <summary>
         /// Downloads the newest file for the current dictionary only when the site date is newer
-        /// than the database version, then records that date as the new version.
+        /// than the database version; Completed records that date as the new version.
         /// </summary>
         private void btnAutoLoadData_Click(object sender, RoutedEventArgs e)
         {
@@ -408,15 +408,15 @@ namespace MO_Cross.Views
                     fileName += ".csv";
 
                     string filePath = Path.Combine(localDictPath, fileName);
-                    // The download only starts here and runs in the background, so the version
-                    // below is stored before the file has finished arriving.
+                    // The download only starts here and runs in the background; the version
+                    // below is stored by Completed once the file has arrived.
                     DownloadFile(dict_link, filePath);
                     // The label holds the downloaded path while staying hidden.
                     fileNameLabel.Content = filePath;
                     fileNameLabel.IsVisible = false;
                     // Stored as yyyy-MM-dd, the same format that is parsed back into serverTime on
                     // the next check.
-                    PgSQLWorker.UpdateDictVersions("oktmo", siteTime.ToString("yyyy-MM-dd"), 0);
+                    downloadVersion = ("oktmo", siteTime.ToString("yyyy-MM-dd"));
                 }
                 else
                 {
@@ -456,7 +456,7 @@ namespace MO_Cross.Views
                     DownloadFile(dict_link, filePath);
                     fileNameLabel.Content = filePath;
                     fileNameLabel.IsVisible = false;
-                    PgSQLWorker.UpdateDictVersions("okved", siteTime.ToString("yyyy-MM-dd"), 0);
+                    downloadVersion = ("okved", siteTime.ToString("yyyy-MM-dd"));
                 }
                 else
                 {
@@ -492,7 +492,7 @@ namespace MO_Cross.Views
                     DownloadFile(dict_link, filePath);
                     fileNameLabel.Content = filePath;
                     fileNameLabel.IsVisible = false;
-                    PgSQLWorker.UpdateDictVersions("kbk", admTime.ToString("yyyy-MM-dd"), 0);
+                    downloadVersion = ("kbk", admTime.ToString("yyyy-MM-dd"));
                 }
                 else
                 {

@@ -335,12 +335,12 @@ namespace MO_Cross.Views;
 
             }
 
-            // This try covers only building and starting the task. Exceptions inside the task body
-            // are not caught here.
+            // The task is awaited inside this try, so an exception in its body, such as a file that
+            // cannot be written, is caught here.
             try
             {
                 this.btnExport.IsEnabled = false;
-                Task task = new Task(async () =>
+                Task task = new Task(() =>
                 {
                     ExcelWorker.SaveDataSetAsExcel(dt, excelPath);
                     var result = false;
@@ -368,6 +368,7 @@ namespace MO_Cross.Views;
                 },TaskCreationOptions.LongRunning);
                 task.GetAwaiter().OnCompleted(() => { this.btnExport.IsEnabled = true; });
                 task.Start();
+                await task;
 
             }
             catch (Exception ex)

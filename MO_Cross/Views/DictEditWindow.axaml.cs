@@ -30,6 +30,9 @@ namespace MO_Cross.Views
         public DataTable tblFilter = new DataTable();
 
         WebClient webClient = new WebClient();
+        // The dictionary and the site's date of the file being downloaded; stored as the
+        // dictionary's version once the download has finished without an error.
+        (string dict, string version) downloadVersion;
         public DictEditWindow()
         {
             InitializeComponent();
@@ -109,6 +112,14 @@ namespace MO_Cross.Views
 
         private void Completed(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                dlProgressBar.IsVisible = false;
+                MessageBoxManager.GetMessageBoxStandard("Информационное сообщение", "Ошибка загрузки справочника: " + e.Error.Message,
+                        ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error, windowStartupLocation: WindowStartupLocation.CenterScreen).ShowAsync();
+                return;
+            }
+            Workers.PgSQLWorker.UpdateDictVersions(downloadVersion.dict, downloadVersion.version, 0);
             MessageBoxManager.GetMessageBoxStandard(
                         "Информационное сообщение",
                         "Скачивание cправочника " + ((ComboBoxItem)cmbDict.SelectedItem).Content + " завершено!",

@@ -152,7 +152,7 @@ public partial class FindAndViewWindow : Window
 
             // Invoke returns once the async lambda reaches its first await, so this task, and the
             // re-enabling of the button, finish while the message box is still open.
-            Task task = new Task(async () =>
+            Task task = new Task(() =>
             {
                 ExcelWorker.SaveDataSetAsExcel(dt, excelPath);
                 bool open = false;
@@ -180,6 +180,9 @@ public partial class FindAndViewWindow : Window
                 btnExport.IsEnabled = true;
             }));
             task.Start();
+            // Awaited here, so an exception in the task, such as a file that cannot be written,
+            // reaches the catch below.
+            await task;
         }
         catch (Exception ex)
         {

@@ -73,6 +73,7 @@ namespace MO_Cross.Workers
 
                 IRow row = excelSheet.CreateRow(0);
                 ICellStyle numberStyle = workbook.CreateCellStyle();
+                ICellStyle integerStyle = workbook.CreateCellStyle();
                 int columnIndex = 0;
 
 
@@ -92,15 +93,18 @@ namespace MO_Cross.Workers
                     {
                         // Only the first character of the column name is tested, so "30" and "3a"
                         // both count as formatted columns.
+                        ICellStyle cellStyle;
                         if (col.StartsWith("3") || col.StartsWith("4") || col.StartsWith("5"))
                         {
                             // With isSep a grouping pattern is put in front, so format "0.00"
                             // becomes "#,##0.00" and 1234.5 shows as 1,234.50.
                             numberStyle.DataFormat = workbook.CreateDataFormat().GetFormat(isSep ? "#,##" + format : format);
+                            cellStyle = numberStyle;
                         }
                         else
                         {
-                            numberStyle.DataFormat = workbook.CreateDataFormat().GetFormat("0");
+                            integerStyle.DataFormat = workbook.CreateDataFormat().GetFormat("0");
+                            cellStyle = integerStyle;
                         }
                         ICell cell = row.CreateCell(cellIndex);
                         try
@@ -124,7 +128,7 @@ namespace MO_Cross.Workers
                             cell.SetCellType(NPOI.SS.UserModel.CellType.String);
                             cell.SetCellValue(dsrow[col].ToString());
                         }
-                        cell.CellStyle = numberStyle;
+                        cell.CellStyle = cellStyle;
                         cellIndex++;
                     }
 
@@ -179,20 +183,19 @@ namespace MO_Cross.Workers
                 IRow secondRow = sheet.GetRow(7);
 
 
-                if (firstRow.Cells[0].ToString() != "Дата выписки банка" || firstRow.Cells[11].ToString() != "Сумма"
-                    || secondRow.Cells[1].ToString() != "По БК" || secondRow.Cells[2].ToString() != "По ОКТМО" || secondRow.Cells[3].ToString() != "Наименование" || secondRow.Cells[4].ToString() != "ИНН"
-                    || secondRow.Cells[5].ToString() != "КПП" || secondRow.Cells[9].ToString() != "ИНН"
-                    || secondRow.Cells[10].ToString() != "КПП")
+                if (Convert.ToString(firstRow.GetCell(0)) != "Дата выписки банка" || Convert.ToString(firstRow.GetCell(11)) != "Сумма"
+                    || Convert.ToString(secondRow.GetCell(1)) != "По БК" || Convert.ToString(secondRow.GetCell(2)) != "По ОКТМО" || Convert.ToString(secondRow.GetCell(3)) != "Наименование" || Convert.ToString(secondRow.GetCell(4)) != "ИНН"
+                    || Convert.ToString(secondRow.GetCell(5)) != "КПП" || Convert.ToString(secondRow.GetCell(9)) != "ИНН"
+                    || Convert.ToString(secondRow.GetCell(10)) != "КПП")
                 {
                     PgSQLWorker.ImportSMEVLog(SMEVFile, 2, "Файл не прошёл форматный контроль");
                     return false;
                 }
                 // Data starts at zero-based row 9, right after the header.
                 int startRow = 9;
-                // LastRowNum is the zero-based index of the last row, so the strict "<" stops
-                // before that row.
+                // LastRowNum is the zero-based index of the last row, so "<=" reads that row too.
                 int rowCount = sheet.LastRowNum;
-                for (int i = startRow; i < rowCount; i++)
+                for (int i = startRow; i <= rowCount; i++)
                 {
                     IRow row = sheet.GetRow(i);
                     // A failure in one row, such as a missing cell or an amount that does not
@@ -203,13 +206,13 @@ namespace MO_Cross.Workers
                         datesta = DateTime.MinValue;
                         string date = "";
                         // The date comes from column 0, or from column 8 when column 0 is empty.
-                        if (row.Cells[0].ToString() != "")
+                        if (Convert.ToString(row.GetCell(0)) != "")
                         {
-                            date = row.Cells[0].ToString();
+                            date = Convert.ToString(row.GetCell(0));
                         }
                         else
                         {
-                            date = row.Cells[8].ToString();
+                            date = Convert.ToString(row.GetCell(8));
                         }
                         if (i == 190) { Console.WriteLine(); }
                         if (date != "")
@@ -278,14 +281,14 @@ namespace MO_Cross.Workers
                         {
                             FileID = SMEVFile.fileID,
                             Date = datesta,
-                            INN = row.Cells[4].ToString(),
-                            INNAdb = row.Cells[9].ToString(),
-                            KBK = row.Cells[1].ToString(),
-                            Oktmo = row.Cells[2].ToString(),
-                            KPP = row.Cells[5].ToString(),
-                            KPPAdb = row.Cells[10].ToString(),
-                            Summ = Double.Parse(row.Cells[11].ToString()),
-                            Naim = row.Cells[3].ToString()
+                            INN = Convert.ToString(row.GetCell(4)),
+                            INNAdb = Convert.ToString(row.GetCell(9)),
+                            KBK = Convert.ToString(row.GetCell(1)),
+                            Oktmo = Convert.ToString(row.GetCell(2)),
+                            KPP = Convert.ToString(row.GetCell(5)),
+                            KPPAdb = Convert.ToString(row.GetCell(10)),
+                            Summ = Double.Parse(Convert.ToString(row.GetCell(11))),
+                            Naim = Convert.ToString(row.GetCell(3))
                         };
                         listENP.Add(enp);
 
@@ -420,6 +423,11 @@ namespace MO_Cross.Workers
 
                         }
                         else
+                        {
+                            continue;
+                        }
+                        // A date that no format matches skips the line too.
+                        if (datesta.Year == 1)
                         {
                             continue;
                         }
@@ -561,6 +569,11 @@ namespace MO_Cross.Workers
                         {
                             continue;
                         }
+                        // A date that no format matches skips the line too.
+                        if (datesta.Year == 1)
+                        {
+                            continue;
+                        }
 
                         ENP enp = new ENP
                         {
@@ -696,6 +709,11 @@ namespace MO_Cross.Workers
 
                         }
                         else
+                        {
+                            continue;
+                        }
+                        // A date that no format matches skips the line too.
+                        if (datesta.Year == 1)
                         {
                             continue;
                         }

@@ -138,7 +138,7 @@ namespace MO_Cross.Workers
 				return user;
 			}
 
-			DataTable dt = ExecuteQuery("select * from users where login = '" + login + "'", _cs_auth);
+			DataTable dt = ExecuteQuery("select * from users where login = @login", _cs_auth, Param("@login", login));
 
 			if (dt.Rows.Count > 0)
 			{
@@ -256,13 +256,17 @@ namespace MO_Cross.Workers
 				conn.Open();
 
 				List<string> vl = new List<string>();
+				List<NpgsqlParameter> parameters = new List<NpgsqlParameter>();
 
 				for (int i = 0; i < bcList.Count; i++)
 				{
 					var bc = bcList[i];
 
-					vl.Add($"({bc.FILE_ID}, '{bc.DOC_ID}','{String.Format("{0:yyyy.MM.dd}", bc.DATADOK)}', '{bc.S10100}', '{bc.S10200}', '{bc.S10300}', '{bc.S20100}', '{bc.S20200}', '" +
-                        $"{bc.S20300}', {bc.N30100.ToString(CultureInfo.InvariantCulture)}, {bc.N30110.ToString(CultureInfo.InvariantCulture)}, {bc.N30120.ToString(CultureInfo.InvariantCulture)}, {bc.N30130.ToString(CultureInfo.InvariantCulture)}, {bc.N30140.ToString(CultureInfo.InvariantCulture)}, {bc.N30200.ToString(CultureInfo.InvariantCulture)}, {bc.N30210.ToString(CultureInfo.InvariantCulture)}, {bc.N30220.ToString(CultureInfo.InvariantCulture)}, {bc.N30230.ToString(CultureInfo.InvariantCulture)}, {bc.N30240.ToString(CultureInfo.InvariantCulture)}, {bc.N30300.ToString(CultureInfo.InvariantCulture)}, {bc.N30310.ToString(CultureInfo.InvariantCulture)}, {bc.N30320.ToString(CultureInfo.InvariantCulture)}, {bc.N30330.ToString(CultureInfo.InvariantCulture)}, {bc.N30340.ToString(CultureInfo.InvariantCulture)}, {bc.N40100.ToString(CultureInfo.InvariantCulture)}, {bc.N40110.ToString(CultureInfo.InvariantCulture)}, {bc.N40120.ToString(CultureInfo.InvariantCulture)}, {bc.N40130.ToString(CultureInfo.InvariantCulture)}, {bc.N40140.ToString(CultureInfo.InvariantCulture)}, {bc.N40200.ToString(CultureInfo.InvariantCulture)}, {bc.N40300.ToString(CultureInfo.InvariantCulture)}, {bc.N40400.ToString(CultureInfo.InvariantCulture)}, {bc.N40600.ToString(CultureInfo.InvariantCulture)}, {bc.N40610.ToString(CultureInfo.InvariantCulture)}, {bc.N40620.ToString(CultureInfo.InvariantCulture)}, {bc.N40630.ToString(CultureInfo.InvariantCulture)}, {bc.N40700.ToString(CultureInfo.InvariantCulture)}, {bc.N40710.ToString(CultureInfo.InvariantCulture)}, {bc.N40720.ToString(CultureInfo.InvariantCulture)}, {bc.N40730.ToString(CultureInfo.InvariantCulture)}, {bc.N40800.ToString(CultureInfo.InvariantCulture)}, {bc.N40810.ToString(CultureInfo.InvariantCulture)}, {bc.N40820.ToString(CultureInfo.InvariantCulture)}, {bc.N40830.ToString(CultureInfo.InvariantCulture)}, {bc.N50000.ToString(CultureInfo.InvariantCulture)}, {bc.N50100.ToString(CultureInfo.InvariantCulture)}, {bc.N50200.ToString(CultureInfo.InvariantCulture)}, {bc.N50300.ToString(CultureInfo.InvariantCulture)}, {bc.N50400.ToString(CultureInfo.InvariantCulture)}, '{bc.S50500}', '{bc.S50700}', '{bc.S50800}', '{bc.S50900}', {bc.N60000.ToString(CultureInfo.InvariantCulture)}, '{bc.S60100}', '{bc.S60200}', '{bc.S60300}', '{bc.S60400}', '{bc.S60500}', '{bc.S60600}', '{bc.S60700}', '{bc.S60800}', '{bc.S60900}', {bc.N70000.ToString(CultureInfo.InvariantCulture)})");
+					vl.Add($"({bc.FILE_ID}, @t{i}[1],'{String.Format("{0:yyyy.MM.dd}", bc.DATADOK)}', @t{i}[2], @t{i}[3], @t{i}[4], @t{i}[5], @t{i}[6], " +
+                        $"@t{i}[7], {bc.N30100.ToString(CultureInfo.InvariantCulture)}, {bc.N30110.ToString(CultureInfo.InvariantCulture)}, {bc.N30120.ToString(CultureInfo.InvariantCulture)}, {bc.N30130.ToString(CultureInfo.InvariantCulture)}, {bc.N30140.ToString(CultureInfo.InvariantCulture)}, {bc.N30200.ToString(CultureInfo.InvariantCulture)}, {bc.N30210.ToString(CultureInfo.InvariantCulture)}, {bc.N30220.ToString(CultureInfo.InvariantCulture)}, {bc.N30230.ToString(CultureInfo.InvariantCulture)}, {bc.N30240.ToString(CultureInfo.InvariantCulture)}, {bc.N30300.ToString(CultureInfo.InvariantCulture)}, {bc.N30310.ToString(CultureInfo.InvariantCulture)}, {bc.N30320.ToString(CultureInfo.InvariantCulture)}, {bc.N30330.ToString(CultureInfo.InvariantCulture)}, {bc.N30340.ToString(CultureInfo.InvariantCulture)}, {bc.N40100.ToString(CultureInfo.InvariantCulture)}, {bc.N40110.ToString(CultureInfo.InvariantCulture)}, {bc.N40120.ToString(CultureInfo.InvariantCulture)}, {bc.N40130.ToString(CultureInfo.InvariantCulture)}, {bc.N40140.ToString(CultureInfo.InvariantCulture)}, {bc.N40200.ToString(CultureInfo.InvariantCulture)}, {bc.N40300.ToString(CultureInfo.InvariantCulture)}, {bc.N40400.ToString(CultureInfo.InvariantCulture)}, {bc.N40600.ToString(CultureInfo.InvariantCulture)}, {bc.N40610.ToString(CultureInfo.InvariantCulture)}, {bc.N40620.ToString(CultureInfo.InvariantCulture)}, {bc.N40630.ToString(CultureInfo.InvariantCulture)}, {bc.N40700.ToString(CultureInfo.InvariantCulture)}, {bc.N40710.ToString(CultureInfo.InvariantCulture)}, {bc.N40720.ToString(CultureInfo.InvariantCulture)}, {bc.N40730.ToString(CultureInfo.InvariantCulture)}, {bc.N40800.ToString(CultureInfo.InvariantCulture)}, {bc.N40810.ToString(CultureInfo.InvariantCulture)}, {bc.N40820.ToString(CultureInfo.InvariantCulture)}, {bc.N40830.ToString(CultureInfo.InvariantCulture)}, {bc.N50000.ToString(CultureInfo.InvariantCulture)}, {bc.N50100.ToString(CultureInfo.InvariantCulture)}, {bc.N50200.ToString(CultureInfo.InvariantCulture)}, {bc.N50300.ToString(CultureInfo.InvariantCulture)}, {bc.N50400.ToString(CultureInfo.InvariantCulture)}, @t{i}[8], @t{i}[9], @t{i}[10], @t{i}[11], {bc.N60000.ToString(CultureInfo.InvariantCulture)}, @t{i}[12], @t{i}[13], @t{i}[14], @t{i}[15], @t{i}[16], @t{i}[17], @t{i}[18], @t{i}[19], @t{i}[20], {bc.N70000.ToString(CultureInfo.InvariantCulture)})");
+					// The text fields go as one text[] parameter a row (@t{i}[1] to @t{i}[20]), so a batch
+					// of 10000 rows stays within the parameter limit of a statement.
+					parameters.Add(Param($"@t{i}", new[] { bc.DOC_ID ?? "", bc.S10100 ?? "", bc.S10200 ?? "", bc.S10300 ?? "", bc.S20100 ?? "", bc.S20200 ?? "", bc.S20300 ?? "", bc.S50500 ?? "", bc.S50700 ?? "", bc.S50800 ?? "", bc.S50900 ?? "", bc.S60100 ?? "", bc.S60200 ?? "", bc.S60300 ?? "", bc.S60400 ?? "", bc.S60500 ?? "", bc.S60600 ?? "", bc.S60700 ?? "", bc.S60800 ?? "", bc.S60900 ?? "" }));
 					if (i % 10000 == 0 || i == bcList.Count - 1)
 					{
 						var insertQuery = new StringBuilder("INSERT INTO mo_data.bc_kls(`file_id`,`DOC_ID`, `DATADOK`, `S10100`, `S10200`, `S10300`, `S20100`, `S20200`, `S20300`, `N30100`, `N30110`, `N30120`, `N30130`, `N30140`, " +
@@ -278,10 +282,12 @@ namespace MO_Cross.Workers
 						{
 							cmd.CommandType = CommandType.Text;
 							cmd.CommandTimeout = 36000;
+							cmd.Parameters.AddRange(parameters.ToArray());
 							cmd.ExecuteNonQuery();
 
 						}
 						vl = new List<string>();
+						parameters = new List<NpgsqlParameter>();
 					}
 				}
 			}
@@ -1610,16 +1616,16 @@ namespace MO_Cross.Workers
 		/// <param name="command">Запрос</param>
 		/// <param name="cs">Строка подключения</param>
 		/// <returns>Результат выполнения запроса</returns>
-		private static DataTable ExecuteQuery(string command, string cs)
+		private static DataTable ExecuteQuery(string command, string cs, params NpgsqlParameter[] parameters)
 		{
 			DataTable dt;
 			try
 			{
 				dt = new DataTable();
 
-				Task taskExecuteQueryAsync = new Task(async () =>
+				Task taskExecuteQueryAsync = new Task(() =>
 				{
-					dt = await ExecuteQueryAsync(command, cs);
+					dt = ExecuteQueryAsync(command, cs, parameters).Result;
 
 				}, TaskCreationOptions.LongRunning);
 
@@ -1644,7 +1650,7 @@ namespace MO_Cross.Workers
 		/// <param name="sSQL">Запрос</param>
 		/// <param name="cs">Строка подключения</param>
 		/// <returns>Результат выполнения запроса</returns>
-		public static async Task<DataTable> ExecuteQueryAsync(string sSQL, string cs)
+		public static async Task<DataTable> ExecuteQueryAsync(string sSQL, string cs, params NpgsqlParameter[] parameters)
 		{
 			DataTable dt = new DataTable();
 			using (var conn = new NpgsqlConnection(cs))
@@ -1654,6 +1660,7 @@ namespace MO_Cross.Workers
 				conn.Open();
 				cmd.Connection = conn;
 				cmd.CommandTimeout = 36000;
+				cmd.Parameters.AddRange(parameters);
 
 				NpgsqlDataAdapter dataAdapter = new NpgsqlDataAdapter(cmd);
 				dataAdapter.Fill(dt);
@@ -1889,14 +1896,15 @@ namespace MO_Cross.Workers
                                         where 1 = 1
 								            {(!filters.year.HasValue ? "" : " and YEAR(enp.`date`) = " + filters.year.ToString() + " ")}
 								            {(!filters.month.HasValue ? "" : " and MONTH(enp.`date`) = " + filters.month.ToString() + " ")}
-								            {(String.IsNullOrEmpty(filters.Naim) ? "" : " and enp.naim like '%" + filters.Naim + "%' ")}
-								            {(String.IsNullOrEmpty(filters.INN) ? "" : " and enp.inn like '" + filters.INN + "%' ")}
-								            {(String.IsNullOrEmpty(filters.KPP) ? "" : " and enp.kpp like '" + filters.KPP + "%' ")}
-								            {(String.IsNullOrEmpty(filters.Oktmo) ? "" : " and enp.oktmo like '" + filters.Oktmo + "%' ")}
-								            {(String.IsNullOrEmpty(filters.INNAdb) ? "" : " and enp.inn_adb like '" + filters.INNAdb + "%' ")}
-								            {(String.IsNullOrEmpty(filters.KPPAdb) ? "" : " and enp.kpp_adb like '" + filters.KPPAdb + "%' ")}
-								            {(String.IsNullOrEmpty(filters.KBK) ? "" : " and enp.kbk like '" + filters.KBK + "%' ")}
-                                ", _cs_data);
+								            {(String.IsNullOrEmpty(filters.Naim) ? "" : " and enp.naim like @naim ")}
+								            {(String.IsNullOrEmpty(filters.INN) ? "" : " and enp.inn like @inn ")}
+								            {(String.IsNullOrEmpty(filters.KPP) ? "" : " and enp.kpp like @kpp ")}
+								            {(String.IsNullOrEmpty(filters.Oktmo) ? "" : " and enp.oktmo like @oktmo ")}
+								            {(String.IsNullOrEmpty(filters.INNAdb) ? "" : " and enp.inn_adb like @inn_adb ")}
+								            {(String.IsNullOrEmpty(filters.KPPAdb) ? "" : " and enp.kpp_adb like @kpp_adb ")}
+								            {(String.IsNullOrEmpty(filters.KBK) ? "" : " and enp.kbk like @kbk ")}
+                                ", _cs_data, Param("@naim", "%" + filters.Naim + "%"), Param("@inn", filters.INN + "%"), Param("@kpp", filters.KPP + "%"), Param("@oktmo", filters.Oktmo + "%"),
+								Param("@inn_adb", filters.INNAdb + "%"), Param("@kpp_adb", filters.KPPAdb + "%"), Param("@kbk", filters.KBK + "%"));
 		}
 
 		public static async Task<bool> CkeckEnpPeriod(List<ENP> enpList)

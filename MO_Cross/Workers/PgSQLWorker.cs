@@ -238,11 +238,15 @@ namespace MO_Cross.Workers
             {
                 connection.Open();
                 List<string> parts = new List<string>();
+                List<NpgsqlParameter> parameters = new List<NpgsqlParameter>();
 
                 for (int i = 0; i < bcList.Count; i++)
                 {
                     BC_KLS bc = bcList[i];
-                    parts.Add($"({bc.FILE_ID}, '{bc.DOC_ID}','{string.Format("{0:yyyy.MM.dd}", bc.DATADOK)}', '{bc.S10100}', '{bc.S10200}', '{bc.S10300}', '{bc.S20100}', '{bc.S20200}', '{bc.S20300}', {bc.N30100.ToString(CultureInfo.InvariantCulture)}, {bc.N30110.ToString(CultureInfo.InvariantCulture)}, {bc.N30120.ToString(CultureInfo.InvariantCulture)}, {bc.N30130.ToString(CultureInfo.InvariantCulture)}, {bc.N30140.ToString(CultureInfo.InvariantCulture)}, {bc.N30200.ToString(CultureInfo.InvariantCulture)}, {bc.N30210.ToString(CultureInfo.InvariantCulture)}, {bc.N30220.ToString(CultureInfo.InvariantCulture)}, {bc.N30230.ToString(CultureInfo.InvariantCulture)}, {bc.N30240.ToString(CultureInfo.InvariantCulture)}, {bc.N30300.ToString(CultureInfo.InvariantCulture)}, {bc.N30310.ToString(CultureInfo.InvariantCulture)}, {bc.N30320.ToString(CultureInfo.InvariantCulture)}, {bc.N30330.ToString(CultureInfo.InvariantCulture)}, {bc.N30340.ToString(CultureInfo.InvariantCulture)}, {bc.N40100.ToString(CultureInfo.InvariantCulture)}, {bc.N40110.ToString(CultureInfo.InvariantCulture)}, {bc.N40120.ToString(CultureInfo.InvariantCulture)}, {bc.N40130.ToString(CultureInfo.InvariantCulture)}, {bc.N40140.ToString(CultureInfo.InvariantCulture)}, {bc.N40200.ToString(CultureInfo.InvariantCulture)}, {bc.N40300.ToString(CultureInfo.InvariantCulture)}, {bc.N40400.ToString(CultureInfo.InvariantCulture)}, {bc.N40600.ToString(CultureInfo.InvariantCulture)}, {bc.N40610.ToString(CultureInfo.InvariantCulture)}, {bc.N40620.ToString(CultureInfo.InvariantCulture)}, {bc.N40630.ToString(CultureInfo.InvariantCulture)}, {bc.N40700.ToString(CultureInfo.InvariantCulture)}, {bc.N40710.ToString(CultureInfo.InvariantCulture)}, {bc.N40720.ToString(CultureInfo.InvariantCulture)}, {bc.N40730.ToString(CultureInfo.InvariantCulture)}, {bc.N40800.ToString(CultureInfo.InvariantCulture)}, {bc.N40810.ToString(CultureInfo.InvariantCulture)}, {bc.N40820.ToString(CultureInfo.InvariantCulture)}, {bc.N40830.ToString(CultureInfo.InvariantCulture)}, {bc.N50000.ToString(CultureInfo.InvariantCulture)}, {bc.N50100.ToString(CultureInfo.InvariantCulture)}, {bc.N50200.ToString(CultureInfo.InvariantCulture)}, {bc.N50300.ToString(CultureInfo.InvariantCulture)}, {bc.N50400.ToString(CultureInfo.InvariantCulture)}, '{bc.S50500}', '{bc.S50700}', '{bc.S50800}', '{bc.S50900}', {bc.N60000.ToString(CultureInfo.InvariantCulture)}, '{bc.S60100}', '{bc.S60200}', '{bc.S60300}', '{bc.S60400}', '{bc.S60500}', '{bc.S60600}', '{bc.S60700}', '{bc.S60800}', '{bc.S60900}', {bc.N70000.ToString(CultureInfo.InvariantCulture)})");
+                    parts.Add($"({bc.FILE_ID}, @t{i}[1],'{string.Format("{0:yyyy.MM.dd}", bc.DATADOK)}', @t{i}[2], @t{i}[3], @t{i}[4], @t{i}[5], @t{i}[6], @t{i}[7], {bc.N30100.ToString(CultureInfo.InvariantCulture)}, {bc.N30110.ToString(CultureInfo.InvariantCulture)}, {bc.N30120.ToString(CultureInfo.InvariantCulture)}, {bc.N30130.ToString(CultureInfo.InvariantCulture)}, {bc.N30140.ToString(CultureInfo.InvariantCulture)}, {bc.N30200.ToString(CultureInfo.InvariantCulture)}, {bc.N30210.ToString(CultureInfo.InvariantCulture)}, {bc.N30220.ToString(CultureInfo.InvariantCulture)}, {bc.N30230.ToString(CultureInfo.InvariantCulture)}, {bc.N30240.ToString(CultureInfo.InvariantCulture)}, {bc.N30300.ToString(CultureInfo.InvariantCulture)}, {bc.N30310.ToString(CultureInfo.InvariantCulture)}, {bc.N30320.ToString(CultureInfo.InvariantCulture)}, {bc.N30330.ToString(CultureInfo.InvariantCulture)}, {bc.N30340.ToString(CultureInfo.InvariantCulture)}, {bc.N40100.ToString(CultureInfo.InvariantCulture)}, {bc.N40110.ToString(CultureInfo.InvariantCulture)}, {bc.N40120.ToString(CultureInfo.InvariantCulture)}, {bc.N40130.ToString(CultureInfo.InvariantCulture)}, {bc.N40140.ToString(CultureInfo.InvariantCulture)}, {bc.N40200.ToString(CultureInfo.InvariantCulture)}, {bc.N40300.ToString(CultureInfo.InvariantCulture)}, {bc.N40400.ToString(CultureInfo.InvariantCulture)}, {bc.N40600.ToString(CultureInfo.InvariantCulture)}, {bc.N40610.ToString(CultureInfo.InvariantCulture)}, {bc.N40620.ToString(CultureInfo.InvariantCulture)}, {bc.N40630.ToString(CultureInfo.InvariantCulture)}, {bc.N40700.ToString(CultureInfo.InvariantCulture)}, {bc.N40710.ToString(CultureInfo.InvariantCulture)}, {bc.N40720.ToString(CultureInfo.InvariantCulture)}, {bc.N40730.ToString(CultureInfo.InvariantCulture)}, {bc.N40800.ToString(CultureInfo.InvariantCulture)}, {bc.N40810.ToString(CultureInfo.InvariantCulture)}, {bc.N40820.ToString(CultureInfo.InvariantCulture)}, {bc.N40830.ToString(CultureInfo.InvariantCulture)}, {bc.N50000.ToString(CultureInfo.InvariantCulture)}, {bc.N50100.ToString(CultureInfo.InvariantCulture)}, {bc.N50200.ToString(CultureInfo.InvariantCulture)}, {bc.N50300.ToString(CultureInfo.InvariantCulture)}, {bc.N50400.ToString(CultureInfo.InvariantCulture)}, @t{i}[8], @t{i}[9], @t{i}[10], @t{i}[11], {bc.N60000.ToString(CultureInfo.InvariantCulture)}, @t{i}[12], @t{i}[13], @t{i}[14], @t{i}[15], @t{i}[16], @t{i}[17], @t{i}[18], @t{i}[19], @t{i}[20], {bc.N70000.ToString(CultureInfo.InvariantCulture)})");
+                    // The text fields go as one text[] parameter a row (@t{i}[1] to @t{i}[20]), so a batch
+                    // of 10000 rows stays within the parameter limit of a statement.
+                    parameters.Add(new NpgsqlParameter($"t{i}", new[] { bc.DOC_ID ?? "", bc.S10100 ?? "", bc.S10200 ?? "", bc.S10300 ?? "", bc.S20100 ?? "", bc.S20200 ?? "", bc.S20300 ?? "", bc.S50500 ?? "", bc.S50700 ?? "", bc.S50800 ?? "", bc.S50900 ?? "", bc.S60100 ?? "", bc.S60200 ?? "", bc.S60300 ?? "", bc.S60400 ?? "", bc.S60500 ?? "", bc.S60600 ?? "", bc.S60700 ?? "", bc.S60800 ?? "", bc.S60900 ?? "" }));
                     if (i % 10000 == 0 || i == bcList.Count - 1)
                     {
                         StringBuilder commandText = new StringBuilder("INSERT INTO mo_data.bc_kls(\"file_id\",\"DOC_ID\", \"DATADOK\", \"S10100\", \"S10200\", \"S10300\", \"S20100\", \"S20200\", \"S20300\", \"N30100\", \"N30110\", \"N30120\", \"N30130\", \"N30140\", \"N30200\", \"N30210\", \"N30220\", \"N30230\", \"N30240\", \"N30300\", \"N30310\", \"N30320\", \"N30330\", \"N30340\", \"N40100\", \"N40110\", \"N40120\", \"N40130\", \"N40140\", \"N40200\", \"N40300\", \"N40400\", \"N40600\", \"N40610\", \"N40620\", \"N40630\", \"N40700\", \"N40710\", \"N40720\", \"N40730\", \"N40800\", \"N40810\", \"N40820\", \"N40830\", \"N50000\", \"N50100\", \"N50200\", \"N50300\", \"N50400\", \"S50500\", \"S50700\", \"S50800\", \"S50900\", \"N60000\", \"S60100\", \"S60200\", \"S60300\", \"S60400\", \"S60500\", \"S60600\", \"S60700\", \"S60800\", \"S60900\", \"N70000\") VALUES ");
@@ -253,9 +257,11 @@ namespace MO_Cross.Workers
                         {
                             pgCommand.CommandType = CommandType.Text;
                             pgCommand.CommandTimeout = 36000;
+                            pgCommand.Parameters.AddRange(parameters.ToArray());
                             pgCommand.ExecuteNonQuery();
                         }
                         parts = new List<string>();
+                        parameters = new List<NpgsqlParameter>();
                     }
                 }
             }
@@ -1187,11 +1193,14 @@ namespace MO_Cross.Workers
             {
                 connection.Open();
                 List<string> parts = new List<string>();
+                List<NpgsqlParameter> parameters = new List<NpgsqlParameter>();
 
                 for (int i = 0; i < list.Count; i++)
                 {
                     OKVEDList dict = list[i];
-                    parts.Add($"({dict.id},N'{dict.name_str}',N'{dict.OKVED}',N'{dict.Kod_str}',N'{dict.nachalo}',N'{dict.konec}',N'{dict.Kod_str1}',N'{dict.adm}')");
+                    parts.Add($"({dict.id},@t{i}[1],@t{i}[2],@t{i}[3],@t{i}[4],@t{i}[5],@t{i}[6],@t{i}[7])");
+                    // The text fields go as one text[] parameter a row (@t{i}[1] to @t{i}[7]).
+                    parameters.Add(new NpgsqlParameter($"t{i}", new[] { dict.name_str ?? "", dict.OKVED ?? "", dict.Kod_str ?? "", dict.nachalo ?? "", dict.konec ?? "", dict.Kod_str1 ?? "", dict.adm ?? "" }));
                     if (i % 10000 == 0 || i == list.Count - 1)
                     {
                         StringBuilder commandText = new StringBuilder("INSERT INTO mo_dict.okved(id, name_str, OKVED, Kod_str, nachalo, konec, Kod_str1, adm) VALUES ");
@@ -1202,9 +1211,11 @@ namespace MO_Cross.Workers
                         {
                             pgCommand.CommandType = CommandType.Text;
                             pgCommand.CommandTimeout = 36000;
+                            pgCommand.Parameters.AddRange(parameters.ToArray());
                             pgCommand.ExecuteNonQuery();
                         }
                         parts = new List<string>();
+                        parameters = new List<NpgsqlParameter>();
                     }
                 }
             }
@@ -1217,11 +1228,14 @@ namespace MO_Cross.Workers
             {
                 connection.Open();
                 List<string> parts = new List<string>();
+                List<NpgsqlParameter> parameters = new List<NpgsqlParameter>();
 
                 for (int i = 0; i < list.Count; i++)
                 {
                     FedBudget dict = list[i];
-                    parts.Add($@"('{dict.KOD}', N'{dict.NAIM}', CAST('{dict.FED_BUD}' AS decimal(18,8)), CAST('{dict.REG_BUD}' AS decimal(18,8)), CAST('{dict.BUD_M_MR}' AS decimal(18,8)), CAST('{dict.BUD_M_P}' AS decimal(18,8)), CAST('{dict.BUD_M_GO}' AS decimal(18,8)), CAST('{dict.BUD_M_DOP}' AS decimal(18,8)), CAST('{dict.BUD_M_GD}' AS decimal(18,8)), CAST('{dict.BUD_M_VR}' AS decimal(18,8)), CAST('{dict.BUD_M_PS}' AS decimal(18,8)), CAST('{dict.BUD_DR_REG}' AS decimal(18,8)), CAST('{dict.BUD_FFOMS}' AS decimal(18,8)), CAST('{dict.BUD_TFOMS}' AS decimal(18,8)), CAST('{dict.BUD_FSS}' AS decimal(18,8)), CAST('{dict.BUD_PFR}' AS decimal(18,8)), {year})");
+                    parts.Add($@"(@t{i}[1], @t{i}[2], CAST('{dict.FED_BUD}' AS decimal(18,8)), CAST('{dict.REG_BUD}' AS decimal(18,8)), CAST('{dict.BUD_M_MR}' AS decimal(18,8)), CAST('{dict.BUD_M_P}' AS decimal(18,8)), CAST('{dict.BUD_M_GO}' AS decimal(18,8)), CAST('{dict.BUD_M_DOP}' AS decimal(18,8)), CAST('{dict.BUD_M_GD}' AS decimal(18,8)), CAST('{dict.BUD_M_VR}' AS decimal(18,8)), CAST('{dict.BUD_M_PS}' AS decimal(18,8)), CAST('{dict.BUD_DR_REG}' AS decimal(18,8)), CAST('{dict.BUD_FFOMS}' AS decimal(18,8)), CAST('{dict.BUD_TFOMS}' AS decimal(18,8)), CAST('{dict.BUD_FSS}' AS decimal(18,8)), CAST('{dict.BUD_PFR}' AS decimal(18,8)), {year})");
+                    // The text fields go as one text[] parameter a row (@t{i}[1] to @t{i}[2]).
+                    parameters.Add(new NpgsqlParameter($"t{i}", new[] { dict.KOD ?? "", dict.NAIM ?? "" }));
                     if (i % 10000 == 0 || i == list.Count - 1)
                     {
                         StringBuilder commandText = new StringBuilder(@"INSERT INTO mo_dict.fed_budget (KOD, NAIM, FED_BUD, REG_BUD, BUD_M_MR, BUD_M_P, BUD_M_GO, BUD_M_DOP, BUD_M_GD, BUD_M_VR, BUD_M_PS, BUD_DR_REG, BUD_FFOMS, BUD_TFOMS, BUD_FSS, BUD_PFR, year) VALUES ");
@@ -1232,9 +1246,11 @@ namespace MO_Cross.Workers
                         {
                             pgCommand.CommandType = CommandType.Text;
                             pgCommand.CommandTimeout = 36000;
+                            pgCommand.Parameters.AddRange(parameters.ToArray());
                             pgCommand.ExecuteNonQuery();
                         }
                         parts = new List<string>();
+                        parameters = new List<NpgsqlParameter>();
                     }
                 }
             }
@@ -1265,11 +1281,14 @@ namespace MO_Cross.Workers
             {
                 connection.Open();
                 List<string> parts = new List<string>();
+                List<NpgsqlParameter> parameters = new List<NpgsqlParameter>();
 
                 for (int i = 0; i < list.Count; i++)
                 {
                     RegBudget dict = list[i];
-                    parts.Add($@"('{dict.OKATO}', '{dict.KOD}', N'{dict.NAIM}', CAST('{dict.REG_BUD}' AS decimal(18,8)), CAST('{dict.BUD_M_MR}' AS decimal(18,8)), CAST('{dict.BUD_M_P}' AS decimal(18,8)), CAST('{dict.BUD_M_GO}' AS decimal(18,8)), CAST('{dict.BUD_M_DOP}' AS decimal(18,8)), CAST('{dict.BUD_M_GD}' AS decimal(18,8)), CAST('{dict.BUD_M_VR}' AS decimal(18,8)), CAST('{dict.BUD_M_PS}' AS decimal(18,8)), CAST('{dict.BUD_DR_REG}' AS decimal(18,8)), CAST('{dict.BUD_FFOMS}' AS decimal(18,8)), CAST('{dict.BUD_TFOMS}' AS decimal(18,8)), CAST('{dict.BUD_FSS}' AS decimal(18,8)), CAST('{dict.BUD_PFR}' AS decimal(18,8)), '{dict.OKTMO}', {year})");
+                    parts.Add($@"(@t{i}[1], @t{i}[2], @t{i}[3], CAST('{dict.REG_BUD}' AS decimal(18,8)), CAST('{dict.BUD_M_MR}' AS decimal(18,8)), CAST('{dict.BUD_M_P}' AS decimal(18,8)), CAST('{dict.BUD_M_GO}' AS decimal(18,8)), CAST('{dict.BUD_M_DOP}' AS decimal(18,8)), CAST('{dict.BUD_M_GD}' AS decimal(18,8)), CAST('{dict.BUD_M_VR}' AS decimal(18,8)), CAST('{dict.BUD_M_PS}' AS decimal(18,8)), CAST('{dict.BUD_DR_REG}' AS decimal(18,8)), CAST('{dict.BUD_FFOMS}' AS decimal(18,8)), CAST('{dict.BUD_TFOMS}' AS decimal(18,8)), CAST('{dict.BUD_FSS}' AS decimal(18,8)), CAST('{dict.BUD_PFR}' AS decimal(18,8)), @t{i}[4], {year})");
+                    // The text fields go as one text[] parameter a row (@t{i}[1] to @t{i}[4]).
+                    parameters.Add(new NpgsqlParameter($"t{i}", new[] { dict.OKATO ?? "", dict.KOD ?? "", dict.NAIM ?? "", dict.OKTMO ?? "" }));
                     if (i % 10000 == 0 || i == list.Count - 1)
                     {
                         StringBuilder commandText = new StringBuilder(@"INSERT INTO mo_dict.reg_budget (OKATO, KOD, NAIM, REG_BUD, BUD_M_MR, BUD_M_P, BUD_M_GO, BUD_M_DOP, BUD_M_GD, BUD_M_VR, BUD_M_PS, BUD_DR_REG, BUD_FFOMS, BUD_TFOMS, BUD_FSS, BUD_PFR, OKTMO, year) VALUES ");
@@ -1280,9 +1299,11 @@ namespace MO_Cross.Workers
                         {
                             pgCommand.CommandType = CommandType.Text;
                             pgCommand.CommandTimeout = 36000;
+                            pgCommand.Parameters.AddRange(parameters.ToArray());
                             pgCommand.ExecuteNonQuery();
                         }
                         parts = new List<string>();
+                        parameters = new List<NpgsqlParameter>();
                     }
                 }
             }
@@ -1295,7 +1316,7 @@ namespace MO_Cross.Workers
             var sSQL = "";
             if (modType == 0)//добавление
             {
-                sSQL = $@"INSERT INTO mo_dict.kbk(kod,naim,year) select '{kbk.kod}',N'{kbk.naim}',{kbk.year} ";
+                sSQL = $@"INSERT INTO mo_dict.kbk(kod,naim,year) select @kod,@naim,{kbk.year} ";
             }
             if (modType == 1)//обновление
             {
@@ -1317,7 +1338,7 @@ namespace MO_Cross.Workers
             {
                 if (sSQL != "")
                 {
-                    ExecuteNonQuery(sSQL, _cs_data);
+                    ExecuteNonQuery(sSQL, _cs_data, new List<NpgsqlParameter> { new NpgsqlParameter("kod", kbk.kod ?? ""), new NpgsqlParameter("naim", kbk.naim ?? "") });
                 }
             }
             catch (Exception ex)
@@ -1403,7 +1424,7 @@ namespace MO_Cross.Workers
             var sSQL = "";
             if (modType == 0)//добавление
             {
-                sSQL = $"INSERT INTO mo_dict.okved(name_str, OKVED, nachalo, konec) select N'{okved.name_str}',N'{okved.OKVED}','{okved.nachalo}','{okved.konec}'";
+                sSQL = $"INSERT INTO mo_dict.okved(name_str, OKVED, nachalo, konec) select @name_str,@okved,@nachalo,@konec";
             }
             if (modType == 1)//обновление
             {
@@ -1425,7 +1446,8 @@ namespace MO_Cross.Workers
             {
                 if (sSQL != "")
                 {
-                    ExecuteNonQuery(sSQL, _cs_data);
+                    ExecuteNonQuery(sSQL, _cs_data, new List<NpgsqlParameter> { new NpgsqlParameter("name_str", okved.name_str ?? ""), new NpgsqlParameter("okved", okved.OKVED ?? ""),
+                        new NpgsqlParameter("nachalo", okved.nachalo ?? ""), new NpgsqlParameter("konec", okved.konec ?? "") });
                 }
             }
             catch (Exception ex)
@@ -1446,7 +1468,7 @@ namespace MO_Cross.Workers
 
                     sSQL = $@"INSERT INTO mo_dict.fed_budget
                         (KOD, NAIM, FED_BUD, REG_BUD, BUD_M_MR, BUD_M_P, BUD_M_GO, BUD_M_DOP, BUD_M_GD, BUD_M_VR, BUD_M_PS, BUD_DR_REG, BUD_FFOMS, BUD_TFOMS, BUD_FSS, BUD_PFR, year)
-                        select '{dict.KOD}', N'{dict.NAIM}', CAST('{dict.FED_BUD}' AS decimal(18,8)), CAST('{dict.REG_BUD}' AS decimal(18,8)), CAST('{dict.BUD_M_MR}' AS decimal(18,8)), CAST('{dict.BUD_M_P}' AS decimal(18,8)), CAST('{dict.BUD_M_GO}' AS decimal(18,8)), CAST('{dict.BUD_M_DOP}' AS decimal(18,8)), CAST('{dict.BUD_M_GD}' AS decimal(18,8)), CAST('{dict.BUD_M_VR}' AS decimal(18,8)), CAST('{dict.BUD_M_PS}' AS decimal(18,8)), CAST('{dict.BUD_DR_REG}' AS decimal(18,8)), CAST('{dict.BUD_FFOMS}' AS decimal(18,8)), CAST('{dict.BUD_TFOMS}' AS decimal(18,8)), CAST('{dict.BUD_FSS}' AS decimal(18,8)), CAST('{dict.BUD_PFR}' AS decimal(18,8)), {year}";
+                        select @kod, @naim, CAST('{dict.FED_BUD}' AS decimal(18,8)), CAST('{dict.REG_BUD}' AS decimal(18,8)), CAST('{dict.BUD_M_MR}' AS decimal(18,8)), CAST('{dict.BUD_M_P}' AS decimal(18,8)), CAST('{dict.BUD_M_GO}' AS decimal(18,8)), CAST('{dict.BUD_M_DOP}' AS decimal(18,8)), CAST('{dict.BUD_M_GD}' AS decimal(18,8)), CAST('{dict.BUD_M_VR}' AS decimal(18,8)), CAST('{dict.BUD_M_PS}' AS decimal(18,8)), CAST('{dict.BUD_DR_REG}' AS decimal(18,8)), CAST('{dict.BUD_FFOMS}' AS decimal(18,8)), CAST('{dict.BUD_TFOMS}' AS decimal(18,8)), CAST('{dict.BUD_FSS}' AS decimal(18,8)), CAST('{dict.BUD_PFR}' AS decimal(18,8)), {year}";
                 }
                 if (modType == 1)//обновление
                 {
@@ -1491,7 +1513,8 @@ namespace MO_Cross.Workers
             {
                 if (sSQL != "")
                 {
-                    ExecuteNonQuery(sSQL.Replace("CAST('' AS decimal(18,8))", "CAST('0' AS decimal(18,8))"), _cs_data);
+                    ExecuteNonQuery(sSQL.Replace("CAST('' AS decimal(18,8))", "CAST('0' AS decimal(18,8))"), _cs_data,
+                        new List<NpgsqlParameter> { new NpgsqlParameter("kod", dict.KOD ?? ""), new NpgsqlParameter("naim", dict.NAIM ?? "") });
                 }
             }
             catch (Exception ex)
@@ -1512,7 +1535,7 @@ namespace MO_Cross.Workers
 
                     sSQL = $@"INSERT INTO mo_dict.reg_budget
                                 (OKATO, KOD, NAIM, REG_BUD, BUD_M_MR, BUD_M_P, BUD_M_GO, BUD_M_DOP, BUD_M_GD, BUD_M_VR, BUD_M_PS, BUD_DR_REG, BUD_FFOMS, BUD_TFOMS, BUD_FSS, BUD_PFR, OKTMO, year)
-                                select '{dict.OKATO}', '{dict.KOD}', N'{dict.NAIM}', CAST('{dict.REG_BUD}' AS decimal(18,8)), CAST('{dict.BUD_M_MR}' AS decimal(18,8)), CAST('{dict.BUD_M_P}' AS decimal(18,8)), CAST('{dict.BUD_M_GO}' AS decimal(18,8)), CAST('{dict.BUD_M_DOP}' AS decimal(18,8)), CAST('{dict.BUD_M_GD}' AS decimal(18,8)), CAST('{dict.BUD_M_VR}' AS decimal(18,8)), CAST('{dict.BUD_M_PS}' AS decimal(18,8)), CAST('{dict.BUD_DR_REG}' AS decimal(18,8)), CAST('{dict.BUD_FFOMS}' AS decimal(18,8)), CAST('{dict.BUD_TFOMS}' AS decimal(18,8)), CAST('{dict.BUD_FSS}' AS decimal(18,8)), CAST('{dict.BUD_PFR}' AS decimal(18,8)), '{dict.OKTMO}', {year}";
+                                select @okato, @kod, @naim, CAST('{dict.REG_BUD}' AS decimal(18,8)), CAST('{dict.BUD_M_MR}' AS decimal(18,8)), CAST('{dict.BUD_M_P}' AS decimal(18,8)), CAST('{dict.BUD_M_GO}' AS decimal(18,8)), CAST('{dict.BUD_M_DOP}' AS decimal(18,8)), CAST('{dict.BUD_M_GD}' AS decimal(18,8)), CAST('{dict.BUD_M_VR}' AS decimal(18,8)), CAST('{dict.BUD_M_PS}' AS decimal(18,8)), CAST('{dict.BUD_DR_REG}' AS decimal(18,8)), CAST('{dict.BUD_FFOMS}' AS decimal(18,8)), CAST('{dict.BUD_TFOMS}' AS decimal(18,8)), CAST('{dict.BUD_FSS}' AS decimal(18,8)), CAST('{dict.BUD_PFR}' AS decimal(18,8)), @oktmo, {year}";
                 }
                 if (modType == 1)//обновление
                 {
@@ -1559,7 +1582,8 @@ namespace MO_Cross.Workers
             {
                 if (sSQL != "")
                 {
-                    ExecuteNonQuery(sSQL.Replace("CAST('' AS decimal(18,8))", "CAST('0' AS decimal(18,8))"), _cs_data);
+                    ExecuteNonQuery(sSQL.Replace("CAST('' AS decimal(18,8))", "CAST('0' AS decimal(18,8))"), _cs_data, new List<NpgsqlParameter> { new NpgsqlParameter("okato", dict.OKATO ?? ""),
+                        new NpgsqlParameter("kod", dict.KOD ?? ""), new NpgsqlParameter("naim", dict.NAIM ?? ""), new NpgsqlParameter("oktmo", dict.OKTMO ?? "") });
                 }
             }
             catch (Exception ex)

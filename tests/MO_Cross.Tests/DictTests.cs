@@ -179,9 +179,11 @@ public class DictTests : IDisposable
         C<DataGrid>("dgvDict").SelectedItem = MainView.mvm.FedBudget_dict_Data[0];
         var edit = Edit("btnEdit");
         Assert.Equal(0.85m, decimal.Parse(MainView.mvm.RowToEdit[3].Value));
+        MainView.mvm.RowToEdit[1].Value = "НДФЛ (ст. 227 НК РФ, 'ИП')";
         MainView.mvm.RowToEdit[3].Value = "0.7";
         Click(edit.btnSave);
         Assert.Equal(0.7m, Db.Scalar($"select reg_bud from mo_dict.fed_budget where year = 2025 and kod = '{Kbk}'"));
+        Assert.Equal("НДФЛ (ст. 227 НК РФ, 'ИП')", Db.Scalar("select naim from mo_dict.fed_budget"));
         Assert.Equal(1L, Db.Scalar("select count(*) from mo_dict.fed_budget"));
 
         // Headless the save picker gives no file, as when it is cancelled: the export stops there.
@@ -198,8 +200,8 @@ public class DictTests : IDisposable
         Assert.Equal(0.7m, Db.Scalar($"select reg_bud from mo_dict.fed_budget where year = 2025 and kod = '{Kbk}'"));
 
         Refill(() => C<ComboBox>("cmbDict").SelectedIndex = 3);
-        Click(Edit("btnAdd", "Сельское хозяйство", "01", "01", "03").btnSave);
-        Assert.Equal("Сельское хозяйство", Db.Scalar("select name_str from mo_dict.okved where okved = '01'"));
+        Click(Edit("btnAdd", "Сельское хозяйство 'АПК'", "01", "01", "03").btnSave);
+        Assert.Equal("Сельское хозяйство 'АПК'", Db.Scalar("select name_str from mo_dict.okved where okved = '01'"));
     }
 
     [AvaloniaFact]
@@ -239,9 +241,22 @@ public class DictTests : IDisposable
             Until(() => (long)Db.Scalar("select count(*) from mo_dict.kbk where year = 2025") == 2);
             Assert.Equal("2023-04-24", Db.Scalar("select version from mo_dict.versions where name = 'kbk'"));
             Assert.Equal(Kbk, Db.Scalar("select kbk from mo_dict.listkbk2 where idparent = 10"));
+
+            // A newer file that cannot be downloaded: the error is shown and the version stays.
+            var page = Directory.CreateDirectory(Path.Combine(dir, "opendata", "7708234640-okvedva")).FullName;
+            File.WriteAllText(Path.Combine(page, "index.html"), "<a href=\"data-20260601-structure-20140101.csv\">csv</a> Дата последнего внесения изменений 01.06.2026");
+            settings.OKVEDUrl = Path.Combine(page, "index.html");
+            foreach (var box in Windows.OfType<MsBoxWindow>().ToList()) box.Close();
+            Refill(() => C<ComboBox>("cmbDict").SelectedIndex = 2);
+            AnswerYes();
+            bool ErrorShown() => Windows.OfType<MsBoxWindow>().SelectMany(b => b.GetLogicalDescendants().OfType<TextBox>()).Any(t => t.Text?.StartsWith("Ошибка загрузки справочника") == true);
+            Until(ErrorShown);
+            Assert.True(ErrorShown());
+            Assert.Equal("2000-01-01", Db.Scalar("select version from mo_dict.versions where name = 'okved'"));
         }
         finally
         {
+            settings.OKVEDUrl = "https://rosstat.gov.ru/opendata/7708234640-okvedva";
             settings.OKTMOUrl = "https://rosstat.gov.ru/opendata/7708234640-oktmo";
             settings.KBKUrl = "https://nalogypro.ru/dictionaries/kbk/ADM_FNS_24042023.txt";
         }

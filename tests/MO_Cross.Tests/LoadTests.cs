@@ -27,7 +27,7 @@ public class LoadTests
 
     static string NewDir() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
 
-    /// <summary>A TAX file of two documents; n30100 of the second one is written as given.</summary>
+    /// <summary>A TAX file of two documents, the second with a quote in a text field; its n30100 is written as given.</summary>
     static string Tax(string dir, string name, string n30100 = "20.25") =>
         Write(dir, name, Win1251, $"""
             ИдФайл:{Path.GetFileNameWithoutExtension(name)}
@@ -60,6 +60,7 @@ public class LoadTests
             20100:7701000002
             20300:18210102010011000110
             30100:{n30100}
+            60100:Д'Артаньян
             ===
             @@@
             """);
@@ -74,13 +75,14 @@ public class LoadTests
             </SVZACHResponse>
             """);
 
-    /// <summary>A pipe-separated .npe/.npl/.npg statement: four header lines, then one payment per day given.</summary>
+    /// <summary>A pipe-separated .npe/.npl/.npg statement: four header lines, then one payment per day given and one dated in no form it reads.</summary>
     static string Npe(string dir, string name, params int[] aprilDays) =>
         Write(dir, name, Win1251, "Выписка\nУФК\n\nДата|\n" + string.Join("\n", aprilDays.Select(d =>
-            $"|{d:00}.04.2024|1|18210102010011000110|45301000|ИП Петров|770200000{d % 10}|770201001||||7707329152|770701001|{d},5")));
+            $"|{d:00}.04.2024|1|18210102010011000110|45301000|ИП Петров|770200000{d % 10}|770201001||||7707329152|770701001|{d},5"))
+            + "\n|2024-04-15|1|18210102010011000110|45301000|ИП Петров|7702000009|770201001||||7707329152|770701001|15,5");
 
-    /// <summary>A bank statement .xls: header on rows 6-7, payments from row 9, a totals row last.</summary>
-    static string Xls(string dir, string name, bool rightHeader = true)
+    /// <summary>A bank statement .xls: header on rows 6-7, payments from row 9, a totals row last; empty cells are left undefined.</summary>
+    static string Xls(string dir, string name, bool rightHeader = true, bool totals = true)
     {
         var wb = new HSSFWorkbook();
         var sheet = wb.CreateSheet("Выписка");
@@ -91,6 +93,7 @@ public class LoadTests
             var row = sheet.CreateRow(i);
             for (int c = 0; c < cells.Length; c++)
             {
+                if ("".Equals(cells[c])) continue;
                 var cell = row.CreateCell(c);
                 switch (cells[c])
                 {
@@ -105,7 +108,7 @@ public class LoadTests
         Row(8, "1", "2", "3", "4", "5", "6", "7", "8", "9", "10", "11", "12");
         Row(9, new DateTime(2024, 3, 5), "18210102010011000110", "45301000", "ООО Василёк", "7703000003", "770301001", "", "", "", "7707329152", "770701001", 300.25);
         Row(10, "", "18210601020041000110", "45301000", "ООО Мак", "7704000004", "770401001", "", "", new DateTime(2024, 3, 25), "7707329152", "770701001", 40.0);
-        Row(11, "Итого", "", "", "", "", "", "", "", "", "", "", 340.25);
+        if (totals) Row(11, "Итого", "", "", "", "", "", "", "", "", "", "", 340.25);
         var path = Path.Combine(dir, name);
         using (var fs = File.Create(path))
             wb.Write(fs);
@@ -199,8 +202,8 @@ public class LoadTests
         Assert.Equal("Успешно загружен", Q("select import_status from mo_data.import_log"));
         Assert.Equal("TAX_1|2024|3|Иванов И.И.|2|120.75|40.5",
             Q("select concat_ws('|', file_name, file_year, file_month, sender_fio, group_count, tax_accrued, tax_received) from mo_data.file_info"));
-        Assert.Equal("1|2024-03-15|7701000001|18210102010011000110|100.5;2|2024-03-20|7701000002|18210102010011000110|20.25",
-            Q("""select string_agg(concat_ws('|', "DOC_ID", "DATADOK", "S20100", "S20300", "N30100"), ';' order by "DOC_ID") from mo_data.bc_kls"""));
+        Assert.Equal("1|2024-03-15|7701000001|18210102010011000110|100.5|;2|2024-03-20|7701000002|18210102010011000110|20.25|Д'Артаньян",
+            Q("""select string_agg(concat_ws('|', "DOC_ID", "DATADOK", "S20100", "S20300", "N30100", "S60100"), ';' order by "DOC_ID") from mo_data.bc_kls"""));
 
         Assert.Equal("Успешно загружен;Успешно загружен;Успешно загружен", Q("select string_agg(import_status, ';') from mo_enp.import_log"));
         Assert.Equal("bank.npe|2024-04-10|2024-04-11;bank.xls|2024-03-05|2024-03-25;enp.xml|2024-05-10|2024-05-20",
@@ -263,6 +266,10 @@ public class LoadTests
               from mo_enp.import_log l join mo_enp.file_info f using (file_id) where f.file_name not like '_.np_'
               """));
         Assert.Equal("4", Q("select count(*) from mo_enp.enp"));
+        // A statement that ends on a payment: that last row is loaded too.
+        Assert.True(await ExcelWorker.ParseENPAsync(Xls(dir, "last.xls", totals: false)));
+        Assert.Equal("2024-03-05|ООО Василёк;2024-03-25|ООО Мак",
+            Q("select string_agg(concat_ws('|', date, naim), ';' order by date) from mo_enp.enp join mo_enp.file_info using (file_id) where file_name = 'last.xls'"));
 
         // A TAX file with a bad number: the load is marked failed.
         FileWorker.ParseBcKls(Tax(dir, "TAX_2.txt", "сто"), new ProgressBar());
