@@ -162,7 +162,8 @@ namespace MO_Cross.Views
         {
             await Task.Run(() =>
             {
-                LoadDict();
+                // The lists are bound to combo boxes, so they change on the UI thread only.
+                Dispatcher.UIThread.Invoke(LoadDict);
             });
         }
 

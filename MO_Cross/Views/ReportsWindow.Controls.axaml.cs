@@ -438,9 +438,9 @@ namespace MO_Cross.Views
 
         private async Task LoadDictAsync()
         {
-            // Task.Run moves LoadDict off the calling thread, so the window stays responsive while
-            // it runs.
-            await Task.Run(LoadDict);
+            // The lists are bound to the filter combo boxes, so LoadDict runs on the UI thread
+            // through Invoke, as FillFilterKBKList does.
+            await Task.Run(() => Avalonia.Threading.Dispatcher.UIThread.Invoke(LoadDict));
         }
     }
 }
