@@ -100,7 +100,7 @@ namespace MO_Cross.Views
                     // SelectedDate.Value throws when a picker has been cleared. The catch at the
                     // end then logs it, and the grids keep their previous rows.
                     dateStart = this.dateStart.SelectedDate.Value.DateTime;
-                    dateEnd = this.dateEnd.SelectedDate.Value.DateTime.AddMonths(1);
+                    dateEnd = this.dateEnd.SelectedDate.Value.DateTime;
                 }
                 if (this.rbShowFNS.IsChecked == true)
                 {
@@ -818,7 +818,7 @@ namespace MO_Cross.Views
             if (this.rbInterval.IsChecked == true)
             {
                 dateStart = this.dateStart.SelectedDate.Value.DateTime;
-                dateEnd = this.dateEnd.SelectedDate.Value.DateTime.AddMonths(1);
+                dateEnd = this.dateEnd.SelectedDate.Value.DateTime;
             }
 
             DataTable dt = new DataTable();

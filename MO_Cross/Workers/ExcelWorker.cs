@@ -433,9 +433,8 @@ namespace MO_Cross.Workers
                         }
 
                         // Field layout: 3 KBK, 4 Oktmo, 5 Naim, 6 INN, 7 KPP, 11 and 12 the second
-                        // INN/KPP pair, 13 the amount. Before the amount is parsed with the
-                        // current culture, its dot becomes a comma, so "1234.56" is read as
-                        // "1234,56".
+                        // INN/KPP pair, 13 the amount. The amount's comma becomes a dot and it is
+                        // parsed with the invariant culture, so "1234,56" and "1234.56" read alike.
                         ENP enp = new ENP
                         {
                             FileID = SMEVFile.fileID,
@@ -446,7 +445,7 @@ namespace MO_Cross.Workers
                             Oktmo = row[4].ToString(),
                             KPP = row[7].ToString(),
                             KPPAdb = row[12].ToString(),
-                            Summ = Double.Parse(row[13].ToString().Replace(".", ",")),
+                            Summ = Double.Parse(row[13].ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
                             Naim = row[5].ToString()
                         };
                         listENP.Add(enp);
@@ -585,7 +584,7 @@ namespace MO_Cross.Workers
                             Oktmo = row[4].ToString(),
                             KPP = row[7].ToString(),
                             KPPAdb = row[12].ToString(),
-                            Summ = Double.Parse(row[13].ToString().Replace(".", ",")),
+                            Summ = Double.Parse(row[13].ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
                             Naim = row[5].ToString()
                         };
                         listENP.Add(enp);
@@ -728,7 +727,7 @@ namespace MO_Cross.Workers
                             Oktmo = row[4].ToString(),
                             KPP = row[7].ToString(),
                             KPPAdb = row[12].ToString(),
-                            Summ = Double.Parse(row[13].ToString().Replace(".", ",")),
+                            Summ = Double.Parse(row[13].ToString().Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture),
                             Naim = row[5].ToString()
                         };
                         listENP.Add(enp);

@@ -92,9 +92,8 @@ namespace MO_Cross.Workers
 			if (ExecuteScalar("select 1 from users where login = @login; ", _cs_auth, Param("@login", user_data.Login)) == "1")
 				return false;
 
-			ExecuteNonQuery($"insert into users(login, pwd, org_id, json_data, is_admin, privilege) values (@login,@pwd,1,@json_data,{user_data.IsAdmin},@privilege); ", _cs_auth,
+			return ExecuteNonQuery($"insert into users(login, pwd, org_id, json_data, is_admin, privilege) values (@login,@pwd,1,@json_data,{user_data.IsAdmin},@privilege); ", _cs_auth,
 				Param("@login", user_data.Login), Param("@pwd", Helper.HashPassword(user_data.Pwd)), Param("@json_data", JsonConvert.SerializeObject(user_data.userInfo)), Param("@privilege", user_data.Privilege));
-			return true;
 		}
 
 		/// <summary>
@@ -104,9 +103,8 @@ namespace MO_Cross.Workers
 		/// <returns></returns>
 		public static bool ChangeUser(User user_data)
 		{
-			ExecuteNonQuery("update users set json_data = @json_data,privilege = @privilege where login = @login; ", _cs_auth,
+			return ExecuteNonQuery("update users set json_data = @json_data,privilege = @privilege where login = @login; ", _cs_auth,
 				Param("@json_data", JsonConvert.SerializeObject(user_data.userInfo)), Param("@privilege", user_data.Privilege), Param("@login", user_data.Login));
-			return true;
 		}
 
 		/// <summary>
@@ -116,8 +114,7 @@ namespace MO_Cross.Workers
 		/// <returns></returns>
 		public static bool DeleteUser(User user_data)
 		{
-			ExecuteNonQuery("delete from users where login = @login; ", _cs_auth, Param("@login", user_data.Login));
-			return true;
+			return ExecuteNonQuery("delete from users where login = @login; ", _cs_auth, Param("@login", user_data.Login));
 		}
 
 		/// <summary>
@@ -363,18 +360,18 @@ namespace MO_Cross.Workers
 			{
 				int file_id = 0;
 				//Проверка на был ли загружен данный файл
-				file_id = Convert.ToInt32(ExecuteScalar("select file_id from  mo_data.import_log where file_path = '" + tax.filePath.Replace("\\", "\\\\") + "'; ", _cs_data));
+				file_id = Convert.ToInt32(ExecuteScalar("select file_id from  mo_data.import_log where file_path = @path; ", _cs_data, Param("@path", tax.filePath)));
 				if (file_id != 0)//Удаление ранее загруженного
 					DeleteBcKls(file_id);
 
 				//Добавление данных о файле
 				ExecuteNonQuery($"insert into mo_data.file_info (file_name, file_size, file_type, file_year, file_month, recipient_name, sender_name, sender_phone, sender_position, sender_fio, docs_count) " +
-					$" VALUES( '{tax.fileName}',{tax.fileSize}, '{tax.fileType}', {tax.fileYear}, {tax.fileMonth}, '{tax.recipientName.Replace("'", "''")}', '{tax.senderName.Replace("'", "''")}', '{tax.senderPhone.Replace("'", "''")}', '{tax.senderPosition.Replace("'", "''")}', '{tax.senderFIO.Replace("'", "''")}', '{tax.docsCount}');", _cs_data);
+					$" VALUES( @name,{tax.fileSize}, '{tax.fileType}', {tax.fileYear}, {tax.fileMonth}, '{tax.recipientName.Replace("'", "''")}', '{tax.senderName.Replace("'", "''")}', '{tax.senderPhone.Replace("'", "''")}', '{tax.senderPosition.Replace("'", "''")}', '{tax.senderFIO.Replace("'", "''")}', '{tax.docsCount}');", _cs_data, Param("@name", tax.fileName ?? ""));
 
 				//Добавление данных о загрузке файла
-				file_id = Convert.ToInt32(ExecuteScalar("select max(file_id) file_id from mo_data.file_info where file_name = '" + tax.fileName + "'; ", _cs_data));
+				file_id = Convert.ToInt32(ExecuteScalar("select max(file_id) file_id from mo_data.file_info where file_name = @name; ", _cs_data, Param("@name", tax.fileName ?? "")));
 				ExecuteNonQuery($"insert into mo_data.import_log (file_id, file_path, import_data, import_status,user_info) " +
-					$" VALUES( {file_id}, '{tax.filePath.Replace("\\", "\\\\")}', now(),'Загружается','{JsonConvert.SerializeObject(ul)}');", _cs_data);
+					$" VALUES( {file_id}, @path, now(),'Загружается',@user_info);", _cs_data, Param("@path", tax.filePath), Param("@user_info", JsonConvert.SerializeObject(ul)));
 				return file_id;
 			}
 			//Успешно загружен
@@ -1525,7 +1522,7 @@ namespace MO_Cross.Workers
 				{
 					NpgsqlTransaction MyTrans;
 
-					var MyConn = new NpgsqlConnection(_cs_auth);
+					var MyConn = new NpgsqlConnection(constring);
 					MyConn.Open();
 
 					//Start a local transaction

@@ -89,22 +89,19 @@ namespace MO_Cross.Workers
             {
                 return false;
             }
-            ExecuteNonQuery($"insert into  mo_auth.users(login, pwd, org_id, json_data, is_admin, privilege) values (@login,@pwd,1,'{JsonConvert.SerializeObject(user_data.userInfo).Replace("'", "''")}',{user_data.IsAdmin},'{user_data.Privilege?.Replace("'", "''")}'); ", _cs_data,
+            return ExecuteNonQuery($"insert into  mo_auth.users(login, pwd, org_id, json_data, is_admin, privilege) values (@login,@pwd,1,'{JsonConvert.SerializeObject(user_data.userInfo).Replace("'", "''")}',{user_data.IsAdmin},'{user_data.Privilege?.Replace("'", "''")}'); ", _cs_data,
                 new List<NpgsqlParameter> { new NpgsqlParameter("login", user_data.Login ?? ""), new NpgsqlParameter("pwd", Helper.HashPassword(user_data.Pwd) ?? "") });
-            return true;
         }
 
         public static bool ChangeUser(User user_data)
         {
-            ExecuteNonQuery($"update  mo_auth.users set json_data = '{JsonConvert.SerializeObject(user_data.userInfo).Replace("'", "''")}',privilege = '{user_data.Privilege?.Replace("'", "''")}' where login = @login; ", _cs_data,
+            return ExecuteNonQuery($"update  mo_auth.users set json_data = '{JsonConvert.SerializeObject(user_data.userInfo).Replace("'", "''")}',privilege = '{user_data.Privilege?.Replace("'", "''")}' where login = @login; ", _cs_data,
                 new List<NpgsqlParameter> { new NpgsqlParameter("login", user_data.Login ?? "") });
-            return true;
         }
 
         public static bool DeleteUser(User user_data)
         {
-            ExecuteNonQuery("delete from  mo_auth.users where login = @login; ", _cs_data, new List<NpgsqlParameter> { new NpgsqlParameter("login", user_data.Login ?? "") });
-            return true;
+            return ExecuteNonQuery("delete from  mo_auth.users where login = @login; ", _cs_data, new List<NpgsqlParameter> { new NpgsqlParameter("login", user_data.Login ?? "") });
         }
 
         public static User LoadUser(string login)
@@ -185,7 +182,7 @@ namespace MO_Cross.Workers
 
                 try
                 {
-                    fileID = ExecuteScalarInt32("select file_id from  mo_data.import_log where file_path = '" + tax.filePath.Replace("\\", "\\\\") + "'; ", _cs_data);
+                    fileID = ExecuteScalarInt32("select file_id from  mo_data.import_log where file_path = @path; ", _cs_data, new List<NpgsqlParameter> { new NpgsqlParameter("path", tax.filePath.Replace("\\", "\\\\")) });
 
                 }
                 catch (Exception ex)
@@ -198,12 +195,14 @@ namespace MO_Cross.Workers
                 }
 
                 ExecuteNonQuery($"insert into mo_data.file_info (file_name, file_size, file_type, file_year, file_month, recipient_name, sender_name, sender_phone, sender_position, sender_fio, docs_count) " +
-                                $" VALUES( '{tax.fileName}',{tax.fileSize}, '{tax.fileType}', {tax.fileYear}, {tax.fileMonth}, '{tax.recipientName.Replace("'", "''")}', '{tax.senderName.Replace("'", "''")}', '{tax.senderPhone.Replace("'", "''")}', '{tax.senderPosition.Replace("'", "''")}', '{tax.senderFIO.Replace("'", "''")}', '{tax.docsCount}');", _cs_data);
+                                $" VALUES( @name,{tax.fileSize}, '{tax.fileType}', {tax.fileYear}, {tax.fileMonth}, '{tax.recipientName.Replace("'", "''")}', '{tax.senderName.Replace("'", "''")}', '{tax.senderPhone.Replace("'", "''")}', '{tax.senderPosition.Replace("'", "''")}', '{tax.senderFIO.Replace("'", "''")}', '{tax.docsCount}');", _cs_data,
+                                new List<NpgsqlParameter> { new NpgsqlParameter("name", tax.fileName ?? "") });
                 
-                fileID = ExecuteScalarInt32("select max(file_id) file_id from mo_data.file_info where file_name = '" + tax.fileName + "'; ", _cs_data);
+                fileID = ExecuteScalarInt32("select max(file_id) file_id from mo_data.file_info where file_name = @name; ", _cs_data, new List<NpgsqlParameter> { new NpgsqlParameter("name", tax.fileName ?? "") });
 
                 ExecuteNonQuery($"insert into mo_data.import_log (file_id, file_path, import_data, import_status,user_info) " +
-                                $" VALUES( {fileID}, '{tax.filePath.Replace("\\", "\\\\")}', now(),'Загружается','{JsonConvert.SerializeObject(user)}');", _cs_data);
+                                $" VALUES( {fileID}, @path, now(),'Загружается', @user_info);", _cs_data,
+                                new List<NpgsqlParameter> { new NpgsqlParameter("path", tax.filePath.Replace("\\", "\\\\")), new NpgsqlParameter("user_info", JsonConvert.SerializeObject(user)) });
 
                 return fileID;
             }
@@ -335,7 +334,7 @@ namespace MO_Cross.Workers
             }
         }
 
-        private static int ExecuteScalarInt32(string command, string cs)
+        private static int ExecuteScalarInt32(string command, string cs, List<NpgsqlParameter>? parameters = null)
         {
             if (!CheckConnection(cs))
             {
@@ -345,6 +344,10 @@ namespace MO_Cross.Workers
             {
                 connect.Open();
                 var cmd = new NpgsqlCommand(command, connect);
+                if (parameters != null)
+                {
+                    cmd.Parameters.AddRange(parameters.ToArray());
+                }
                 string result = "";
                 try
                 {
@@ -761,7 +764,7 @@ namespace MO_Cross.Workers
                 return null;
             }
 
-            return new DictVersions { KBK = dt.Rows[0]["kbk"].ToString(), OKTMO = dt.Rows[0]["oktmo"].ToString(), OKVED = dt.Rows[0]["okved"].ToString() };
+            return dt.Rows.Count == 0 ? null : new DictVersions { KBK = dt.Rows[0]["kbk"].ToString(), OKTMO = dt.Rows[0]["oktmo"].ToString(), OKVED = dt.Rows[0]["okved"].ToString() };
         }
 
         public static DataTable GetFullDictData(string name, int year = 0)
@@ -1627,6 +1630,7 @@ namespace MO_Cross.Workers
                             catch (Exception ex)
                             {
                                 Services.Logger.Error(ex);
+                                throw;
                             }
                         }
                         parts = new List<string>();
@@ -1677,7 +1681,7 @@ namespace MO_Cross.Workers
             {
                 int fileID = 0;
 
-                string? result2 = ExecuteScalar("select file_id from mo_enp.import_log where file_path = '" + smev.filePath.Replace("\\", "\\\\") + "'; ", _cs_data);
+                string? result2 = ExecuteScalar("select file_id from mo_enp.import_log where file_path = @path; ", _cs_data, new List<NpgsqlParameter> { new NpgsqlParameter("path", smev.filePath.Replace("\\", "\\\\")) });
                 if (result2 != null && int.TryParse(result2, out int result))
                 {
                     fileID = result;
@@ -1689,9 +1693,9 @@ namespace MO_Cross.Workers
 
                 ExecuteNonQuery($"insert into mo_enp.file_info (\"file_name\",\"file_type\",\"request_id\",\"response_id\",\"message_number\",\"message_count\")" +
                                 $" VALUES( '{smev.fileName.Replace("'", "''")}','{smev.SMEVType}','{smev.RequestID}','{smev.ResponseID}',{smev.MessageNumber},{smev.MessageCount});", _cs_data);
-                fileID = Convert.ToInt32(ExecuteScalar("select max(file_id) file_id from mo_enp.file_info where file_name = '" + smev.fileName + "'; ", _cs_data));
+                fileID = Convert.ToInt32(ExecuteScalar("select max(file_id) file_id from mo_enp.file_info where file_name = @name; ", _cs_data, new List<NpgsqlParameter> { new NpgsqlParameter("name", smev.fileName) }));
                 ExecuteNonQuery($"insert into mo_enp.import_log (file_id, file_path, import_data, import_status) " +
-                                $" VALUES( {fileID}, '{smev.filePath.Replace("\\", "\\\\")}', now(),'Загружается');", _cs_data);
+                                $" VALUES( {fileID}, @path, now(),'Загружается');", _cs_data, new List<NpgsqlParameter> { new NpgsqlParameter("path", smev.filePath.Replace("\\", "\\\\")) });
                 return fileID;
             }
             if (step == 1)
@@ -1736,7 +1740,7 @@ namespace MO_Cross.Workers
                                             join mo_enp.file_info f on l.file_id = f.file_id
                                             where 1 = 1
                                              {(startDate == null ? "" : " and l.import_data >= date('" + string.Format("{0:yyyy.MM.dd}", startDate) + "') ")}
-                                             {(endDate == null ? "" : " and l.import_data <= date('" + string.Format("{0:yyyy.MM.dd}", endDate) + "') ")}
+                                             {(endDate == null ? "" : " and l.import_data::date <= date('" + string.Format("{0:yyyy.MM.dd}", endDate) + "') ")}
                                              {(smevType == SMEVType.ALL ? "" : $" and f.file_type = '{smevType}' ")}
                                 ", _cs_data
                                );
@@ -1785,7 +1789,7 @@ namespace MO_Cross.Workers
                                             join mo_enp.file_info f on l.file_id = f.file_id
                                             where 1 = 1
                                              {(startDate == null ? "" : " and l.import_data >= date('" + string.Format("{0:yyyy.MM.dd}", startDate) + "') ")}
-                                             {(endDate == null ? "" : " and l.import_data <= date('" + string.Format("{0:yyyy.MM.dd}", endDate) + "') ")}
+                                             {(endDate == null ? "" : " and l.import_data::date <= date('" + string.Format("{0:yyyy.MM.dd}", endDate) + "') ")}
                                              {(smevType == SMEVType.ALL ? "" : $" and f.file_type = '{smevType}' ")}
                                 ", _cs_data
                                );

@@ -237,6 +237,11 @@ public class AdminTests
         users.Close();
         vm.ShowUsersWindow();
         Opened<UsersWindow>().Close();
+
+        // An insert that fails is not taken for an added user.
+        Db.Scalar("drop table mo_auth.users");
+        Assert.False(PgSQLWorker.AddUser(new User { Login = "zhukov", Pwd = "z" }));
+        Db.Fresh();
     }
 
     [AvaloniaFact]

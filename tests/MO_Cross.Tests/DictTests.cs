@@ -253,6 +253,10 @@ public class DictTests : IDisposable
             Until(ErrorShown);
             Assert.True(ErrorShown());
             Assert.Equal("2000-01-01", Db.Scalar("select version from mo_dict.versions where name = 'okved'"));
+
+            // Versions that cannot be read are none.
+            Db.Scalar("drop table mo_dict.versions");
+            Assert.Null(PgSQLWorker.GetDictVersions());
         }
         finally
         {

@@ -244,7 +244,12 @@ public class LoadTests
     {
         Start();
         var dir = NewDir();
-        Assert.True(await ExcelWorker.ParseNPL(Npe(dir, "a.npl", 10, 11)));
+        // Under a culture whose decimal point is a dot, "10,5" is still 10.5.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+        try { Assert.True(await ExcelWorker.ParseNPL(Npe(dir, "a.npl", 10, 11))); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        Assert.Equal("10.5;11.5", Q("select string_agg(summ::text, ';' order by date) from mo_enp.enp"));
         // The next statement's period holds the first one: "Yes" deletes the earlier load.
         var second = ExcelWorker.ParseNPG(Npe(dir, "b.npg", 9, 12));
         Pump(() => second.IsCompleted, "Yes");
@@ -270,6 +275,10 @@ public class LoadTests
         Assert.True(await ExcelWorker.ParseENPAsync(Xls(dir, "last.xls", totals: false)));
         Assert.Equal("2024-03-05|ООО Василёк;2024-03-25|ООО Мак",
             Q("select string_agg(concat_ws('|', date, naim), ';' order by date) from mo_enp.enp join mo_enp.file_info using (file_id) where file_name = 'last.xls'"));
+        // The rows that the database refuses: the load is marked failed.
+        Db.Scalar("drop table mo_enp.enp");
+        Assert.False(XmlFileWorker.ParseENP(EnpXml(dir, "lost.xml")));
+        Assert.Equal("Загружен с ошибкой", Q("select import_status from mo_enp.import_log l join mo_enp.file_info using (file_id) where file_name = 'lost.xml'"));
 
         // A TAX file with a bad number: the load is marked failed.
         FileWorker.ParseBcKls(Tax(dir, "TAX_2.txt", "сто"), new ProgressBar());
@@ -297,9 +306,10 @@ public class LoadTests
         var dir = NewDir();
         MainView.mvm.CurrentUser = new Registration.User { Login = "petrov", userInfo = new Registration.UserInfo { Fam = "Петров" } };
         FileWorker.ParseBcKls(Tax(dir, "TAX_1.txt"), new ProgressBar());
-        FileWorker.ParseBcKls(Tax(dir, "TAX_2.txt"), new ProgressBar());
+        var quoted = Directory.CreateDirectory(Path.Combine(dir, "О'Брайен")).FullName; // a path with an apostrophe
+        FileWorker.ParseBcKls(Tax(quoted, "TAX_2.txt"), new ProgressBar());
         XmlFileWorker.ParseENP(EnpXml(dir, "enp.xml"));
-        XmlFileWorker.ParseENP(Write(dir, "other.xml", Encoding.UTF8, "<Документ/>"));
+        XmlFileWorker.ParseENP(Write(quoted, "other.xml", Encoding.UTF8, "<Документ/>"));
         Db.Scalar("update mo_data.import_log set import_data = import_data - interval '40 days' where file_path like '%TAX_2.txt'");
 
         var w = new ImportLogWindow();
@@ -315,6 +325,10 @@ public class LoadTests
         Assert.Equal(["TAX_1", "TAX_2"], vm.dgvImport_Data.Select(l => l.file_name).Order());
         w.rbMonth.IsChecked = true;
         Assert.Equal(["TAX_1"], vm.dgvImport_Data.Select(l => l.file_name));
+        w.dateStart.SelectedDate = DateTime.Now.AddDays(-40);
+        w.dateEnd.SelectedDate = DateTime.Now.AddDays(-1);
+        w.rbInterval.IsChecked = true;
+        Assert.Equal(["TAX_2"], vm.dgvImport_Data.Select(l => l.file_name));
         w.rbShablon.IsChecked = true;
         w.cbFilterType.SelectedIndex = 3;
         w.tbSablon.Text = "_2.txt";
@@ -322,7 +336,8 @@ public class LoadTests
         Assert.Equal(["TAX_2"], vm.dgvImport_Data.Select(l => l.file_name));
         Assert.Equal("1", w.tSSLnRows.Content);
 
-        w.rbToday.IsChecked = true;
+        w.dateStart.SelectedDate = w.dateEnd.SelectedDate = DateTime.Now; // the end day is in the interval
+        w.rbInterval.IsChecked = true;
         w.rbShowENP.IsChecked = true;
         Assert.True(w.dgvImportENP.IsVisible);
         Assert.Equal(["enp.xml", "other.xml"], vm.dgvImport_ENPData.Select(l => l.file_name).Order());
@@ -331,7 +346,7 @@ public class LoadTests
         w.cmbFileError.SelectedIndex = 0;
 
         var tmp = Path.Combine(dir, "journal.xlsx");
-        ExcelWorker.SaveDataSetAsExcel(PgSQLWorker.GetSMEVDataLogDT(DateTime.Now, null, SMEVType.ALL), tmp);
+        ExcelWorker.SaveDataSetAsExcel(PgSQLWorker.GetSMEVDataLogDT(DateTime.Now, DateTime.Now, SMEVType.ALL), tmp);
         AssertXlsx(tmp, "Путь к файлу", 2);
         ExcelWorker.SaveDataSetAsExcel(PgSQLWorker.GetDataLogDT(null, null, null), tmp);
         AssertXlsx(tmp, "file_path", 2);

@@ -167,14 +167,18 @@ public class ReportTests
     [InlineData("mo_enp_lastyear", "enp", 1, 3, 7, "", 120)] // January 2025, as January 2024 beside it
     [InlineData("ba1NM08", "system", 1, 6, 4, "", 900)] // received less refunded
     [InlineData("rmo_anom1", "system", 5, 7, 10, "18210402100010000110", 77)] // column 8 of sheet 5 takes both codes of its pair
+    [InlineData("rmo_anom1", "system", 2, 7, 14, "18210402100010000110", 77)] // column 12 of sheet 2 is group 32, not column 11's 31
+    [InlineData("rmo_anom1", "system", 1, -1, 16, "18210402100010000110", 77)] // the totals row of sheet 1 sums column 14 (group 20) too
+    [InlineData("rmo_anom41", "system", 1, -1, 16, "18210402100010000110", 77)] // and so does that of rmo_anom41
     public void EachFigureTakesItsOwnColumnCodeAndPeriod(string name, string tag, int sheet, int row, int column, string setup, double figure)
     {
         Load();
         if (setup == "05") Db.Scalar($"update mo_data.bc_kls set \"N30130\" = 70 where \"S20300\" = '{A}'");
         if (setup == "gd") Db.Scalar($"update mo_dict.fed_budget set bud_m_gd = 5 where kod = '{A}'");
         if (setup.Length == 20)
-            Db.Scalar($"insert into mo_dict.listkbk2 values (2, 10, '{setup}', 'Госпошлина', '2015-01-01', '2079-01-01'); "
-                + $"insert into mo_data.bc_kls (file_id, \"S10100\", \"S20200\", \"S20300\", \"N30200\", \"N30300\") select file_id, '47.11', '{O1}', '{setup}', 77, 0 from mo_data.file_info where file_year = 2025");
+            Db.Scalar($"insert into mo_dict.listkbk1 values (20, 'Группа 20', 20), (32, 'Группа 32', 32); insert into mo_dict.listkbk2 values (2, 10, '{setup}', 'Госпошлина', '2015-01-01', '2079-01-01'), "
+                + $"(3, 20, '{setup}', '', '2015-01-01', '2079-01-01'), (4, 32, '{setup}', '', '2015-01-01', '2079-01-01'); insert into mo_data.bc_kls (file_id, \"S10100\", \"S20200\", \"S20300\", \"N30100\", \"N30200\", \"N30300\", \"N40110\") "
+                + $"select file_id, '47.11', '{O1}', '{setup}', 77, 77, 0, 77 from mo_data.file_info where file_year = 2025");
         Assert.Equal(figure, Run(name, tag, (sheet, row, column), p => { if (setup == "05") p.paymentType = "05-Штрафы"; }));
     }
 

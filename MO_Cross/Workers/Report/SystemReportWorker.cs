@@ -783,7 +783,7 @@ namespace MO_Cross.Workers.Report
 							,case when kbk in ( select kbk from mo_dict.listkbk2 where date(Data_End) = '2079-01-01' and idparent in (select id from mo_dict.listkbk1 where idl=36)) then gr01_ else 0 end gr11_3
 
 							,case when kbk in ( select kbk from mo_dict.listkbk2 where date(Data_End) = '2079-01-01' and idparent in (select id from mo_dict.listkbk1 where idl=20)) then gr01 * local_bud else 0 end gr121
-							,case when kbk in ( select kbk from mo_dict.listkbk2 where date(Data_End) = '2079-01-01' and idparent in (select id from mo_dict.listkbk1 where idl=31)) then gr01 else 0 end gr122
+							,case when kbk in ( select kbk from mo_dict.listkbk2 where date(Data_End) = '2079-01-01' and idparent in (select id from mo_dict.listkbk1 where idl=32)) then gr01 else 0 end gr122
 							,case when kbk in ( select kbk from mo_dict.listkbk2 where date(Data_End) = '2079-01-01' and idparent in (select id from mo_dict.listkbk1 where idl=38)) then gr01 else 0 end gr123
 							,case when kbk in ( select kbk from mo_dict.listkbk2 where date(Data_End) = '2079-01-01' and idparent in (select id from mo_dict.listkbk1 where idl=20)) then gr01_ else 0 end gr12_1
 							,case when kbk in ( select kbk from mo_dict.listkbk2 where date(Data_End) = '2079-01-01' and idparent in (select id from mo_dict.listkbk1 where idl=32)) then gr01_ else 0 end gr12_2
@@ -889,7 +889,7 @@ namespace MO_Cross.Workers.Report
                 if (part == 2)
                 {
                     sql = $@" 
-					select sum(gr1),sum(gr2),sum(gr3),sum(gr4),sum(gr5),sum(gr6),sum(gr7),sum(gr8),sum(gr9),sum(gr10),sum(gr11),sum(gr12){(string.IsNullOrEmpty(cond2BC_F_) ? "" : ",sum(gr13)")}
+					select sum(gr1),sum(gr2),sum(gr3),sum(gr4),sum(gr5),sum(gr6),sum(gr7),sum(gr8),sum(gr9),sum(gr10),sum(gr11),sum(gr12){(string.IsNullOrEmpty(cond2BC_F_) ? "" : ",sum(gr13)")}{(string.IsNullOrEmpty(cond3BC_F_) ? "" : ",sum(gr14)")}
 					from (select ROUND(SUM(coalesce({condBC_F_},0))/{divide},{round}) gr1
 							,ROUND(SUM(coalesce(GR02{admData_F},0))/{divide},{round})  gr2,ROUND(SUM(coalesce(GR03{admData_F},0))/{divide},{round}) gr3,ROUND(SUM(coalesce(GR04{admData_F},0))/{divide},{round}) gr4,ROUND(SUM(coalesce(GR05{admData_F},0))/{divide},{round}) gr5,ROUND(SUM(coalesce(GR06{admData_F},0))/{divide},{round}) gr6,ROUND(SUM(coalesce(GR07{admData_F},0))/{divide},{round}) gr7
 							,ROUND(SUM(coalesce(GR08{admData_F},0))/{divide},{round}) gr8,ROUND(SUM(coalesce(GR09{admData_F},0))/{divide},{round}) gr9,ROUND(SUM(coalesce(GR10{admData_F},0))/{divide},{round}) gr10,ROUND(SUM(coalesce(GR11{admData_F},0))/{divide},{round}) gr11,ROUND(SUM(coalesce(GR12{admData_F},0))/{divide},{round}) gr12
@@ -1112,7 +1112,7 @@ namespace MO_Cross.Workers.Report
                 if (part == 2)
                 {
                     sql = $@" 
-					select sum(gr1),sum(gr2),sum(gr3),sum(gr4),sum(gr5),sum(gr6),sum(gr7),sum(gr8),sum(gr9),sum(gr10),sum(gr11),sum(gr12)
+					select sum(gr1),sum(gr2),sum(gr3),sum(gr4),sum(gr5),sum(gr6),sum(gr7),sum(gr8),sum(gr9),sum(gr10),sum(gr11),sum(gr12),sum(gr13),sum(gr14)
 					from (select ROUND(SUM(coalesce(gr02{admData_F}+gr04{admData_F}+gr10{admData_F}+gr14{admData_F},0))/{divide},{round}) gr1
 							,ROUND(SUM(coalesce(GR02{admData_F},0))/{divide},{round})  gr2,ROUND(SUM(coalesce(GR03{admData_F},0))/{divide},{round}) gr3,ROUND(SUM(coalesce(GR04{admData_F},0))/{divide},{round}) gr4,ROUND(SUM(coalesce(GR05{admData_F},0))/{divide},{round}) gr5,ROUND(SUM(coalesce(GR06{admData_F},0))/{divide},{round}) gr6,ROUND(SUM(coalesce(GR07{admData_F},0))/{divide},{round}) gr7
 							,ROUND(SUM(coalesce(GR08{admData_F},0))/{divide},{round}) gr8,ROUND(SUM(coalesce(GR09{admData_F},0))/{divide},{round}) gr9,ROUND(SUM(coalesce(GR10{admData_F},0))/{divide},{round}) gr10,ROUND(SUM(coalesce(GR11{admData_F},0))/{divide},{round}) gr11,ROUND(SUM(coalesce(GR12{admData_F},0))/{divide},{round}) gr12,ROUND(SUM(coalesce(GR13{admData_F},0))/{divide},{round}) gr13,ROUND(SUM(coalesce(GR14{admData_F},0))/{divide},{round}) gr14
